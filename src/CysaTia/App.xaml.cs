@@ -100,11 +100,11 @@ namespace CysaTia
         public static bool needToReloadTrefferListen = false;
         
         /// returns the output DocTypes
-        public static List<ViewModels.SelectableDocTypeItem> GetDokTypenAusgaben()
+        public static List<SelectableDocTypeItem> GetDokTypenAusgaben()
         {
             // Returns an empty list when the file is missing or on any read or parse error. A
             // single non-numeric entry drops the entries after it.
-            List<ViewModels.SelectableDocTypeItem> retVal = new List<ViewModels.SelectableDocTypeItem>();
+            List<SelectableDocTypeItem> retVal = new List<SelectableDocTypeItem>();
             try
             {
                 string outFile = databaseManager.GetAppPath() + "/DokTypenAusgaben.txt";
@@ -119,7 +119,7 @@ namespace CysaTia
                 string[] docTypIds = File.ReadAllText(outFile).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string val in docTypIds)
                 {
-                    retVal.Add(new ViewModels.SelectableDocTypeItem() { Selected = true, Id = int.Parse(val) });
+                    retVal.Add(new SelectableDocTypeItem() { Selected = true, Id = int.Parse(val) });
                 }
             }
             catch (Exception ex)
@@ -130,13 +130,13 @@ namespace CysaTia
         }
 
         /// write the output DocTypes
-        public static void WriteDokTypenAusgaben(List<ViewModels.SelectableDocTypeItem> selectedDokTypes)
+        public static void WriteDokTypenAusgaben(List<SelectableDocTypeItem> selectedDokTypes)
         {
             try
             {
                 string outFile = databaseManager.GetAppPath() + "/DokTypenAusgaben.txt";
                 StringBuilder sb = new StringBuilder();
-                foreach (ViewModels.SelectableDocTypeItem docType in selectedDokTypes)
+                foreach (SelectableDocTypeItem docType in selectedDokTypes)
                 {
                     // Every id is followed by ";" in the same format the reader splits on. An
                     // empty list writes an empty file.

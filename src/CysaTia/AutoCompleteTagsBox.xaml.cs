@@ -1,4 +1,4 @@
-using CysaTia.Vellaza;
+using Vellaza;
 using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Generic;
@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static CysaTia.ArchiveMainViewModel;
 
 namespace CysaTia
 {

@@ -35,7 +35,7 @@ namespace CysaTia
                 // entries are deduplicated by the two-letter code.
                 foreach (CultureInfo c in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
                 {
-                    RegionInfo r = new RegionInfo(c.LCID);
+                    RegionInfo r = new RegionInfo(c.Name);
 
                     if (!_countryList.Any(a => a.isoCode == r.TwoLetterISORegionName))
                     {

@@ -3,9 +3,10 @@ using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using static CysaTia.LibFunctions.DeviceConfig;
-using static CysaTia.LibFunctions.HistoryRow;
-using static CysaTia.LibFunctions.SearchFlags;
+using static LibFunctions.DeviceConfig;
+using static LibFunctions.HistoryRow;
+using static LibFunctions.SearchFlags;
+using _ReturnAdressRow = LibFunctions.DatabaseManager._ReturnAdressRow;
 
 namespace CysaTia
 {

@@ -1,4 +1,3 @@
-using CysaTia.PFA;
 using System;
 using System.Globalization;
 using System.Windows.Data;

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using WinConWatcher;
 using System.Windows.Input;
 using System.Threading.Tasks;
 

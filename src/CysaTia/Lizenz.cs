@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
 using System.Windows.Threading;
-using static CysaTia.ViewSettings;
 
 namespace CysaTia
 {

@@ -1,5 +1,4 @@
 using Vellaza;
-using VellazaServices;
 using LibFunctions;
 using MaterialDesignThemes.Wpf;
 using System;

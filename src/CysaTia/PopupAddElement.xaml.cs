@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using System.Windows.Automation;
-using static LibFunctions.EncodingPreviewManager;
 using static System.Net.Mime.MediaTypeNames;
 using Vellaza;
 using System.Windows.Automation.Provider;

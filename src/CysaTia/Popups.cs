@@ -1,5 +1,4 @@
 using Vellaza;
-using VellazaServices;
 using System;
 using System.Threading.Tasks;
 using System.Windows;

@@ -1,6 +1,6 @@
 using Vellaza;
 using LibFunctions;
-using LibFunctions.DatabaseManager;
+using static LibFunctions.DatabaseManager;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using Vellaza;
-using CysaTia.Controls.ListViewer;
 using System;
 using System.Collections.ObjectModel;
 using System.Data;

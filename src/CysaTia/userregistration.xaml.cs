@@ -1,5 +1,4 @@
 using Vellaza;
-using LibVellaza;
 using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Generic;

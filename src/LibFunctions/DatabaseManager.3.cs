@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Vellaza;
 using CysaTia;
-using eArefaktLib;
 using static Vellaza.AlertHandler;
 
 namespace LibFunctions

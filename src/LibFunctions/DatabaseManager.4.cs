@@ -19,13 +19,6 @@ namespace LibFunctions
 
 	public partial class DatabaseManager
 	{
-		enum enOneDriveState
-		{
-			None,  // keine Onder Zeit
-			Year2021, // eine Nach 2021
-			OldDrive // noch vor 2021
-		}
-
 		public async Task<int> InstallCloudConnect(
 			CloudProvider.ProviderTypes provider,
 			CysaTia.MarvinsBrowser browser,

@@ -1,8 +1,5 @@
-using CloudRestClient;
 using Vellaza;
 using CysaTia;
-using CysaTia.Resources.Controls;
-using eArestLib;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -563,7 +560,7 @@ namespace LibFunctions {
             } catch (IOException exp) {
                 return Tracer.Error(String.Format("PushFileToCloud Open File {0} failed. {1}", filePath, exp.Message));
             }
-            return await cloudRESTClient.uploadFile(data, eAREST.KnownFiles.ByFilename, ToQueue ? CloudRestClient.eAREST.Folders.Queue : CloudRestClient.eAREST.Folders.Documents, filename);
+            return await cloudRESTClient.uploadFile(data, eAREST.KnownFiles.ByFilename, ToQueue ? eAREST.Folders.Queue : eAREST.Folders.Documents, filename);
         }
         /// <summary>
         /// The file at filePath holds the cloud file name to delete, not the document itself. Only

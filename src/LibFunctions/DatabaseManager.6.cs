@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Vellaza;
 using CysaTia;
+using UserConnectService = CysaTia.UserConnectService;
 
 #nullable enable
 

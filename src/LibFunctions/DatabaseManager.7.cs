@@ -10,8 +10,6 @@ using System.Linq;
 using System.Drawing.Imaging;
 using Vellaza;
 using CysaTia;
-using static CysaTia.UserConnectService.GetLicense;
-using static CysaTia.UserConnectService.Installations;
 
 namespace LibFunctions
 {

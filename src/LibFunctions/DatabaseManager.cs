@@ -1,6 +1,5 @@
 using Vellaza;
 using CysaTia.UserConnectService;
-using LibFunctions.VellazaDatabase;
 using MahApps.Metro.Controls;
 using System;
 using System.Collections.Generic;
@@ -48,7 +47,6 @@ namespace LibFunctions
         public eAREST cloudRESTClient;
         public DeviceConfig deviceConfig;
 
-        public enum enSyncState { noSync, jobStarted, needsUIUpdate };
         public enSyncState doNowSync;
         public CloudProvider AktCloudProvider = new CloudProvider(CloudProvider.ProviderTypes.NoCloud);
         /// <summary>
@@ -138,6 +136,11 @@ namespace LibFunctions
         public void WriteTrace(int TraceLevel, string sTrace)
         {
             databaseMapper.WriteTrace(TraceLevel, sTrace);
+        }
+        /// <summary>Trace levels for WriteTrace (3 is the level DatabaseMapper.WriteError writes).</summary>
+        public static class enTrace
+        {
+            public const int Error = 3, Warning = 4, Info = 5, Performance = 6;
         }
         public void SetTraceLevel(int TraceLevel)
         {
@@ -289,23 +292,6 @@ namespace LibFunctions
         {
             uint iErrorID = 0;
             return databaseMapper.GetLastError(ref iErrorID);
-        }
-
-        public enum enError : uint
-        {
-            NoError = 0,
-            OpenCloudStorage = 3248, //eError.eOpenCloudStorage
-            WrkSpVersion = 1876, //eError.eWorkSpaceVersion
-            CouldNotOpenDb = 3301, //eError.eCouldNotOpenDB
-            OpenDbV4 = 3310, //eError.EOpenDatabaseV4 noch konvertieren
-            AccessCloud = 3356,
-            WorkflowVersion = 6000
-        }
-
-        public enum OpenDBError : uint
-        {
-            NoError = 0,
-            DocumentsNotDeleted = 5061
         }
 
         public enError GetLastErrorId()

@@ -1,7 +1,4 @@
 using CysaTia;
-using CysaTia.Classes.CaptureTemplates;
-using CysaTia.Controller;
-using CysaTia.Models.Hocr;
 using System;
 using System.Collections;
 using System.Collections.Generic;

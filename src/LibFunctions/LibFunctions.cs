@@ -13,7 +13,7 @@ namespace LibFunctions
     /// the row it came from. A default instance has ObjectType DokuFile and ChangeType Add, because
     /// those are the first members.
     /// </summary>
-    public struct HistoryRow
+    public partial struct HistoryRow
 	{
 		public DateTime m_AnlageDateTime;
 

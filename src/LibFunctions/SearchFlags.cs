@@ -6,7 +6,7 @@ namespace LibFunctions
     /// 1 = bSteuerelevant
     /// 2 = bBezahlt
     /// </summary>
-    public class SearchFlags
+    public partial class SearchFlags
     {
         /// <summary>
         /// Bit values line up with the Flags bits stored in the database. Flags holds the

@@ -1,6 +1,4 @@
 using System;
-using VellazaDatabase.Models.Conf;
-using VellazaDatabase.Models.DB;
 
 namespace LibFunctions
 {

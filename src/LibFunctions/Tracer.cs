@@ -21,7 +21,7 @@ namespace LibFunctions
             // Traces are dropped silently until the database manager exists, for example early in
             // startup.
             if (null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Info, sTrace);
+                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Info, sTrace);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace LibFunctions
             AppCenterManager.TrackEvent(sTrace, properties);
 
             if (null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Info, sTrace + " " + sDetails);
+                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Info, sTrace + " " + sDetails);
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace LibFunctions
             // The Error code is not recorded anywhere; only the text reaches the database and
             // AppCenter.
             if ( null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Error, sTrace);
+                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
             AppCenterManager.TrackException(new ExternalException(string.Format("App: {0}", sTrace)));
         }
 
@@ -65,7 +65,7 @@ namespace LibFunctions
             // Only sTrace goes to the database; sDetails reaches AppCenter alone, as the
             // exception's StackTrace text.
             if ( null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Error, sTrace);
+                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
             // Wraps the details as VellazaException so they appear as the stack trace in crash
             // analytics.
             AppCenterManager.TrackException(new VellazaException(string.Format("App: {0}", sTrace), sDetails));
@@ -82,7 +82,7 @@ namespace LibFunctions
         public static bool Error(string sTrace)
         {
             if ( null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Error, sTrace);
+                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
             AppCenterManager.TrackException(new ExternalException(string.Format("App: {0}", sTrace)));
             return false;
         }
@@ -94,7 +94,7 @@ namespace LibFunctions
         public static void Warning(string sTrace)
         {
             if (null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Warning, sTrace);
+                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Warning, sTrace);
         }
 
 
@@ -105,7 +105,7 @@ namespace LibFunctions
         public static void Performance(string sTrace)
         {
             if (null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Performance, sTrace);
+                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Performance, sTrace);
         }
 
 
@@ -127,11 +127,11 @@ namespace LibFunctions
                     // Handles a null exception, a normal exception, and one without a stack trace;
                     // the last case can occur with VellazaException.
                     if (null == exception)
-                        CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Error, sTrace + " Exception NULL");
+                        CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace + " Exception NULL");
                     else if (null != exception.StackTrace)
-                        CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Error, string.Format("{0} Exception:{1}\n{2}", sTrace, exception.Message, exception.StackTrace));
+                        CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, string.Format("{0} Exception:{1}\n{2}", sTrace, exception.Message, exception.StackTrace));
                     else
-                        CysaTia.App.databaseManager.WriteTrace(Vellaza.DatabaseManager.enTrace.Error, sTrace + " Exception " + exception.Message);
+                        CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace + " Exception " + exception.Message);
                 }
 
                 var properties = new Dictionary<string, string> { { "Info", sTrace } };

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using static LibFunctions;
+using LibFunctions;
 
 namespace Vellaza
 {

@@ -339,7 +339,7 @@ namespace Vellaza
             return true;
         }
 
-        public override async Task<bool> StorePages(enPDFStoreMode storeMode)
+        public override async Task<bool> StorePages(PDFFileConverter.enPDFStoreMode storeMode)
         {
             bool isReadingOcr = false;
 
@@ -360,7 +360,7 @@ namespace Vellaza
 
                         // StampsOnly limits the render to stamp size. Every other mode uses the
                         // page size limit at the same 200 dpi base.
-                        var newSize = (storeMode == enPDFStoreMode.StampsOnly ? GetValidStampSize((int)pageJpgHelle.DestinationWidth, (int)pageJpgHelle.DestinationHeight) : GetValidPageSize((int)pageJpgHelle.DestinationWidth, (int)pageJpgHelle.DestinationHeight));
+                        var newSize = (storeMode == PDFFileConverter.enPDFStoreMode.StampsOnly ? GetValidStampSize((int)pageJpgHelle.DestinationWidth, (int)pageJpgHelle.DestinationHeight) : GetValidPageSize((int)pageJpgHelle.DestinationWidth, (int)pageJpgHelle.DestinationHeight));
                         pageJpgHelle.DestinationWidth = (uint)newSize.Width;
                         pageJpgHelle.DestinationHeight = (uint)newSize.Height;
 
@@ -377,7 +377,7 @@ namespace Vellaza
 
                         // In OwnPages mode the viewer's image list for this page is rebuilt at the
                         // rendered width.
-                        if (storeMode == enPDFStoreMode.OwnPages)
+                        if (storeMode == PDFFileConverter.enPDFStoreMode.OwnPages)
                         {
                             // aktive Seite muss neu erzeugt werden
                             App.DocViewer.LoadImageListFromSoftwareBitmap(nPage, (int)newSize.Width);
@@ -428,7 +428,7 @@ namespace Vellaza
             }
 
             // In EditStoredPDF mode the pages are combined only after every page has been written.
-            if (storeMode == enPDFStoreMode.EditStoredPDF)
+            if (storeMode == PDFFileConverter.enPDFStoreMode.EditStoredPDF)
             {
                 // das eigentliche Zusammenfügen aller Seiten
                 App.imageManager.RestoreTexteDocFile();
