@@ -3,7 +3,7 @@ namespace LibFunctions
     /// <summary>
     /// Config/Einstellungen des Desktop Viewer
     /// </summary>
-    public class DeviceConfig
+    public partial class DeviceConfig
     {
         /// <summary>
         /// Auswahl WLAN Sync Cloud
