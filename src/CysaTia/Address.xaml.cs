@@ -273,7 +273,7 @@ namespace CysaTia
 
             // Empty criteria and zero dates are passed so that the search returns every stored
             // address.
-            App.databaseManager.AdressSearch(DateTime.MinValue, DateTime.MinValue, (Int64)0,
+            App.databaseManager.AdressSearch(DateTime.MinValue, DateTime.MinValue, (UInt16)0,
                 "", "",
                 "", "",
                 "", "",

@@ -582,7 +582,7 @@ namespace CysaTia
             return true;
         }
 
-        private bool IsAdministrator()
+        public static bool IsAdministrator()
         {
             bool isAdmin = false;
             try

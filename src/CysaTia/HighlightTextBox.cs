@@ -60,7 +60,7 @@ namespace CysaTia
         }
 
         public static readonly DependencyProperty HighlightBackgroundProperty =
-            DependencyProperty.Register(nameof(HighlightBackground), typeof(Brush), typeof(HighlightingTextBlock),
+            DependencyProperty.Register(nameof(HighlightBackground), typeof(Brush), typeof(HighlightTextBox),
                 new PropertyMetadata(UIStyles.AccentColor));
 
         public Brush HighlightBackground

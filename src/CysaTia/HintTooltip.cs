@@ -44,7 +44,7 @@ namespace CysaTia
                 {
                     return;
                 }
-                myPopup = new Popup();
+                myPopup = new System.Windows.Controls.Primitives.Popup();
                 // An X of -1 places the popup beside the control. Otherwise the given offsets are
                 // used without a placement target.
                 if (MousePos.X == -1)

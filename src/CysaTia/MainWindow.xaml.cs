@@ -530,7 +530,7 @@ namespace CysaTia
                         AppCenterManager.TrackEvent("Opened_EingangPage");
                         // The view is reset before the possibly long inbox load.
                         DoVellazaFunction(VellazaFunction.Empty);
-                        if (App.databaseManager!.AktCloudProvider.Type == LibFunctions.CloudProvider.enType.noone)
+                        if (App.databaseManager!.AktCloudProvider.Type == LibFunctions.CloudProvider.ProviderTypes.NoCloud)
                         {
                             await AlertHandler.ShowInfo("Über die Funktion \"Eingang\" können Sie Dokumente abrufen, die Sie mit der Vellaza App auf einem mobilen Gerät mit der entsprechenden Funktion \"Windows Eingang scannen\" gescannt haben. Dabei wird das Eingeben der Indexinformationen übersprungen, um die Effizienz zu steigern. Die Dokumente können dann hier zu einem späteren Zeitpunkt weiter verarbeitet werden.\n\nHierzu müssen die beiden Geräte mit der gleichen Cloud verbunden sein. Dieser PC ist jedoch aktuell mit keiner Cloud verbunden.\n\nVerbinden Sie also diesen PC und mindestens ein mobiles Gerät mit der gleichen Cloud, um die Funktion \"Eingang\" zu nutzen.\n\nEine Cloud können Sie über die Einstellungen einrichten.", true);
                             DoVellazaFunction(VellazaFunction.Empty);
@@ -706,7 +706,7 @@ namespace CysaTia
                 case VellazaFunction.Mehr:
                     {
                         VersionInfo.Header = "Vellaza Version " + (Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0");
-                        if (App.databaseManager!.AktCloudProvider.Type != LibFunctions.CloudProvider.enType.noone)
+                        if (App.databaseManager!.AktCloudProvider.Type != LibFunctions.CloudProvider.ProviderTypes.NoCloud)
                         {
                             SyncMenuItem.Visibility = Visibility.Visible;
                             updateSyncState();
@@ -960,7 +960,7 @@ namespace CysaTia
             try
             {
                 syncIsRunning = true;
-                if (App.databaseManager.AktCloudProvider.Type != LibFunctions.CloudProvider.enType.noone)
+                if (App.databaseManager.AktCloudProvider.Type != LibFunctions.CloudProvider.ProviderTypes.NoCloud)
                 {
                     // A previous error is moved to a waiting state so the loop below does not end
                     // at once on an old error.
@@ -974,7 +974,7 @@ namespace CysaTia
                         do
                         {
                             exceptionPos = 1;
-                            status = App.databaseManager.GetStatusData();
+                            status = App.databaseManager.GetStatusData(0);
                             // lastSyncDateTime is set one second before the request, so a sync
                             // finished in the same second as the click still counts as new.
                             if (status.m_tLastSync <= lastSyncDateTime)
@@ -982,7 +982,7 @@ namespace CysaTia
                         } while ((status.m_tLastSync <= lastSyncDateTime) && (App.databaseManager.doNowSync == LibFunctions.DatabaseManager.enSyncState.SyncActive || App.databaseManager.doNowSync == LibFunctions.DatabaseManager.enSyncState.SyncStart));
 
                         exceptionPos = 2;
-                        status = App.databaseManager.GetStatusData();
+                        status = App.databaseManager.GetStatusData(0);
                     });
                     exceptionPos = 3;
 
@@ -1881,7 +1881,7 @@ namespace CysaTia
                     Tracer.Info("StoreFileList PDFFile.Open");
                     // Editing modes convert the PDF into editable pages; otherwise it is imported
                     // as a read-only PDF and then loaded as one document file below.
-                    var pages = await App.DocViewer!.ImportPDF(filesToImport.Files[0], WantsToEditPDF || App.DocViewer.GetMode() == DocViewer.enMode.enEditScannedReadOnlyDoc || App.DocViewer.GetMode() == DocViewer.enMode.enEditStoredPDF ? PDFFileConverter.enPDFStoreMode.toEditing : PDFFileConverter.enPDFStoreMode.toOgg);
+                    var pages = await App.DocViewer!.ImportPDF(filesToImport.Files[0], WantsToEditPDF || App.DocViewer.GetMode() == DocViewer.enMode.enEditScannedReadOnlyDoc || App.DocViewer.GetMode() == DocViewer.enMode.enEditStoredPDF ? PDFFileConverter.enPDFStoreMode.AlsBildAnAktPos : PDFFileConverter.enPDFStoreMode.StampsOCR);
                     // pages is the page count of the imported PDF; nothing is loaded when it is
                     // zero.
                     if (pages > 0 && !WantsToEditPDF && App.DocViewer.GetMode() != DocViewer.enMode.enEditScannedReadOnlyDoc && App.DocViewer.GetMode() != DocViewer.enMode.enEditStoredPDF)
@@ -2189,7 +2189,7 @@ namespace CysaTia
                     return;
                 }
                 SearchHandler.SearchMode = SearchHandler.enSearchMode.enAutofill;
-                App.databaseManager.SearchAutofill(query);
+                App.databaseManager.SearchAutofill(query, 1);
             }
             catch (Exception ex)
             {

@@ -291,7 +291,7 @@ namespace CysaTia
                 }
                 Tracer.Info($"Scanner ScanStapel Template {string.Empty} DPI:{lm_CaptureTemplate.AufloesungDPI}, ColorMode:{lm_CaptureTemplate.ColorMode}, TemplateDll.DocType:{lm_CaptureTemplate.DocType}, Quelle:{lm_CaptureTemplate.Quelle}");
 
-                App.MainWindow.HideProgressdialog(progressIndicatorTimeSec: 2, completeChange: true);
+                App.MainWindow.HideProgressdialog(secondsTillHide: 2, waitAfter: true);
 
                 _State = enScannerState.Scanning;
                 if (libScanStapel(ref lm_CaptureTemplate, out nPage, out nLastError))

@@ -74,13 +74,13 @@ namespace CysaTia
 
                 // Anzahl der herunterzuladenden Dokumente anzeigen
                 if (sData.m_nToLoad == ushort.MaxValue)
-                    tbDocToDownload.Text = App.databaseManager.AktCloudProvider.Type != CloudType.CloudNone ? "0" : sNoCloud;
+                    tbDocToDownload.Text = App.databaseManager.AktCloudProvider.Type != CloudProvider.ProviderTypes.NoCloud ? "0" : sNoCloud;
                 else
-                    tbDocToDownload.Text = App.databaseManager.AktCloudProvider.Type != CloudType.CloudNone ? sData.m_nToLoad.ToString() : sNoCloud ;
+                    tbDocToDownload.Text = App.databaseManager.AktCloudProvider.Type != CloudProvider.ProviderTypes.NoCloud ? sData.m_nToLoad.ToString() : sNoCloud ;
 
                 // The upload count is shown only with an active cloud provider; without one the
                 // text is replaced by the no-cloud message.
-                if(App.databaseManager.AktCloudProvider.Type != CloudType.CloudNone)
+                if(App.databaseManager.AktCloudProvider.Type != CloudProvider.ProviderTypes.NoCloud)
                 {
                     // der Wert könnte schon im Status bei der statischen Thread-Klasse als gegeben vorhandenen sein. 
                     // Wenn nicht, wird die Anzahl über die Threadklasse direkt ermittelt.
@@ -96,10 +96,10 @@ namespace CysaTia
 
                 // noch nicht synchronisiert, wenn das Jahr 1970 ist
                 string sLastSync = sData.m_tLastSync.Year == 1970 ? "Noch nicht synchronisiert." : sData.m_tLastSync.ToString(); 
-                tbLastSync.Text = App.databaseManager.AktCloudProvider.Type != CloudType.CloudNone ? sLastSync : sNoCloud;
+                tbLastSync.Text = App.databaseManager.AktCloudProvider.Type != CloudProvider.ProviderTypes.NoCloud ? sLastSync : sNoCloud;
 
                 // Coud-Status-String anzeigen
-                if (App.databaseManager.AktCloudProvider.Type != CloudType.CloudNone && App.workerCloud != null)
+                if (App.databaseManager.AktCloudProvider.Type != CloudProvider.ProviderTypes.NoCloud && App.workerCloud != null)
                 {
                     // The last error is appended after a blank line only when it has visible text.
                     string lastError = App.workerCloud.getLastError();

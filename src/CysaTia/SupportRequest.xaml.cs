@@ -127,7 +127,7 @@ namespace CysaTia
                 {
                     // The cloud worker is paused during the check. It is resumed after the catch,
                     // so it also resumes when the check fails.
-                    if(App.databaseManager.AktCloudProvider.Type!=LibFunctions.CloudDef.CloudProvderType.noCloud)
+                    if(App.databaseManager.AktCloudProvider.Type!=LibFunctions.CloudProvider.ProviderTypes.NoCloud)
                     {
                         App.databaseManager.PauseWorkerCloud();
                         System.Threading.Thread.Sleep(2000);
@@ -142,7 +142,7 @@ namespace CysaTia
                 {
                     LibFunctions.Tracer.LogException("AnfrageSenden_Click Cloud Konsistenz", ex);
                 }
-                if(App.databaseManager.AktCloudProvider.Type!=LibFunctions.CloudDef.CloudProvderType.noCloud)
+                if(App.databaseManager.AktCloudProvider.Type!=LibFunctions.CloudProvider.ProviderTypes.NoCloud)
                 {
                     App.databaseManager.ContinueWorkerCloud();
                 }

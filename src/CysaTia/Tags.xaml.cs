@@ -148,7 +148,7 @@ namespace CysaTia
             // of UInt32.MaxValue from GetTag ends the scan.
             do
             {
-                tag = App.databaseManager.GetTag(i, out count);
+                tag = App.databaseManager.GetTag(i, ref count);
                 if (tag != null && tag.Length > 0)
                     listTags.Add(new TagModel { Text = tag, Id = i, countDocs = count.ToString() });
                 i++;

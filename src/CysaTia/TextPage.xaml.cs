@@ -131,7 +131,7 @@ namespace CysaTia
                 Mouse.OverrideCursor = Cursors.Wait;
                 AppCenterManager.TrackEvent("SendOCRText");
 
-                string filename = App.imageManager.WriteTextFile(0, -1);
+                string filename = App.imageManager.WriteTextFile(0, -1, System.IO.Path.GetTempPath());
                 string subject = App.databaseManager?.GetSubject(0);
                 if (!string.IsNullOrWhiteSpace(filename))
                 {
@@ -143,8 +143,8 @@ namespace CysaTia
                     try
                     {
                         // The temporary file is deleted after a failed send or with a MAPI or
-                        // undefined mail client. For other client types it stays on disk.
-                        if (!ret || (DefaultMail.mailClientTyp == DefaultMail.MailClientTyp.MAPI) || DefaultMail.mailClientTyp == DefaultMail.MailClientTyp.Undefined)
+                        // unknown mail client. For other client types it stays on disk.
+                        if (!ret || (DefaultMail.mailClientTyp == DefaultMail.MailClientTyp.MAPI) || DefaultMail.mailClientTyp == DefaultMail.MailClientTyp.unknown)
                         {
                             if (!string.IsNullOrWhiteSpace(filename))
                             {
@@ -186,7 +186,7 @@ namespace CysaTia
 
                 // Uses the same temporary file as sending. It is copied into the chosen
                 // destination and deleted afterwards, whether or not the dialog was confirmed.
-                string filename = App.imageManager.WriteTextFile(0, -1);
+                string filename = App.imageManager.WriteTextFile(0, -1, System.IO.Path.GetTempPath());
                 if (!string.IsNullOrWhiteSpace(filename))
                 {
                     Microsoft.Win32.SaveFileDialog sfd = new Microsoft.Win32.SaveFileDialog();

@@ -50,6 +50,22 @@ namespace CysaTia
 			Y = y;
 		}
 	}
+
+	/// <summary>
+	/// Win32 WINDOWPLACEMENT: position, size and show state of a window (user32
+	/// GetWindowPlacement/SetWindowPlacement). The public fields are what the XmlSerializer stores.
+	/// </summary>
+	[System.Serializable]
+	[StructLayout(LayoutKind.Sequential)]
+	public struct WINDOWPLACEMENT
+	{
+		public int length;
+		public int flags;
+		public int showCmd;
+		public POINT minPosition;
+		public POINT maxPosition;
+		public RECT normalPosition;
+	}
 	#endregion
 
 	/// <summary>

@@ -360,7 +360,7 @@ namespace LibFunctions
                                     nExceptionPos = 10 + nExceptionLoop;
                                     // With local storage disabled, only the stamp is rebuilt from
                                     // the downloaded data, and no local copy is kept.
-                                    if (CysaTia.App.imageManager.BackgroudDocLoaded(data, Row.AccessKey, sFilename, (bLocalMust ? ImageManager.enBackgroundDocLoadedMode.RepairAll : ImageManager.enBackgroundDocLoadedMode.RepairStampOnly)))
+                                    if (CysaTia.App.imageManager.BackgroudDocLoaded(data, Row.AccessKey, sFilename, (bLocalMust ? ImageManager.enBackgroundDocLoadedMode.RepairDownload : ImageManager.enBackgroundDocLoadedMode.RepairStampOnly)))
                                     {
                                         string sRepairMsg;
                                         if ((StatusFileLocal & (UInt32)StatusFile.stamp) == 0)
@@ -812,7 +812,7 @@ namespace LibFunctions
                 // A refused WebDAV login is recorded as a user cancel, the same code the browser
                 // path checks before tracing an error.
                 if (!(bool)bRc)
-                    cloudRESTClient.SetLastError(eAREST.enError.UserAbbruchRegistrierung, "");
+                    cloudRESTClient.SetLastError(eAREST.enError.UserAbbruchRegistrierung, "", "CheckCloudAccess");
             }
             else
             {
@@ -864,7 +864,7 @@ namespace LibFunctions
             var cloudProvider = new CloudProvider(provider);
             if (cloudProvider.IsWebDAV())
             {
-                var loginPage = new WebDavLoginPage(cloudProvider.Name(), cloudProvider.IsUnknownWebDAV());
+                var loginPage = new WebDavLoginPage(cloudProvider.Name(), cloudProvider.IsUnknownWebDAV(), false);
                 navigationService.Navigate(loginPage);
                 if (browser != null)
                 {
@@ -878,7 +878,7 @@ namespace LibFunctions
                 bRc = await loginPage.login(pd);
                 if (!bRc)
                 {
-                    cloudRESTClient.SetLastError(eAREST.enError.UserAbbruchRegistrierung, "");
+                    cloudRESTClient.SetLastError(eAREST.enError.UserAbbruchRegistrierung, "", "StartCloudLogin");
                 }
             }
             else

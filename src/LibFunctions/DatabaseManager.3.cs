@@ -430,7 +430,7 @@ namespace LibFunctions
             // OneDrive2021 is the default; only the answers "before 2021" and "unsure" select the
             // older OneDrive provider.
             CloudProvider.ProviderTypes providerType = CloudProvider.ProviderTypes.OneDrive2021;
-            if (oneDriveState == enOneDriveState.Unknown)
+            if (oneDriveState == enOneDriveState.None)
             {
                 Popup p = new Popup("Wann war die erste OneDrive-Verbindung?", "", "Ok", "", true);
 
@@ -462,7 +462,7 @@ namespace LibFunctions
                 if (p.result == null)
                 {
                     AppCenterManager.TrackEvent("OneDrive", "State cancel");
-                    // Cancel returns NoCloud together with false; the state stays Unknown, so the
+                    // Cancel returns NoCloud together with false; the state stays None, so the
                     // next call asks again.
                     return new Tuple<bool, CloudProvider.ProviderTypes>(false, CloudProvider.ProviderTypes.NoCloud);
                 }

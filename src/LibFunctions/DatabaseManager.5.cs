@@ -353,7 +353,7 @@ namespace LibFunctions {
 
                     // Prüfen ist DB lokal verloren gegangen ODER noch gar nicht initial hochgeladen worden.
                     // Falls ja muss die DB mit dem PushDBToCloud hochgeladen werden.
-                    if (cloudLock.LockMode == CloudLock.CloudLockMode.Unknown) { rc = await cloudLock.ReadLock(true, null); }
+                    if (cloudLock.LockMode == CloudLock.CloudLockMode.Unkonwn) { rc = await cloudLock.ReadLock(true, null); }
                     // When the cloud has moved, pushing would recreate the database at the old
                     // location, so the pull fails and LastError holds the new location.
                     if (cloudLock.LockMode == CloudLock.CloudLockMode.CloudMovedAndDeleted || cloudLock.LockMode == CloudLock.CloudLockMode.CloudMoved
@@ -449,7 +449,7 @@ namespace LibFunctions {
             if (rc) {
                 // PullDBFromCloud
                 DatabaseManager.enMergeState mergeState = databaseMapper.MergeDB(cloudDB, cloudFileId, cloudFileRevision, cloudLastUpdate);
-                if (mergeState == DatabaseManager.enMergeState.Failed) {
+                if (mergeState == DatabaseManager.enMergeState.Error) {
                     rc = false;
                     if (!databaseMapper.CloseMergeDB(mergeState, rc)) { Tracer.Error(String.Format("PullDBFromCloud CloseMergeDB failed mergeState:{0}, rc:{1}", mergeState, rc)); }
                     await RollBackMergeFiles();

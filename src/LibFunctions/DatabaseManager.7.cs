@@ -1041,7 +1041,8 @@ namespace LibFunctions
             AbbruchAmVerschieben,
             UserAbbruch,
             Restore,
-            InSetting
+            InSetting,
+            Unknown                     // Modus nicht vorgegeben: ausserhalb des Setups wird daraus InSetting
         };
         public enum enMergeState : int
         {

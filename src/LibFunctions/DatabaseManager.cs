@@ -225,9 +225,9 @@ namespace LibFunctions
                 return false;
             AktCloudProvider = new CloudProvider(ServiceProvider);
 
-            // A configured cloud provider with the sync mode set to "keineSynchronisation" is
+            // A configured cloud provider with the sync mode set to "NoCloud" (no synchronisation) is
             // inconsistent, so the mode is forced to PushZeit and saved.
-            if (deviceConfig.SyncMode == DeviceConfig.enSyncMode.keineSynchronisation && ServiceProvider != CloudProvider.ProviderTypes.NoCloud)
+            if (deviceConfig.SyncMode == DeviceConfig.enSyncMode.NoCloud && ServiceProvider != CloudProvider.ProviderTypes.NoCloud)
             {
                 Tracer.Error(string.Format("CloudConfig Error deviceConfig.SyncMode:{0} Cloud Provider:{1}. Auf PushZeit gesetzt", deviceConfig.SyncMode, ServiceProvider));
                 deviceConfig.SyncMode = DeviceConfig.enSyncMode.PushZeit;
@@ -520,7 +520,7 @@ namespace LibFunctions
             sHeader = string.Format(sHeaderFormat, 2);
             pd?.updateText(sHeader + "\n\rDatenbestand/Cloud wird neu erstellt ...");
             rc = await RESTClient.InitStorage(RESTClient.userName, RESTClient.ClientEmail, RESTClient.userName, "");
-            if (!rc || RESTClient.LastErrorId != eAREST.enError.OK)
+            if (!rc || RESTClient.LastErrorId != eAREST.enError.NoError)
             {
                 Tracer.Error(RESTClient.LastError);
                 if (ShowOutput)

@@ -198,7 +198,7 @@ namespace LibFunctions
                 ErrorPos = 1;
 
                 //im nur lokal Modus kommen wir hier nicht weiter
-                if (App.databaseManager.AktCloudProvider.Type == DatabaseManager.enCloudProvider.NONE)
+                if (App.databaseManager.AktCloudProvider.Type == CloudProvider.ProviderTypes.NoCloud)
                 {
                     return rcLoad.LocalOnlyFailed;
                 }

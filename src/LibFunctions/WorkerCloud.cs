@@ -500,7 +500,7 @@ namespace LibFunctions
                 int nLoadStat = nLoadedData;
                 if (nLoadStat == 0)
                 {
-                    if (App.databaseManager.GetLastCloudErrorId() != DatabaseManager.enError.Success)
+                    if (App.databaseManager.GetLastCloudErrorId() != eAREST.enError.NoError)
                     {
                         sAktStatus = "Dokumente können nicht aus der Cloud geladen werden.";
                         sLastError = App.databaseManager.GetLastCloudError();
@@ -512,7 +512,7 @@ namespace LibFunctions
                 }
                 else
                 {
-                    if (App.databaseManager.GetLastCloudErrorId() != DatabaseManager.enError.Success)
+                    if (App.databaseManager.GetLastCloudErrorId() != eAREST.enError.NoError)
                     {
                         sAktStatus = "Fehler Cloud";
                         sLastError = App.databaseManager.GetLastCloudError();

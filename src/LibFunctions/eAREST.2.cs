@@ -60,6 +60,10 @@ namespace LibFunctions
     protected string access_token = "";
     protected string configFilePath;
     public string userName;
+    /// <summary>
+    /// Mail address of the signed-in account, where the provider's user info carries one.
+    /// </summary>
+    public string ClientEmail = "";
 
     protected static System.Net.HttpListener httpListener;
     public string sProvider = "unknown";
@@ -390,6 +394,46 @@ namespace LibFunctions
       {
         return Tracer.LogException("eAREST Startup", ex);
       }
+    }
+
+    /// <summary>
+    /// Löscht den Datenbestand der Cloud: alle Dateien in Documents, Queue und Database, die
+    /// Lockdatei eingeschlossen. Ein fehlender Ordner gilt als leer.
+    /// </summary>
+    public virtual async Task<Boolean> DeleteStorage()
+    {
+      WriteInfo("DeleteStorage", sCloudIdent());
+      foreach (Folders folder in new Folders[] { Folders.Documents, Folders.Queue, Folders.Database })
+      {
+        ResetLastError();
+        if (!await EmptyFolder(folder) && LastErrorId != enError.NoError && LastErrorId != enError.NoDataFound)
+          return false;
+      }
+      ResetLastError();
+      return true;
+    }
+
+    /// <summary>
+    /// Legt den Datenbestand der Cloud neu an wie Install: fehlende Ordner, FileIds, Lockdatei.
+    /// User, EMail und Name dienen nur der Aufzeichnung; die Anmeldung an der Cloud besteht schon.
+    /// </summary>
+    public virtual async Task<Boolean> InitStorage(string sUser, string sEMail, string sName, string sPassword)
+    {
+      WriteInfo("InitStorage", $"{sProvider} User:{sUser} EMail:{sEMail} Name:{sName}");
+      Boolean rc = true;
+      if (!await checkFolders())
+      {
+        rc = await createFolders();
+        if (rc)
+          rc = await GenerateFileIds(true);
+      }
+      // checkFolders reports a storage to create as CloudNewInstalled; that is no error here.
+      if (rc)
+      {
+        ResetLastError();
+        rc = await Startup();
+      }
+      return rc;
     }
 
     /// <summary>

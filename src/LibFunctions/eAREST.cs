@@ -129,6 +129,7 @@ namespace LibFunctions
         protected override bool ReadUserInfo(string accountInfo)
         {
             userName = value("userPrincipalName", accountInfo);
+            ClientEmail = userName;
             return true;
         }
 
@@ -395,7 +396,7 @@ namespace LibFunctions
                     // fileName is replaced only after the session URL has been built from
                     // BuildPathTrace with the original arguments. The new name only reaches
                     // AddAdditionalUploadHeader.
-                    if (File != KnownFiles.None) fileName = KnownFileName(File);
+                    if (File != KnownFiles.ByFilename) fileName = KnownFileName(File);
                     Request.Headers.Add(string.Format("Authorization: Bearer {0}", access_token));
                     AddAdditionalUploadHeader(Request, File, folder, fileName);
                     WebResponse Response = await Request.GetResponseAsync();
@@ -474,7 +475,7 @@ namespace LibFunctions
             {
                 try
                 {
-                    if (File != KnownFiles.None) fileName = KnownFileName(File);
+                    if (File != KnownFiles.ByFilename) fileName = KnownFileName(File);
                     HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(getUploadFileEndpoint(BuildPathTrace(File, folder, fileName)));
                     Request.Method = "PUT";
                     Request.Headers.Add(string.Format("Authorization: Bearer {0}", access_token));

@@ -131,6 +131,7 @@ namespace LibFunctions
         protected override bool ReadUserInfo(string accountInfo)
         {
             userName = value("display_name", accountInfo);
+            ClientEmail = value("email", accountInfo);
             return true;
         }
 

@@ -185,6 +185,7 @@ namespace LibFunctions
         protected override bool ReadUserInfo(string accountInfo)
         {
             userName = value("displayName", accountInfo);
+            ClientEmail = value("emailAddress", accountInfo);
             return true;
         }
         protected override string createFolderRequestBody(string folder)
@@ -970,7 +971,7 @@ namespace LibFunctions
             // happens only in Startup.
             if (Found.Items.Count > 1){
                 /* Keine automatische Löschung */
-                SetLastError(enError.CloudLockedTooOften, "LockFile Kopien:" + Found.Items.Count.ToString(), "ReadLockFile");
+                SetLastError(enError.DataDuplicate, "LockFile Kopien:" + Found.Items.Count.ToString(), "ReadLockFile");
                 return null;
             }
             /* Beim Lesen der Lockdatei kann es derzeit noch zu Useranforderungen kommen.
@@ -1008,7 +1009,7 @@ namespace LibFunctions
             byte[] data = System.Text.Encoding.UTF8.GetBytes(sData);
             KnownFiles File = KnownFiles.ByFilename;
             Folders folder = Folders.Database;
-            string fileName = eAREST.KnownFileName(KnownFiles.LockFile);
+            string fileName = KnownFileName(KnownFiles.LockFile);
             string Id = sLockFileId;
             await refreshToken();
 #pragma warning disable IDE0059 // Unnötige Zuweisung eines Werts.

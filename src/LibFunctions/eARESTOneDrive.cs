@@ -159,6 +159,7 @@ namespace LibFunctions
 		protected override bool ReadUserInfo(string accountInfo)
 		{
             userName = value("userPrincipalName", accountInfo);
+            ClientEmail = userName;
 			return true;
 		}
 
@@ -359,9 +360,9 @@ namespace LibFunctions
 				// so a move within one folder is a plain rename.
 				if (newFolder != folder)
 					RequestParameter += string.Format("{{\"parentReference\":{{\"path\":\"/drive/special/approot:/{0}\"}}", newFolder);
-				// Undefines means the caller's free file name is used. Otherwise the fixed name of
+				// ByFilename means the caller's free file name is used. Otherwise the fixed name of
 				// the known file is used.
-				if (newFile == KnownFiles.Undefines)
+				if (newFile == KnownFiles.ByFilename)
 					AddRequestParameter("name", newFileName, true);
 				else
 					AddRequestParameter("name", KnownFileName(newFile), true);
@@ -418,7 +419,7 @@ namespace LibFunctions
 					request.ContentType = "application/json";
 					request.ContentLength = 0;
 					request.Method = "POST";
-					if (File != KnownFiles.Undefines)
+					if (File != KnownFiles.ByFilename)
 						fileName = KnownFileName(File);
 					request.Headers.Add(string.Format("Authorization: Bearer {0}", access_token));
 					AddAdditionalUploadHeader(request, File, folder, fileName);
@@ -489,7 +490,7 @@ namespace LibFunctions
 			{
 				// With a known file, its fixed name replaces fileName, so the extra upload header
 				// sees the real name.
-				if (File != KnownFiles.Undefines)
+				if (File != KnownFiles.ByFilename)
 					fileName = KnownFileName(File);
 				HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(getUploadFileEndpoint(BuildPathTrace(File, folder, fileName)));
 				httpRequest.Method = "PUT";

@@ -566,7 +566,7 @@ namespace Vellaza
 
                 myProperties = new Dictionary<string, string>() {
                     { @"AdvertisingID", GetAdvertisingID() },
-                    { @"AppVersion", LibFunctions.AppVersion },
+                    { @"AppVersion", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() },
                     { @"Win10", App.IsWin10?@"true": @"false" },
                     { @"isAdmin", App.IsAdministrator()?@"true": @"false" },
                     };

@@ -79,7 +79,7 @@ namespace Vellaza
                 eError = CysaTia.ShellExecuter.ShowFile(_FilePath);
             }
 
-            if (eError != CysaTia.ShellExecuter.enStartError.Success)
+            if (eError != CysaTia.ShellExecuter.enStartError.OK)
             {
                 AlertHandler.ShowError(AlertHandler.enQuelle.App, string.Format("Datei {0} kann nicht geöffnet werden.", _FilePath), "", "", "");
                 return false;

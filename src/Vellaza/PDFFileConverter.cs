@@ -95,5 +95,6 @@ namespace Vellaza
             return bResult;
         }
         public uint OCRPagesLeftToRead { get { return PDFFileConverter0.OCRPagesLeftToRead; } }
+        public string sPassword { get { return PDFFileConverter0.sPassword; } }
     }
 }

@@ -375,9 +375,9 @@ namespace Vellaza
                             dataReader.ReadBytes(imgMemStreamBytesArray);
                         }
 
-                        // In OwnPages mode the viewer's image list for this page is rebuilt at the
+                        // In AlsBildAnAktPos mode the viewer's image list for this page is rebuilt at the
                         // rendered width.
-                        if (storeMode == PDFFileConverter.enPDFStoreMode.OwnPages)
+                        if (storeMode == PDFFileConverter.enPDFStoreMode.AlsBildAnAktPos)
                         {
                             // aktive Seite muss neu erzeugt werden
                             App.DocViewer.LoadImageListFromSoftwareBitmap(nPage, (int)newSize.Width);

@@ -28,7 +28,7 @@ namespace Vellaza
         private const int maxStampSize = 500;
         protected PdfDocument PdfDoc;
         public uint OCRPagesLeftToRead = 0;
-        protected string sPassword;
+        protected internal string sPassword;
         protected bool bFirstTryPassword;
         private int DPI = 300;
         private object lockStamp = new object();
