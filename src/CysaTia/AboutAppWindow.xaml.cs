@@ -90,7 +90,7 @@ namespace CysaTia
         {
             try
             {
-                System.Diagnostics.Process.Start(sFile);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sFile) { UseShellExecute = true });
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
@@ -122,7 +122,7 @@ namespace CysaTia
 
                 //Das funktioniert für msedge, nicht für Chrome, da Chrome schon ausgeführt
                 //wird. Aber aktiviert die letzte WIndow nicht
-                var proc = System.Diagnostics.Process.Start(url);
+                var proc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
                 // Process.Start returns null when the URL is handed to a browser that is already
                 // running, so there is no handle to restore.
                 if (proc != null)

@@ -156,7 +156,8 @@ namespace CysaTia
         /// <summary>
         /// Stop order: the image manager first, then the cloud worker with a 20 ms wait, then OCR
         /// and mail. A cloud worker that is still not stopped gets a further 300 ms wait. Threads
-        /// still alive are aborted last.
+        /// still alive are made background threads last, so they do not keep the process running
+        /// (Thread.Abort is not supported on this runtime).
         /// </summary>
         public static void ShutdownLib()
         {
@@ -187,8 +188,8 @@ namespace CysaTia
             }
             workerCloud = null;
 
-            workerThread?.Abort();
-            workerThreadOCR?.Abort();
+            if (workerThread?.IsAlive == true) workerThread.IsBackground = true;
+            if (workerThreadOCR?.IsAlive == true) workerThreadOCR.IsBackground = true;
         }
 
         /// <summary>
@@ -364,15 +365,8 @@ namespace CysaTia
                 }
             }
 
-            // Reached both when there is no pending update and after a successful one. The support
-            // dialog runs, tracing is set to its highest level, the workers stop and the app
-            // closes. A failed DoUpdate is the only path that returns false and leaves the app
-            // running.
-            new SupportDialog(false).ShowDialog();
-
-            databaseManager.SetTraceLevel(9999);
-            ShutdownLib();
-            shutdownApp();
+            // Reached both when there is no pending update and after a successful one; the start
+            // goes on. A failed DoUpdate is the only path that returns false.
             return true;
         }
 
@@ -554,6 +548,11 @@ namespace CysaTia
                 workerOCR = new LibFunctions.WorkerOCR(databaseManager.GetDataPath());
                 workerThreadOCR = new Thread(new ThreadStart(workerOCR.DoWork));
                 workerThreadOCR.Start();
+            }
+            // The mail import runs when a mail account with its server is stored.
+            if (databaseManager.ReadMailConfigData(out LibFunctions.MailConfigData mailConfigData) && !string.IsNullOrEmpty(mailConfigData.UrlMailserver) && !string.IsNullOrEmpty(mailConfigData.Postfach))
+            {
+                StartWorkerMail(mailConfigData);
             }
             imageManager.Startup();
             // A negative count means pages still being processed were inconsistent and were
@@ -804,7 +803,8 @@ namespace CysaTia
                             string startupPath = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
                             var startInfo = new System.Diagnostics.ProcessStartInfo
                             {
-                                FileName = startupPath + "\\VellazaSetup.exe"
+                                FileName = startupPath + "\\VellazaSetup.exe",
+                                UseShellExecute = true
                             };
                             try
                             {
@@ -837,7 +837,8 @@ namespace CysaTia
                             string startupPath = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
                             var startInfo = new System.Diagnostics.ProcessStartInfo
                             {
-                                FileName = startupPath + "\\VellazaSetup.exe"
+                                FileName = startupPath + "\\VellazaSetup.exe",
+                                UseShellExecute = true
                             };
                             try
                             {

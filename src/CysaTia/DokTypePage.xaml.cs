@@ -311,7 +311,7 @@ namespace CysaTia
 
             // Only on confirm does the edited type go to the active tab's field. The view is then
             // rebuilt so the new name is sorted and grouped again.
-            if (await _popup.ShowPopup("tagPopup"))
+            if (await _popup.ShowPopup("dokTypPopup"))
             {
                 if (App.MainWindow.tabPanelLeft.SelectedItem == App.MainWindow.tabIndexinfos)
                 {
@@ -451,7 +451,7 @@ namespace CysaTia
             PopupAddElement _popup = new PopupAddElement(enMode.DokTyp,null, null);
             _popup._dokTypModel.Text = sDokuTyp;
 
-            if (await _popup.ShowPopup("tagPopup"))
+            if (await _popup.ShowPopup("dokTypPopup"))
             {
                 if (App.MainWindow.tabPanelLeft.SelectedItem == App.MainWindow.tabIndexinfos)
                 {

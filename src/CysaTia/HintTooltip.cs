@@ -116,7 +116,7 @@ namespace CysaTia
 
         private void Open_Hyperlink(object sender, RequestNavigateEventArgs e)
         {
-            Process.Start(e.Uri.ToString());
+            Process.Start(new ProcessStartInfo(e.Uri.ToString()) { UseShellExecute = true });
         }
 
         /// <summary>

@@ -66,7 +66,6 @@ namespace CysaTia
         private string? currentFileName;
 
         private bool SearchAutoFillReadyCallbackSet;
-        private AutoComplete? SearchBar;
         private SearchHandler SearchHandler;
 
         [StructLayout(LayoutKind.Sequential)]

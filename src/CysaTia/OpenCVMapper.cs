@@ -144,6 +144,7 @@ namespace CysaTia
             if (bClearFiles)
             {
                 ClearDir(WorkDir);
+                docGeneration++;
             }
             aktAccessKey = AccessKey;
             aktFormat = ImageManager.DocFormat.Image;
@@ -152,7 +153,6 @@ namespace CysaTia
             bChanged = false;
             bEditing = false;
             pageColor.Clear();
-            docGeneration++;
             FreePageBitmap();
             ResetColorEdit();
             SaveState();
@@ -171,15 +171,15 @@ namespace CysaTia
             }
         }
 
-        private static void MoveFiles(string sSrcDir, string sDestDir, Func<string, bool> filter = null)
+        private static void MoveFiles(string sSrcDir, string sDestDir)
         {
             Directory.CreateDirectory(sDestDir);
+            if (!Directory.Exists(sSrcDir))
+            {
+                return;
+            }
             foreach (string sFile in Directory.GetFiles(sSrcDir))
             {
-                if (filter != null && !filter(Path.GetFileName(sFile)))
-                {
-                    continue;
-                }
                 string sDest = Path.Combine(sDestDir, Path.GetFileName(sFile));
                 File.Delete(sDest);
                 File.Move(sFile, sDest);
@@ -203,7 +203,7 @@ namespace CysaTia
 
         /// <summary>
         /// Makes the scan stack the current document: a parked scan stack comes back, and page
-        /// images a scanner wrote to scannedPages (OrgImage_n.jpg) are appended in their order.
+        /// images a scanner wrote to scannedPages are appended.
         /// </summary>
         private void TakeScanStack()
         {
@@ -219,10 +219,19 @@ namespace CysaTia
                 LoadState();
                 docGeneration++;
             }
-            if (aktFormat == ImageManager.DocFormat.Image)
+            AppendScannedPages();
+            SaveState();
+        }
+
+        /// <summary>
+        /// Page images a scanner wrote to scannedPages (OrgImage_n.jpg) are appended to the scan stack in their order.
+        /// </summary>
+        private void AppendScannedPages()
+        {
+            if (aktAccessKey == 0 && aktFormat == ImageManager.DocFormat.Image && Directory.Exists(ScanDir) && !File.Exists(Path.Combine(ScanDir, StateFile)))
             {
                 var scanned = Directory.GetFiles(ScanDir, "OrgImage_*.jpg")
-                    .Select(f => new { f, n = uint.TryParse(Path.GetFileNameWithoutExtension(f).Substring(9), out uint n) ? n : 0 })
+                    .Select(f => new { f, n = uint.TryParse(Path.GetFileNameWithoutExtension(f).Substring(9), out uint k) ? k : 0 })
                     .OrderBy(x => x.n);
                 foreach (var page in scanned)
                 {
@@ -233,7 +242,6 @@ namespace CysaTia
                     bChanged = true;
                 }
             }
-            SaveState();
         }
 
         public bool StartAufnahme(bool isEditingPages)
@@ -274,7 +282,6 @@ namespace CysaTia
                 EnsureState();
                 NewDocument(0);
                 ClearDir(TempDir("PdfPages"));
-                ClearDir(TempDir("NewPages"));
             }
         }
 
@@ -671,9 +678,9 @@ namespace CysaTia
 
         /// <summary>
         /// Takes a page image from the PDF converters. nPage is 1-based; WriteOrgMode bits: 1 page
-        /// stamp, 2 text of the page (the words come through the OCR path), 4 new editable page
-        /// (collected until RestoreTexteDocFile), 8 insert as image page after the current page,
-        /// 16 keep the rendered page (for OCR and viewing).
+        /// stamp, 2 text of the page (the words come through the OCR path), 4 page nPage becomes an
+        /// editable image page (the PDF document turns into an image document), 8 insert as image
+        /// page after the current page, 16 keep the rendered page (for OCR and viewing).
         /// </summary>
         public bool WritePageStamp(byte[] data, UInt32 nPage, int WriteOrgMode)
         {
@@ -686,15 +693,29 @@ namespace CysaTia
                     {
                         return AddPageJpeg(EncodeJpeg(DecodeImage(data, 0)), aktPage + 1) > 0;
                     }
+                    if ((WriteOrgMode & 4) != 0)
+                    {
+                        if (aktFormat == ImageManager.DocFormat.PDF)
+                        {
+                            foreach (string sFile in Directory.GetFiles(WorkDir).Where(f => Path.GetFileName(f) == PdfFile || Path.GetFileName(f).StartsWith("Pdf")))
+                            {
+                                System.IO.File.Delete(sFile);
+                            }
+                            aktFormat = ImageManager.DocFormat.Image;
+                        }
+                        System.IO.File.WriteAllBytes(PageFile(nPage), EncodeJpeg(DecodeImage(data, 0)));
+                        System.IO.File.Delete(WorkFile("Stamp_{0}.jpg", nPage));
+                        aktPages = Math.Max(aktPages, nPage);
+                        aktPage = Math.Max(aktPage, 1);
+                        bChanged = true;
+                        FreePageBitmap();
+                        SaveState();
+                        return true;
+                    }
                     // Renders of a PDF that is not yet the current document wait in the temp folder
                     // until LoadDocFile adopts them.
                     string sDir = aktFormat == ImageManager.DocFormat.PDF && aktPages > 0 ? WorkDir : TempDir("PdfPages");
                     Directory.CreateDirectory(sDir);
-                    if ((WriteOrgMode & 4) != 0)
-                    {
-                        Directory.CreateDirectory(TempDir("NewPages"));
-                        System.IO.File.WriteAllBytes(Path.Combine(TempDir("NewPages"), string.Format("OrgImage_{0}.jpg", nPage)), EncodeJpeg(DecodeImage(data, 0)));
-                    }
                     if ((WriteOrgMode & 16) != 0)
                     {
                         System.IO.File.WriteAllBytes(Path.Combine(sDir, string.Format("PdfImage_{0}.jpg", nPage)), EncodeJpeg(DecodeImage(data, 0)));
@@ -713,40 +734,20 @@ namespace CysaTia
         }
 
         /// <summary>
-        /// Finishes turning a PDF into editable pages: the pages written with mode 4 replace the
-        /// document's pages, and the page texts are kept.
+        /// Ends turning a PDF into editable pages (WritePageStamp mode 4): the image pages are the
+        /// document now, and the page texts stay with them.
         /// </summary>
         public bool RestoreTexteDocFile()
         {
-            try
+            lock (lockDoc)
             {
-                lock (lockDoc)
+                EnsureState();
+                bool rc = aktFormat == ImageManager.DocFormat.Image && aktPages > 0;
+                for (uint nPage = 1; rc && nPage <= aktPages; nPage++)
                 {
-                    EnsureState();
-                    string sNewDir = TempDir("NewPages");
-                    var newPages = Directory.Exists(sNewDir) ? Directory.GetFiles(sNewDir, "OrgImage_*.jpg") : new string[0];
-                    if (newPages.Length == 0)
-                    {
-                        return Tracer.Error("OpenCVMapper RestoreTexteDocFile keine Seiten");
-                    }
-                    foreach (string sFile in Directory.GetFiles(WorkDir).Where(f => !Path.GetFileName(f).StartsWith("OCRPage_")))
-                    {
-                        System.IO.File.Delete(sFile);
-                    }
-                    MoveFiles(sNewDir, WorkDir);
-                    aktFormat = ImageManager.DocFormat.Image;
-                    aktPages = (uint)newPages.Length;
-                    aktPage = Math.Min(Math.Max(aktPage, 1), aktPages);
-                    bChanged = true;
-                    pageColor.Clear();
-                    FreePageBitmap();
-                    SaveState();
-                    return true;
+                    rc = System.IO.File.Exists(PageFile(nPage));
                 }
-            }
-            catch (Exception ex)
-            {
-                return Tracer.LogException("OpenCVMapper RestoreTexteDocFile", ex);
+                return rc || Tracer.Error("OpenCVMapper RestoreTexteDocFile Seiten fehlen");
             }
         }
 

@@ -409,12 +409,12 @@ namespace CysaTia
 
         private void OpenPDFFolder_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(PDFFolder);
+            Process.Start(new ProcessStartInfo(PDFFolder) { UseShellExecute = true });
         }
 
         private void OpenOutFolder_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(BasePath);
+            Process.Start(new ProcessStartInfo(BasePath) { UseShellExecute = true });
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)

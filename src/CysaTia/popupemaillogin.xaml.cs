@@ -21,6 +21,10 @@ namespace CysaTia
         public bool closed = false;
         private MailConfigData mailConfigData;
         public event EventHandler Finished;
+        /// <summary>
+        /// IMAP servers of the providers in cbEmailProvider, in the order of MailConfigData.MailSystem.
+        /// </summary>
+        private static readonly string[] MailServer = { "outlook.office365.com", "imap.gmail.com", "imap.gmx.net" };
 
         #endregion
 
@@ -122,8 +126,12 @@ namespace CysaTia
                 return;
             }
 
+            // A stored server is kept while the provider stays the same; otherwise the provider's
+            // server is stored.
+            MailConfigData.MailSystem mailSystem = (MailConfigData.MailSystem)cbEmailProvider.SelectedIndex;
+            string sServer = (mailConfigData != null && mailConfigData.mailSystem == mailSystem && !string.IsNullOrEmpty(mailConfigData.UrlMailserver)) ? mailConfigData.UrlMailserver : MailServer[cbEmailProvider.SelectedIndex];
             // IsChecked.Value relies on the checkbox not being three-state, so it is never null.
-            mailConfigData = new MailConfigData { Postfach = tbEmail.Text, Password = tbPasswort.Password, bDelete = cbDeleteAfterImport.IsChecked.Value, mailSystem = (MailConfigData.MailSystem)cbEmailProvider.SelectedIndex };
+            mailConfigData = new MailConfigData { Postfach = tbEmail.Text, Password = tbPasswort.Password, bDelete = cbDeleteAfterImport.IsChecked.Value, mailSystem = mailSystem, UrlMailserver = sServer };
             // The wait cursor is cleared on both the failure and the success path.
             Mouse.OverrideCursor = Cursors.Wait;
             if (!App.databaseManager.WriteMailConfigData(mailConfigData))

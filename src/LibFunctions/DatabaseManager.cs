@@ -383,7 +383,7 @@ namespace LibFunctions
                     if (bShowStatus)
                     {
                         pd?.Hide();
-                        if (await AlertHandler.Question("Sie haben eingestellt, dass Sie nur bei aktiver WLAN-Verbindung synchronisieren möchten. Aktuell sind Sie jedoch nicht mit einem WLAN verbunden.\n\nMöchten Sie trotzdem die Dokumente der vorherigen Cloud synchronisieren?\n\nFalls nicht, wird die Umstellung abgebrochen.", "Nein", "Ja") == eQuestion.Quest1)
+                        if (await AlertHandler.Question("Sie haben eingestellt, dass Sie nur bei aktiver WLAN-Verbindung synchronisieren möchten. Aktuell sind Sie jedoch nicht mit einem WLAN verbunden.\n\nMöchten Sie trotzdem die Dokumente der vorherigen Cloud synchronisieren?\n\nFalls nicht, wird die Umstellung abgebrochen.", "Nein", "Ja") == (int)eQuestion.Quest1)
                             return false;
                     }
                     else
@@ -555,7 +555,7 @@ namespace LibFunctions
 
             if (CysaTia.App.databaseManager.deviceConfig.bUploadNurBeiWLAN && CysaTia.App.databaseManager.isNetworkConnected() == false)
             {
-                if (await AlertHandler.Question("Sie haben eingestellt, dass Sie nur bei aktiver WLAN-Verbindung synchronisieren möchten. Aktuell sind Sie jedoch nicht mit einem WLAN verbunden.\n\nMöchten Sie trotzdem die Dokumente der vorherigen Cloud synchronisieren?\n\nFalls nicht, wird die Umstellung abgebrochen.", "Abbrechen", "Weiter") == eQuestion.Quest1)
+                if (await AlertHandler.Question("Sie haben eingestellt, dass Sie nur bei aktiver WLAN-Verbindung synchronisieren möchten. Aktuell sind Sie jedoch nicht mit einem WLAN verbunden.\n\nMöchten Sie trotzdem die Dokumente der vorherigen Cloud synchronisieren?\n\nFalls nicht, wird die Umstellung abgebrochen.", "Abbrechen", "Weiter") == (int)eQuestion.Quest1)
                     return false;
             }
 

@@ -490,6 +490,16 @@ namespace LibFunctions
         }
 
         /// <summary>
+        /// Sets the \Seen flag on the UID from the last FetchNext, so OpenFolder no longer finds it.
+        /// </summary>
+        public bool MarkSeen()
+        {
+            if (!this.WriteCommand("UID STORE {0} +FLAGS \\Seen", sAktUID))
+                return false;
+            return true;
+        }
+
+        /// <summary>
         /// Logs the user out of the system and shut down. Don't forget
         /// to call this method before terminating the program.
         /// </summary>
@@ -558,7 +568,7 @@ namespace LibFunctions
                     switch (fetchDataType)
                     {
                         case FetchDataType.Header:
-                            sUidCommand += "(UID FLAGS BODY[HEADER.FIELDS (DATE FROM SUBJECT TO Message-ID)])";
+                            sUidCommand += "(UID FLAGS BODY.PEEK[HEADER.FIELDS (DATE FROM SUBJECT TO Message-ID)])";
                             break;
                         case FetchDataType.BodyStruct:
                             sUidCommand += "(INTERNALDATE BODYSTRUCTURE)";
@@ -657,7 +667,7 @@ namespace LibFunctions
 
                     // sPart is a section number from ReadContextElement, e.g. "2" or "1.2".
                     string sUidCommand =
-                        string.Format("UID FETCH {0} (BODY[{1}])", sAktUID, sPart);
+                        string.Format("UID FETCH {0} (BODY.PEEK[{1}])", sAktUID, sPart);
                     if (!this.WriteCommand(sUidCommand))
                     {
                         return false;
@@ -1105,8 +1115,10 @@ namespace LibFunctions
                         if (!ReadResponceLine()) return false;
                     }
 
-                    // Only messages after a fixed date are searched.
-                    if (!this.WriteCommand("UID SEARCH ALL SINCE 12-Feb-2020"))
+                    // Only unread messages after a fixed date that are not flagged as deleted are
+                    // searched. Header and attachment fetches use BODY.PEEK, so a message becomes
+                    // read only through MarkSeen.
+                    if (!this.WriteCommand("UID SEARCH UNSEEN UNDELETED SINCE 12-Feb-2020"))
                         return false;
                     while (!bEOS)
                     {

@@ -38,7 +38,10 @@ namespace LibFunctions
                 return;
             }
             Tracer.Info("WorkerMail DoWork");
-            MailClient mailClient = new MailClient(MailClient.MODE.IMAP, "outlook.office365.com", 993,
+            // The server comes from the stored configuration as "host" or "host:port" (IMAP over
+            // TLS, port 993 by default).
+            string[] aServer = _MailConfigData.UrlMailserver.Split(':');
+            MailClient mailClient = new MailClient(MailClient.MODE.IMAP, aServer[0], aServer.Length > 1 && int.TryParse(aServer[1], out int nPort) ? nPort : 993,
            _MailConfigData.Postfach, _MailConfigData.Password);
             _isRunning = true ;
             bool bConnect = true ;
@@ -97,10 +100,13 @@ namespace LibFunctions
 
                         }
                         step = 20;
-                        // The mail is deleted only after all its PDFs were loaded and queued; an
-                        // exception before this leaves it in the folder, so it is fetched again
-                        // later.
-                        mailClient.DeteteMail();
+                        // Only after all its PDFs were loaded and queued is the mail deleted or, if
+                        // the configuration keeps mails, marked as read; an exception before this
+                        // leaves it unread in the folder, so it is fetched again later.
+                        if (_MailConfigData.bDelete)
+                            mailClient.DeteteMail();
+                        else
+                            mailClient.MarkSeen();
                         step = 21;
                     }
                 }

@@ -169,7 +169,7 @@ namespace Vellaza
 
             if (string.IsNullOrWhiteSpace(sNoButton))
             {
-                MessageBox.Show(sText, string.IsNullOrWhiteSpace(sTitle) ? "Vellaza" : sTitle, bCancelable ? MessageBoxButton.OKCancel : MessageBoxButton.OK);
+                MessageBox.Show(sText, string.IsNullOrWhiteSpace(sTitle) ? "Vellaza" : sTitle);
                 return true;
             }
 

@@ -28,14 +28,16 @@ namespace CysaTia.Classes
 
 				// Get reference to hidden constructor of MailWriter
 				var mailWriterContructor = typeof(SmtpClient).Assembly.GetType("System.Net.Mail.MailWriter")
-						.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(Stream) }, null);
+						.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(Stream), typeof(bool) }, null);
 
 				// Uses internal framework members by reflection, so it depends on the exact .NET
-				// Framework implementation.
-				var mailWriter = mailWriterContructor.Invoke(new object[] { file });
-				var sendMethod = typeof(MailMessage).GetMethod("Send", BindingFlags.Instance | BindingFlags.NonPublic);
-				// The two true arguments are passed to the internal Send method after the writer.
-				sendMethod.Invoke(message, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { mailWriter, true, true }, null);
+				// implementation (here .NET 10: MailWriter(Stream, bool encodeDefault) and the
+				// generic SendAsync<TIOAdapter>, run synchronously with SyncReadWriteAdapter).
+				var mailWriter = mailWriterContructor.Invoke(new object[] { file, true });
+				var sendMethod = typeof(MailMessage).GetMethod("SendAsync", BindingFlags.Instance | BindingFlags.NonPublic)
+						.MakeGenericMethod(typeof(SmtpClient).Assembly.GetType("System.Net.SyncReadWriteAdapter"));
+				// The two true arguments (sendEnvelope, allowUnicode) follow the writer, as before.
+				((System.Threading.Tasks.Task)sendMethod.Invoke(message, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { mailWriter, true, true, System.Threading.CancellationToken.None }, null)).GetAwaiter().GetResult();
 
 				// Finally get reference to internal Close method and call it to close the MailWriter
 				var closeMethod = mailWriter.GetType().GetMethod("Close", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -65,7 +67,7 @@ namespace CysaTia.Classes
 			message.SaveEML(fileName, true);
 			
 			// Opens the file with the program associated with .eml.
-			Process.Start(fileName);
+			Process.Start(new ProcessStartInfo(fileName) { UseShellExecute = true });
 
 			return true;
 		}
@@ -100,7 +102,7 @@ namespace CysaTia.Classes
 
 			try
 			{
-				Process.Start(UrlString);
+				Process.Start(new ProcessStartInfo(UrlString) { UseShellExecute = true });
 			}
 			catch (System.Exception Ex)
 			{
