@@ -583,7 +583,7 @@ namespace CysaTia
                     {
                         for (uint nPage = 1; nPage <= aktPages; nPage++)
                         {
-                            XImage image = XImage.FromStream(new MemoryStream(File.ReadAllBytes(PageFile(nPage))));
+                            XImage image = PdfImage(File.ReadAllBytes(PageFile(nPage)));
                             // Images without a scan resolution (screen or camera, 72/96 dpi) are laid out at 200 dpi.
                             double dpi = image.HorizontalResolution >= 100 ? image.HorizontalResolution : 200;
                             double width = image.PixelWidth * 72 / dpi, height = image.PixelHeight * 72 / dpi;
@@ -604,6 +604,21 @@ namespace CysaTia
             {
                 Tracer.LogException("OpenCVMapper WritePDF " + sFilename, ex);
                 return "";
+            }
+        }
+
+        /// <summary>
+        /// PDFsharp takes baseline JPEGs; a page stored in another JPEG form is encoded anew.
+        /// </summary>
+        private static XImage PdfImage(byte[] jpeg)
+        {
+            try
+            {
+                return XImage.FromStream(new MemoryStream(jpeg));
+            }
+            catch (InvalidOperationException)
+            {
+                return XImage.FromStream(new MemoryStream(EncodeJpeg(DecodeImage(jpeg, 0))));
             }
         }
 

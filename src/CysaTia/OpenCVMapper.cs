@@ -17,8 +17,9 @@ namespace CysaTia
     /// PdfStamp_n.jpg rendered by the PDF converters, and AktDoc.txt (key, format, pages). A scan
     /// stack (pages not yet stored, AccessKey 0) is parked in &lt;data&gt;/scannedPages while
     /// another document is loaded and taken back by StartAufnahme/LoadScannedPages.
-    /// Called from the UI thread and from workers (WorkerOCR, WorkerCloud, the scheduler); every
-    /// document change runs under lockDoc, and bitmaps handed out are frozen.
+    /// Document edge detection (CalcCliping, LoadAndCalcCliping) is a plain stand-in returning the
+    /// page's own corners. Called from the UI thread and from workers (WorkerOCR, WorkerCloud, the
+    /// scheduler); every document change runs under lockDoc, and bitmaps handed out are frozen.
     /// </summary>
     public partial class OpenCVMapper : IOpenCVMapper
     {

@@ -486,6 +486,12 @@ namespace LibFunctions
             // here.
             if (!this.WriteCommand("UID STORE {0} +FLAGS \\Deleted", sAktUID))
                 return false;
+            // Drains the untagged FETCH reply up to the tagged completion, so the next command
+            // reads its own reply.
+            while (!bEOS)
+            {
+                if (!ReadResponceLine()) return false;
+            }
             return true;
         }
 
@@ -496,6 +502,10 @@ namespace LibFunctions
         {
             if (!this.WriteCommand("UID STORE {0} +FLAGS \\Seen", sAktUID))
                 return false;
+            while (!bEOS)
+            {
+                if (!ReadResponceLine()) return false;
+            }
             return true;
         }
 
