@@ -13,6 +13,17 @@ namespace LibFunctions
     public static class Tracer
     {
         /// <summary>
+        /// App.databaseManager, or null in a process where the WPF app class cannot load (no
+        /// WPF, as in the tests): traces are then dropped, as before the manager exists.
+        /// </summary>
+        static DatabaseManager AppDatabaseManager
+        {
+            get { try { return ReadAppDatabaseManager(); } catch (System.IO.FileNotFoundException) { return null; } }
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static DatabaseManager ReadAppDatabaseManager() { return CysaTia.App.databaseManager; }
+
+        /// <summary>
         /// Trace for info
         /// </summary>
         /// <param name="sTrace">The s trace.</param>
@@ -20,8 +31,8 @@ namespace LibFunctions
         {
             // Traces are dropped silently until the database manager exists, for example early in
             // startup.
-            if (null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Info, sTrace);
+            if (null != AppDatabaseManager)
+                AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Info, sTrace);
         }
 
         /// <summary>
@@ -36,8 +47,8 @@ namespace LibFunctions
             var properties = new Dictionary<string, string> { { "Details", sDetails } };
             AppCenterManager.TrackEvent(sTrace, properties);
 
-            if (null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Info, sTrace + " " + sDetails);
+            if (null != AppDatabaseManager)
+                AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Info, sTrace + " " + sDetails);
         }
 
         /// <summary>
@@ -49,8 +60,8 @@ namespace LibFunctions
         {
             // The Error code is not recorded anywhere; only the text reaches the database and
             // AppCenter.
-            if ( null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
+            if ( null != AppDatabaseManager)
+                AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
             AppCenterManager.TrackException(new ExternalException(string.Format("App: {0}", sTrace)));
         }
 
@@ -64,8 +75,8 @@ namespace LibFunctions
         {
             // Only sTrace goes to the database; sDetails reaches AppCenter alone, as the
             // exception's StackTrace text.
-            if ( null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
+            if ( null != AppDatabaseManager)
+                AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
             // Wraps the details as VellazaException so they appear as the stack trace in crash
             // analytics.
             AppCenterManager.TrackException(new VellazaException(string.Format("App: {0}", sTrace), sDetails));
@@ -81,8 +92,8 @@ namespace LibFunctions
         /// <returns></returns>
         public static bool Error(string sTrace)
         {
-            if ( null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
+            if ( null != AppDatabaseManager)
+                AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace);
             AppCenterManager.TrackException(new ExternalException(string.Format("App: {0}", sTrace)));
             return false;
         }
@@ -93,8 +104,8 @@ namespace LibFunctions
         /// <param name="sTrace">The s trace.</param>
         public static void Warning(string sTrace)
         {
-            if (null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Warning, sTrace);
+            if (null != AppDatabaseManager)
+                AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Warning, sTrace);
         }
 
 
@@ -104,8 +115,8 @@ namespace LibFunctions
         /// <param name="sTrace">The s trace.</param>
         public static void Performance(string sTrace)
         {
-            if (null != CysaTia.App.databaseManager)
-                CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Performance, sTrace);
+            if (null != AppDatabaseManager)
+                AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Performance, sTrace);
         }
 
 
@@ -122,16 +133,16 @@ namespace LibFunctions
             // handling.
             try
             {
-                if (null != CysaTia.App.databaseManager)
+                if (null != AppDatabaseManager)
                 {
                     // Handles a null exception, a normal exception, and one without a stack trace;
                     // the last case can occur with VellazaException.
                     if (null == exception)
-                        CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace + " Exception NULL");
+                        AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace + " Exception NULL");
                     else if (null != exception.StackTrace)
-                        CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, string.Format("{0} Exception:{1}\n{2}", sTrace, exception.Message, exception.StackTrace));
+                        AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, string.Format("{0} Exception:{1}\n{2}", sTrace, exception.Message, exception.StackTrace));
                     else
-                        CysaTia.App.databaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace + " Exception " + exception.Message);
+                        AppDatabaseManager.WriteTrace(LibFunctions.DatabaseManager.enTrace.Error, sTrace + " Exception " + exception.Message);
                 }
 
                 var properties = new Dictionary<string, string> { { "Info", sTrace } };
