@@ -526,6 +526,19 @@ namespace CysaTia
         }
 
         /// <summary>
+        /// Imports addresses from a CSV file (columns as AddressImport expects) and reloads the list.
+        /// </summary>
+        private async void ImportAddresses_Click(object sender, RoutedEventArgs e)
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog() { Filter = "CSV-Dateien (*.csv)|*.csv" };
+            if (dialog.ShowDialog() != true)
+                return;
+            Vellaza.AppCenterManager.TrackEvent("PartnerstammPage", "Import adresses");
+            await new AddressImport().Import(dialog.FileName);
+            await LoadPartner();
+        }
+
+        /// <summary>
         /// ExceptionPos records the last step reached, so the logged exception shows how far adding
         /// got.
         /// </summary>

@@ -1062,6 +1062,33 @@ namespace CysaTia
                         MehrTab.ContextMenu.IsOpen = false;
                         break;
                     }
+                case "FileeeImport":
+                    {
+                        // Checks a Fileee export (fileee-export.csv and .zip in one folder) and lists
+                        // the titles without a file in fileee-export.log there.
+                        AppCenterManager.TrackEvent("MehrPage", "FileeeImport");
+                        MehrTab.ContextMenu.IsOpen = false;
+                        System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog() { Description = "Wählen Sie den Ordner mit fileee-export.csv und fileee-export.zip aus." };
+                        if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                            break;
+                        CysaTia.Classes.FileeeImporter fileeeImporter = new CysaTia.Classes.FileeeImporter(dialog.SelectedPath);
+                        bool bFileeeOk = false;
+                        try
+                        {
+                            bFileeeOk = fileeeImporter.OpenCSV() && fileeeImporter.OpenZip();
+                            if (bFileeeOk)
+                                fileeeImporter.WriteProtokoll();
+                        }
+                        catch (Exception ex)
+                        {
+                            Tracer.LogException("MainWindow MehrMenu_Click FileeeImport", ex);
+                        }
+                        if (bFileeeOk)
+                            await AlertHandler.ShowInfo($"Der Fileee-Export ist geprüft. Titel ohne Datei stehen in {dialog.SelectedPath}\\fileee-export.log.", true);
+                        else
+                            await AlertHandler.ShowError(AlertHandler.enQuelle.App, "Der Fileee-Export konnte nicht gelesen werden. Der Ordner muss fileee-export.csv und fileee-export.zip enthalten.", "FileeeImport failed " + dialog.SelectedPath);
+                        break;
+                    }
                 case "Klimaschutz":
                     {
                         AppCenterManager.TrackEvent("MehrPage", "Klimaschutz");
