@@ -6,6 +6,7 @@
 #include <string.h>
 
 #define FIELDS "name1,name2,name3,land,plz,ort,strasse,email,telefon,kundennr,bank,website"
+#define SET_FIELDS "name1=?1,name2=?2,name3=?3,land=?4,plz=?5,ort=?6,strasse=?7,email=?8,telefon=?9,kundennr=?10,bank=?11,website=?12"
 static const char *F[12] = {"name1", "name2", "name3", "land", "plz", "ort", "strasse", "email", "telefon", "kundennr", "bank", "website"};
 
 static uint32_t *g_list, g_list_n, g_list_pos;   /* libAdressSearch cursor */
@@ -27,7 +28,7 @@ static void fill(uint32_t **l, uint32_t *n, uint32_t *pos, sqlite3_stmt *st)
 /* row + text Name1 ... Bankverbindung, Website; library-owned text */
 static char *addr_row(uint32_t key, _ReturnAdressRow *r, int slot)
 {
-    sqlite3_stmt *st = sql_prep("SELECT key,type,anlage," FIELDS " FROM addr WHERE key=%u AND deleted=0", key);
+    sqlite3_stmt *st = sql_prep("SELECT key,type,anlage," FIELDS " FROM addr WHERE key=? AND deleted=0", "u", key);
     char *ret = NULL;
     if (st && sqlite3_step(st) == SQLITE_ROW) {
         sbuf b = {0};
@@ -46,15 +47,11 @@ static char *addr_row(uint32_t key, _ReturnAdressRow *r, int slot)
     return ret;
 }
 
-static char *set_list(const char *const v[12])
+/* the 12 texts as values ?1..?12 (NULL stored as ""), then the given numbers */
+static void field_args(sql_args *a, const char *const v[12], int n, const int64_t *more)
 {
-    char *r = sqlite3_mprintf("type=type");
-    for (int i = 0; i < 12; i++) {
-        char *n = sqlite3_mprintf("%s,%s=%Q", r, F[i], v[i] ? v[i] : "");
-        sqlite3_free(r);
-        r = n;
-    }
-    return r;
+    for (int i = 0; i < 12; i++) sa_text(a, v[i] ? v[i] : "");
+    for (int i = 0; i < n; i++) sa_int(a, more[i]);
 }
 
 EXPORT uint32_t libAdressAddRow(uint16_t Type, const char *n1, const char *n2, const char *n3, const char *land,
@@ -65,14 +62,17 @@ EXPORT uint32_t libAdressAddRow(uint16_t Type, const char *n1, const char *n2, c
     db_lock();
     uint32_t key = 0;
     if (db_require()) {
-        char g[17], *set = set_list(v);
+        char g[17];
+        sql_args a = {0};
         key = new_key("addr");
         snprintf(g, sizeof g, "%08X%08X", now_sec(), rnd32());
-        if (sql_exec("INSERT INTO addr(key,guid,type,anlage,mt) VALUES(%u,%Q,%d,%u,%lld); UPDATE addr SET %s WHERE key=%u",
-                     key, g, Type, now_sec(), (long long)mtime_us(), set, key) == SQLITE_OK)
+        field_args(&a, v, 4, (int64_t[]){key, Type, now_sec(), mtime_us()});
+        sa_text(&a, g);
+        if (sql_exec_a("INSERT INTO addr(" FIELDS ",key,type,anlage,mt,guid) VALUES(?1,?2,?3,?4,?5,?6,?7,?8,?9,?10,?11,?12,"
+                       "?13,?14,?15,?16,?17)", &a) == SQLITE_OK)
             history_add(2, 0, key, n1);
         else key = 0;
-        sqlite3_free(set);
+        sa_free(&a);
     }
     db_unlock();
     return key;
@@ -86,15 +86,16 @@ EXPORT int32_t libAdressUpdate(uint32_t AccessKey, uint16_t Type, const char *n1
     db_lock();
     int ok = db_require();
     if (ok && AccessKey == 0) /* the own address exists once, with the same guid on every device */
-        sql_exec("INSERT OR IGNORE INTO addr(key,guid,type,anlage,mt) VALUES(0,'OWNADDRESS',%d,%u,0)", Type, now_sec());
+        sql_exec("INSERT OR IGNORE INTO addr(key,guid,type,anlage,mt) VALUES(0,'OWNADDRESS',?,?,0)", "iu", Type, now_sec());
     if (ok) {
-        char *set = set_list(v);
-        ok = sql_exec("UPDATE addr SET %s, type=%d, deleted=0, mt=%lld WHERE key=%u AND (deleted=0 OR key=0)", set, Type,
-                      (long long)mtime_us(), AccessKey) == SQLITE_OK && sqlite3_changes(g_db) > 0;
-        sqlite3_free(set);
+        sql_args a = {0};
+        field_args(&a, v, 3, (int64_t[]){Type, mtime_us(), AccessKey});
+        ok = sql_exec_a("UPDATE addr SET " SET_FIELDS ", type=?13, deleted=0, mt=?14 WHERE key=?15 AND (deleted=0 OR key=0)",
+                        &a) == SQLITE_OK && sqlite3_changes(g_db) > 0;
+        sa_free(&a);
         if (ok) {
             history_add(2, 1, AccessKey, n1);
-            sqlite3_stmt *st = sql_prep("SELECT key FROM docs WHERE partner=%u AND deleted=0", AccessKey);
+            sqlite3_stmt *st = sql_prep("SELECT key FROM docs WHERE partner=? AND deleted=0", "u", AccessKey);
             while (st && sqlite3_step(st) == SQLITE_ROW) ft_reindex((uint32_t)sqlite3_column_int64(st, 0));
             sqlite3_finalize(st);
         } else set_err(E_NOTFOUND, "Adresse %u nicht gefunden", AccessKey);
@@ -119,15 +120,15 @@ EXPORT int32_t libAdressDelete(uint32_t AccessKey)
     db_lock();
     set_err(0, "");
     int ok = db_require();
-    if (ok && !sql_int(0, "SELECT count(*) FROM addr WHERE key=%u AND deleted=0", AccessKey)) {
+    if (ok && !sql_int(0, "SELECT count(*) FROM addr WHERE key=? AND deleted=0", "u", AccessKey)) {
         set_err(E_NOTFOUND, "Adresse %u nicht gefunden", AccessKey);
         ok = 0;
-    } else if (ok && sql_int(0, "SELECT count(*) FROM docs WHERE partner=%u AND deleted=0", AccessKey)) {
+    } else if (ok && sql_int(0, "SELECT count(*) FROM docs WHERE partner=? AND deleted=0", "u", AccessKey)) {
         set_err(E_CONNECTED, "Es gibt noch Dokumente, die mit dieser Adresse verknüpft sind.");
         ok = 0;
     }
     if (ok) {
-        ok = sql_exec("UPDATE addr SET deleted=1, mt=%lld WHERE key=%u", (long long)mtime_us(), AccessKey) == SQLITE_OK;
+        ok = sql_exec("UPDATE addr SET deleted=1, mt=? WHERE key=?", "lu", mtime_us(), AccessKey) == SQLITE_OK;
         history_add(2, 2, AccessKey, "");
     }
     db_unlock();
@@ -139,25 +140,28 @@ EXPORT int32_t libAdressSearch(uint32_t AnlageDatumVon, uint32_t AnlageDatumBis,
                                const char *sTelefon, const char *sKundenNr, const char *sBankverbindung, const char *sWebsite)
 {
     const char *v[12] = {sName, NULL, NULL, sLand, sPLZ, sOrt, sStrasse, sEmail, sTelefon, sKundenNr, sBankverbindung, sWebsite};
-    char *w = sqlite3_mprintf("deleted=0");
-    if (AnlageDatumVon) { char *n = sqlite3_mprintf("%s AND anlage>=%u", w, AnlageDatumVon); sqlite3_free(w); w = n; }
-    if (AnlageDatumBis) { char *n = sqlite3_mprintf("%s AND anlage<=%u", w, AnlageDatumBis); sqlite3_free(w); w = n; }
-    if (Type) { char *n = sqlite3_mprintf("%s AND type=%d", w, Type); sqlite3_free(w); w = n; }
+    sbuf w = {0};
+    sql_args a = {0};
+    sb_add(&w, "SELECT key FROM addr WHERE deleted=0");
+    if (AnlageDatumVon) { sb_add(&w, " AND anlage>=?"); sa_int(&a, AnlageDatumVon); }
+    if (AnlageDatumBis) { sb_add(&w, " AND anlage<=?"); sa_int(&a, AnlageDatumBis); }
+    if (Type) { sb_add(&w, " AND type=?"); sa_int(&a, Type); }
     for (int i = 0; i < 12; i++) {
         if (!v[i] || !*v[i]) continue;
-        char *n = i == 0 ? sqlite3_mprintf("%s AND instr(lower(name1||' '||name2||' '||name3),lower(%Q))>0", w, v[i])
-                         : sqlite3_mprintf("%s AND instr(lower(%s),lower(%Q))>0", w, F[i], v[i]);
-        sqlite3_free(w);
-        w = n;
+        if (i == 0) sb_add(&w, " AND instr(lower(name1||' '||name2||' '||name3),lower(?))>0");
+        else sb_printf(&w, " AND instr(lower(%s),lower(?))>0", F[i]); /* column name from the fixed list */
+        sa_text(&a, v[i]);
     }
+    sb_add(&w, " ORDER BY name1, key");
     db_lock();
     int32_t n = 0;
     if (db_require()) {
-        fill(&g_list, &g_list_n, &g_list_pos, sql_prep("SELECT key FROM addr WHERE %s ORDER BY name1, key", w));
+        fill(&g_list, &g_list_n, &g_list_pos, sql_prep_a(w.s, &a));
         n = g_list_n;
     }
     db_unlock();
-    sqlite3_free(w);
+    free(w.s);
+    sa_free(&a);
     return n;
 }
 
@@ -178,8 +182,8 @@ EXPORT int32_t libAdressAutofill(const char *sBezeichung)
     int32_t n = 0;
     if (db_require()) {
         fill(&g_auto, &g_auto_n, &g_auto_pos,
-             sql_prep("SELECT key FROM addr WHERE deleted=0 AND key<>0 AND instr(lower(name1||' '||name2),lower(%Q))>0"
-                      " ORDER BY instr(lower(name1),lower(%Q))<>1, name1 LIMIT 50", sBezeichung, sBezeichung));
+             sql_prep("SELECT key FROM addr WHERE deleted=0 AND key<>0 AND instr(lower(name1||' '||name2),lower(?1))>0"
+                      " ORDER BY instr(lower(name1),lower(?1))<>1, name1 LIMIT 50", "t", sBezeichung));
         n = g_auto_n;
     }
     db_unlock();
@@ -194,7 +198,7 @@ EXPORT char *libAdressFetchNextAutoFill(_ReturnAdressAutoFillRow *r)
     char *ret = NULL;
     while (g_db && !ret && g_auto_pos < g_auto_n) {
         uint32_t key = g_auto[g_auto_pos++];
-        sqlite3_stmt *st = sql_prep("SELECT name1, ort FROM addr WHERE key=%u AND deleted=0", key);
+        sqlite3_stmt *st = sql_prep("SELECT name1, ort FROM addr WHERE key=? AND deleted=0", "u", key);
         if (st && sqlite3_step(st) == SQLITE_ROW) {
             sbuf b = {0};
             r->AccessKey = key;

@@ -36,66 +36,114 @@ static const char *FT_SCHEMA =
     "CREATE INDEX IF NOT EXISTS ft.words_key ON words(key);"
     "CREATE TABLE IF NOT EXISTS ft.pages(key INTEGER PRIMARY KEY, txt TEXT);";
 
-/* ---- sqlite helpers ---- */
-static char *vsql(const char *fmt, va_list ap) { return sqlite3_vmprintf(fmt, ap); }
-
-int sql_exec(const char *fmt, ...)
+/* ---- sqlite helpers: values are bound, never formatted into the SQL ---- */
+static void sa_push(sql_args *a, char t, int64_t i, const char *s)
 {
-    va_list ap;
-    va_start(ap, fmt);
-    char *sql = vsql(fmt, ap), *err = NULL;
-    va_end(ap);
-    int rc = g_db ? sqlite3_exec(g_db, sql, NULL, NULL, &err) : SQLITE_MISUSE;
-    if (rc != SQLITE_OK) trace(3, "SQL error %d %s: %.200s", rc, err ? err : "", sql);
-    sqlite3_free(err);
-    sqlite3_free(sql);
+    if (a->n == a->cap) a->v = realloc(a->v, (a->cap = a->cap ? a->cap * 2 : 16) * sizeof *a->v);
+    a->v[a->n++] = (sql_val){t, i, t == 't' && s ? dupstr(s) : NULL};
+}
+void sa_text(sql_args *a, const char *s) { sa_push(a, 't', 0, s); }
+void sa_int(sql_args *a, int64_t i) { sa_push(a, 'l', i, NULL); }
+void sa_free(sql_args *a)
+{
+    for (int i = 0; i < a->n; i++) free(a->v[i].s);
+    free(a->v);
+    *a = (sql_args){0};
+}
+
+static void sa_va(sql_args *a, const char *types, va_list ap)
+{
+    for (const char *t = types; t && *t; t++)
+        if (*t == 't') sa_text(a, va_arg(ap, const char *));
+        else sa_int(a, *t == 'i' ? (int64_t)va_arg(ap, int) : *t == 'u' ? (int64_t)va_arg(ap, unsigned) : va_arg(ap, int64_t));
+}
+
+static void bind_all(sqlite3_stmt *st, const sql_args *a)
+{
+    for (int i = 0, n = sqlite3_bind_parameter_count(st); a && i < n && i < a->n; i++)
+        if (a->v[i].t == 'l') sqlite3_bind_int64(st, i + 1, a->v[i].i);
+        else sqlite3_bind_text(st, i + 1, a->v[i].s, -1, SQLITE_TRANSIENT);
+}
+
+int sql_exec_a(const char *sql, const sql_args *a)
+{
+    int rc = g_db ? SQLITE_OK : SQLITE_MISUSE;
+    for (const char *p = sql; rc == SQLITE_OK && *p;) {
+        sqlite3_stmt *st = NULL;
+        rc = sqlite3_prepare_v2(g_db, p, -1, &st, &p);
+        if (rc == SQLITE_OK && st) {
+            bind_all(st, a);
+            while ((rc = sqlite3_step(st)) == SQLITE_ROW) {}
+            if (rc == SQLITE_DONE) rc = SQLITE_OK;
+        }
+        sqlite3_finalize(st);
+    }
+    if (rc != SQLITE_OK) trace(3, "SQL error %d %s: %.200s", rc, g_db ? sqlite3_errmsg(g_db) : "", sql);
     return rc;
 }
 
-sqlite3_stmt *sql_prep(const char *fmt, ...)
+sqlite3_stmt *sql_prep_a(const char *sql, const sql_args *a)
 {
-    va_list ap;
-    va_start(ap, fmt);
-    char *sql = vsql(fmt, ap);
-    va_end(ap);
     sqlite3_stmt *st = NULL;
     if (!g_db || sqlite3_prepare_v2(g_db, sql, -1, &st, NULL) != SQLITE_OK) {
         trace(3, "SQL prepare: %s: %.200s", g_db ? sqlite3_errmsg(g_db) : "no db", sql);
-        st = NULL;
+        sqlite3_finalize(st);
+        return NULL;
     }
-    sqlite3_free(sql);
+    bind_all(st, a);
     return st;
 }
 
-int64_t sql_int(int64_t dflt, const char *fmt, ...)
+#define WITH_ARGS(call)                                                                                               \
+    sql_args a = {0};                                                                                                 \
+    va_list ap;                                                                                                       \
+    va_start(ap, types);                                                                                              \
+    sa_va(&a, types, ap);                                                                                             \
+    va_end(ap);                                                                                                       \
+    call;                                                                                                             \
+    sa_free(&a)
+
+int sql_exec(const char *sql, const char *types, ...)
 {
-    va_list ap;
-    va_start(ap, fmt);
-    char *sql = vsql(fmt, ap);
-    va_end(ap);
+    int rc;
+    WITH_ARGS(rc = sql_exec_a(sql, &a));
+    return rc;
+}
+
+sqlite3_stmt *sql_prep(const char *sql, const char *types, ...)
+{
+    sqlite3_stmt *st;
+    WITH_ARGS(st = sql_prep_a(sql, &a));
+    return st;
+}
+
+/* first column of the first row, NULL when there is none (or it is NULL) */
+static sqlite3_stmt *first_row(const char *sql, const sql_args *a)
+{
     sqlite3_stmt *st = NULL;
-    int64_t r = dflt;
-    if (g_db && sqlite3_prepare_v2(g_db, sql, -1, &st, NULL) == SQLITE_OK && sqlite3_step(st) == SQLITE_ROW &&
-        sqlite3_column_type(st, 0) != SQLITE_NULL)
-        r = sqlite3_column_int64(st, 0);
+    if (g_db && sqlite3_prepare_v2(g_db, sql, -1, &st, NULL) == SQLITE_OK && st) bind_all(st, a);
+    if (st && (sqlite3_step(st) != SQLITE_ROW || sqlite3_column_type(st, 0) == SQLITE_NULL)) {
+        sqlite3_finalize(st);
+        st = NULL;
+    }
+    return st;
+}
+
+int64_t sql_int(int64_t dflt, const char *sql, const char *types, ...)
+{
+    sqlite3_stmt *st;
+    WITH_ARGS(st = first_row(sql, &a));
+    int64_t r = st ? sqlite3_column_int64(st, 0) : dflt;
     sqlite3_finalize(st);
-    sqlite3_free(sql);
     return r;
 }
 
-char *sql_text(const char *fmt, ...)
+char *sql_text(const char *sql, const char *types, ...)
 {
-    va_list ap;
-    va_start(ap, fmt);
-    char *sql = vsql(fmt, ap);
-    va_end(ap);
-    sqlite3_stmt *st = NULL;
-    char *r = NULL;
-    if (g_db && sqlite3_prepare_v2(g_db, sql, -1, &st, NULL) == SQLITE_OK && sqlite3_step(st) == SQLITE_ROW &&
-        sqlite3_column_type(st, 0) != SQLITE_NULL)
-        r = dupstr((const char *)sqlite3_column_text(st, 0));
+    sqlite3_stmt *st;
+    WITH_ARGS(st = first_row(sql, &a));
+    char *r = st ? dupstr((const char *)sqlite3_column_text(st, 0)) : NULL;
     sqlite3_finalize(st);
-    sqlite3_free(sql);
     return r;
 }
 
@@ -105,10 +153,10 @@ const char *col(sqlite3_stmt *st, int i)
     return s ? s : "";
 }
 
-char *meta_get(const char *k) { return sql_text("SELECT v FROM meta WHERE k=%Q", k); }
-void meta_set(const char *k, const char *v) { sql_exec("INSERT OR REPLACE INTO meta VALUES(%Q,%Q)", k, v); }
-int64_t meta_int(const char *k, int64_t d) { return sql_int(d, "SELECT v FROM meta WHERE k=%Q", k); }
-void meta_set_int(const char *k, int64_t v) { sql_exec("INSERT OR REPLACE INTO meta VALUES(%Q,%lld)", k, (long long)v); }
+char *meta_get(const char *k) { return sql_text("SELECT v FROM meta WHERE k=?", "t", k); }
+void meta_set(const char *k, const char *v) { sql_exec("INSERT OR REPLACE INTO meta VALUES(?,?)", "tt", k, v); }
+int64_t meta_int(const char *k, int64_t d) { return sql_int(d, "SELECT v FROM meta WHERE k=?", "t", k); }
+void meta_set_int(const char *k, int64_t v) { sql_exec("INSERT OR REPLACE INTO meta VALUES(?,?)", "tl", k, v); }
 
 int64_t mtime_us(void)
 {
@@ -133,7 +181,7 @@ void history_add(int otype, int ctype, uint32_t key, const char *data)
 {
     char g[17];
     guid(g);
-    sql_exec("INSERT INTO history(guid,t,user,device,otype,ctype,key,data) VALUES(%Q,%u,%Q,%Q,%d,%d,%u,%Q)", g,
+    sql_exec("INSERT INTO history(guid,t,user,device,otype,ctype,key,data) VALUES(?,?,?,?,?,?,?,?)", "tuttiiut", g,
              now_sec(), g_user, g_device, otype, ctype, key, data ? data : "");
 }
 
@@ -142,9 +190,8 @@ uint32_t new_key(const char *table)
     for (;;) {
         uint32_t k = rnd32() & 0x7FFFFFFF;
         if (k == 0) continue;
-        if (strcmp(table, "addr") == 0 ? sql_int(0, "SELECT count(*) FROM addr WHERE key=%u", k)
-                                       : sql_int(0, "SELECT (SELECT count(*) FROM docs WHERE key=%u)+"
-                                                    "(SELECT count(*) FROM queue WHERE key=%u)", k, k))
+        if (sql_int(0, strcmp(table, "addr") == 0 ? "SELECT count(*) FROM addr WHERE key=?1"
+                       : "SELECT (SELECT count(*) FROM docs WHERE key=?1)+(SELECT count(*) FROM queue WHERE key=?1)", "u", k))
             continue;
         return k;
     }
@@ -155,7 +202,7 @@ static int g_merge_open; /* a merge transaction waits for libCloseMergeDB */
 
 static void db_close(void)
 {
-    if (g_db && g_merge_open) sql_exec("ROLLBACK; DETACH DATABASE m");
+    if (g_db && g_merge_open) sql_exec("ROLLBACK; DETACH DATABASE m", "");
     g_merge_open = 0;
     if (g_db) sqlite3_close(g_db);
     g_db = NULL;
@@ -169,7 +216,7 @@ static int attach_fulltext(int *created)
     char f[1200];
     db_file("FulltextDB.dat", f, sizeof f);
     *created = access(f, F_OK) != 0;
-    return sql_exec("ATTACH DATABASE %Q AS ft", f) == SQLITE_OK && sql_exec("%s", FT_SCHEMA) == SQLITE_OK;
+    return sql_exec("ATTACH DATABASE ? AS ft", "t", f) == SQLITE_OK && sql_exec(FT_SCHEMA, "") == SQLITE_OK;
 }
 
 static int sqlite_open(const char *file, sqlite3 **db, int flags)
@@ -194,9 +241,9 @@ static void set_paths(const char *Path, const char *sDataPath)
 
 static void register_device(void)
 {
-    if (!sql_int(0, "SELECT count(*) FROM devices WHERE name=%Q", g_device))
+    if (!sql_int(0, "SELECT count(*) FROM devices WHERE name=?", "t", g_device))
         history_add(7, 0, 0, g_device);
-    sql_exec("INSERT OR REPLACE INTO devices VALUES(%Q,%Q,%u)", g_device, g_user, now_sec());
+    sql_exec("INSERT OR REPLACE INTO devices VALUES(?,?,?)", "ttu", g_device, g_user, now_sec());
 }
 
 EXPORT int32_t libIsNewInstalled(const char *Path, const char *sDataPath)
@@ -223,7 +270,7 @@ EXPORT int32_t libCreateDB(const char *Path, const char *sDataPath, const char *
     db_file("MainDB.dat", f, sizeof f);
     int ok = sqlite_open(f, &g_db, SQLITE_OPEN_READWRITE | SQLITE_OPEN_CREATE | SQLITE_OPEN_FULLMUTEX);
     int created;
-    if (ok) ok = sql_exec("%s", SCHEMA) == SQLITE_OK && attach_fulltext(&created);
+    if (ok) ok = sql_exec(SCHEMA, "") == SQLITE_OK && attach_fulltext(&created);
     if (!ok) {
         set_err(E_FILEIO, "Die Datenbank %s kann nicht angelegt werden.", f);
         db_close();
@@ -237,7 +284,7 @@ EXPORT int32_t libCreateDB(const char *Path, const char *sDataPath, const char *
     guid(id);
     derive_key(PasswordHash, g_key);
     key_verifier(g_key, salt, ver);
-    sql_exec("BEGIN");
+    sql_exec("BEGIN", "");
     meta_set_int("format", DB_FORMAT);
     meta_set("dbid", id);
     meta_set("salt", salt);
@@ -249,11 +296,10 @@ EXPORT int32_t libCreateDB(const char *Path, const char *sDataPath, const char *
     static const char *types[] = {"Rechnung", "Quittung", "Vertrag", "Kontoauszug", "Bescheid",
                                   "Versicherung", "Brief", "Sonstiges"};
     for (int i = 0; i < 8; i++)
-        sql_exec("INSERT INTO doctypes(id,guid,name,mt) VALUES(%d,'DT%d',%Q,%lld)", i + 1, i + 1, types[i],
-                 (long long)mtime_us());
+        sql_exec("INSERT INTO doctypes(id,guid,name,mt) VALUES(?1,'DT'||?1,?2,?3)", "itl", i + 1, types[i], mtime_us());
     history_add(6, 0, 0, g_user);
     register_device();
-    sql_exec("COMMIT");
+    sql_exec("COMMIT", "");
     char *p = norm_path(PublicPath);
     snprintf(pub, sizeof pub, "%s", p);
     free(p);
@@ -289,7 +335,7 @@ static int open_main(const char *pw)
         return 0;
     }
     memcpy(g_key, k, 32);
-    sql_exec("%s", SCHEMA);
+    sql_exec(SCHEMA, "");
     char *u = meta_get("user");
     if (u && *u) snprintf(g_user, sizeof g_user, "%s", u);
     free(u);
@@ -312,7 +358,7 @@ EXPORT int32_t libOpenDB(const char *Path, const char *sDataPath, const char *De
         char *p = norm_path(PublicPath);
         if (*p) mkdirs(p);
         free(p);
-        if (created && sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0") > 0) {
+        if (created && sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0", "") > 0) {
             set_err(E_VOLLTEXT, "Volltext Datenbank muss neu aufgebaut werden");
             ok = 0; /* the database stays open; C# rebuilds the full-text index */
         }
@@ -331,7 +377,7 @@ EXPORT int32_t libFulltextCreateNewDB(void)
     int created, ok = db_require();
     if (ok) {
         char f[1200];
-        sql_exec("DETACH DATABASE ft");
+        sql_exec("DETACH DATABASE ft", "");
         db_file("FulltextDB.dat", f, sizeof f);
         unlink(f);
         ok = attach_fulltext(&created);
@@ -412,12 +458,12 @@ EXPORT int32_t libReadDBStatistik(uint32_t *DBRows, uint32_t *DBDeleteRows, uint
 {
     db_lock();
     int ok = db_require();
-    *DBRows = ok ? sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0") : 0;
-    *DBDeleteRows = ok ? sql_int(0, "SELECT count(*) FROM docs WHERE deleted<>0") : 0;
-    *DokuTypes = ok ? sql_int(0, "SELECT count(*) FROM doctypes WHERE deleted=0") : 0;
-    *Tags = ok ? sql_int(0, "SELECT count(*) FROM tags WHERE deleted=0") : 0;
-    *Adressen = ok ? sql_int(0, "SELECT count(*) FROM addr WHERE deleted=0 AND key<>0") : 0;
-    *Woerter = ok ? sql_int(0, "SELECT count(*) FROM ft.words") : 0;
+    *DBRows = ok ? sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0", "") : 0;
+    *DBDeleteRows = ok ? sql_int(0, "SELECT count(*) FROM docs WHERE deleted<>0", "") : 0;
+    *DokuTypes = ok ? sql_int(0, "SELECT count(*) FROM doctypes WHERE deleted=0", "") : 0;
+    *Tags = ok ? sql_int(0, "SELECT count(*) FROM tags WHERE deleted=0", "") : 0;
+    *Adressen = ok ? sql_int(0, "SELECT count(*) FROM addr WHERE deleted=0 AND key<>0", "") : 0;
+    *Woerter = ok ? sql_int(0, "SELECT count(*) FROM ft.words", "") : 0;
     db_unlock();
     return ok;
 }
@@ -425,8 +471,8 @@ EXPORT int32_t libReadDBStatistik(uint32_t *DBRows, uint32_t *DBDeleteRows, uint
 EXPORT void libGetDocsPages(uint32_t *nDoc, uint32_t *nPages)
 {
     db_lock();
-    *nDoc = g_db ? sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0") : 0;
-    *nPages = g_db ? sql_int(0, "SELECT total(nrows) FROM docs WHERE deleted=0") : 0;
+    *nDoc = g_db ? sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0", "") : 0;
+    *nPages = g_db ? sql_int(0, "SELECT total(nrows) FROM docs WHERE deleted=0", "") : 0;
     db_unlock();
 }
 
@@ -461,10 +507,10 @@ EXPORT int32_t libGetStatus(_StatusData *s, uint32_t Mode)
     if (!db_require()) { db_unlock(); return 0; }
     s->m_tLastSync = meta_int("last_sync", 0);
     s->m_tLastSyncUpdate = meta_int("cloud_tlast", 0);
-    s->m_tLastStore = sql_int(0, "SELECT max(ablage) FROM docs WHERE deleted=0");
-    s->m_nDocs = sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0");
+    s->m_tLastStore = sql_int(0, "SELECT max(ablage) FROM docs WHERE deleted=0", "");
+    s->m_nDocs = sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0", "");
     uint32_t local = 0, stamps = 0, up = 0;
-    sqlite3_stmt *st = sql_prep("SELECT filename, key FROM docs WHERE deleted=0");
+    sqlite3_stmt *st = sql_prep("SELECT filename, key FROM docs WHERE deleted=0", "");
     while (st && sqlite3_step(st) == SQLITE_ROW) {
         char f[1500];
         local += doc_local(col(st, 0));
@@ -501,7 +547,7 @@ EXPORT int32_t libGetStatus(_StatusData *s, uint32_t Mode)
 }
 
 /* ---- cloud upload state ---- */
-static uint32_t max_seq(void) { return sql_int(0, "SELECT max(seq) FROM history"); }
+static uint32_t max_seq(void) { return sql_int(0, "SELECT max(seq) FROM history", ""); }
 
 EXPORT int32_t libSetCloudUpload(const char *sFileId, const char *sFileRevision, uint32_t tLastUpdateCloud,
                                  uint32_t prodvider)
@@ -509,14 +555,14 @@ EXPORT int32_t libSetCloudUpload(const char *sFileId, const char *sFileRevision,
     db_lock();
     int ok = db_require();
     if (ok) {
-        sql_exec("BEGIN");
+        sql_exec("BEGIN", "");
         meta_set("cloud_fileid", sFileId);
         meta_set("cloud_rev", sFileRevision);
         meta_set_int("cloud_tlast", tLastUpdateCloud);
         meta_set_int("cloud_provider", prodvider);
         meta_set_int("cloud_seq", max_seq());
         if (sFileId && *sFileId) meta_set_int("last_sync", now_sec());
-        ok = sql_exec("COMMIT") == SQLITE_OK;
+        ok = sql_exec("COMMIT", "") == SQLITE_OK;
     }
     db_unlock();
     return ok;
@@ -533,7 +579,7 @@ EXPORT char *libGetCloudUpload(int32_t *nLenFileId, uint32_t *ptLastUpdateCloud,
         char *id = meta_get("cloud_fileid"), *rev = meta_get("cloud_rev");
         *ptLastUpdateCloud = meta_int("cloud_tlast", 0);
         *pProdvider = meta_int("cloud_provider", 0);
-        *pSequenzUpdateCloud = sql_int(0, "SELECT count(*) FROM history WHERE seq>%lld", meta_int("cloud_seq", 0));
+        *pSequenzUpdateCloud = sql_int(0, "SELECT count(*) FROM history WHERE seq>?", "l", meta_int("cloud_seq", 0));
         if ((id && *id) || (rev && *rev)) {
             sbuf b = {0};
             *nLenFileId = sb_field(&b, id);
@@ -575,40 +621,46 @@ static int write_blob(const uint8_t *data, uint32_t size, const char *file)
 /* give the rows of m.<t> the keys of the same objects here, and free keys to new ones that collide */
 static int remap(const char *t, const char *k, const char *ref_col, int random_keys)
 {
-    int ok = sql_exec("DROP TABLE IF EXISTS temp.map; CREATE TEMP TABLE map(old INTEGER PRIMARY KEY, new INTEGER);"
-                      "INSERT INTO temp.map SELECT r.%s, l.%s FROM m.%s r JOIN main.%s l USING(guid) WHERE r.%s<>l.%s;",
-                      k, k, t, t, k, k) == SQLITE_OK;
-    sqlite3_stmt *st = sql_prep("SELECT r.%s FROM m.%s r JOIN main.%s l ON l.%s=r.%s WHERE l.guid<>r.guid", k, t, t, k, k);
-    int64_t next = sql_int(0, "SELECT max((SELECT max(%s) FROM main.%s),(SELECT max(%s) FROM m.%s))", k, t, k, t);
+    char q[400], used[300]; /* SQL texts with the fixed table and column names put in */
+    snprintf(q, sizeof q, "DROP TABLE IF EXISTS temp.map; CREATE TEMP TABLE map(old INTEGER PRIMARY KEY, new INTEGER);"
+             "INSERT INTO temp.map SELECT r.%s, l.%s FROM m.%s r JOIN main.%s l USING(guid) WHERE r.%s<>l.%s;", k, k, t, t, k, k);
+    int ok = sql_exec(q, "") == SQLITE_OK;
+    snprintf(q, sizeof q, "SELECT r.%s FROM m.%s r JOIN main.%s l ON l.%s=r.%s WHERE l.guid<>r.guid", k, t, t, k, k);
+    sqlite3_stmt *st = sql_prep(q, "");
+    snprintf(q, sizeof q, "SELECT max((SELECT max(%s) FROM main.%s),(SELECT max(%s) FROM m.%s))", k, t, k, t);
+    int64_t next = sql_int(0, q, "");
+    snprintf(used, sizeof used, "SELECT (SELECT count(*) FROM main.%s WHERE %s=?1)+(SELECT count(*) FROM m.%s WHERE %s=?1)"
+             "+(SELECT count(*) FROM temp.map WHERE new=?1)", t, k, t, k);
     while (ok && st && sqlite3_step(st) == SQLITE_ROW) {
         int64_t nk;
         do nk = random_keys ? (int64_t)(rnd32() & 0x7FFFFFFF) : ++next;
-        while (nk == 0 || sql_int(0, "SELECT (SELECT count(*) FROM main.%s WHERE %s=%lld)+(SELECT count(*) FROM m.%s"
-                                     " WHERE %s=%lld)+(SELECT count(*) FROM temp.map WHERE new=%lld)",
-                                  t, k, (long long)nk, t, k, (long long)nk, (long long)nk));
-        ok = sql_exec("INSERT OR IGNORE INTO temp.map VALUES(%lld,%lld)", (long long)sqlite3_column_int64(st, 0),
-                      (long long)nk) == SQLITE_OK;
+        while (nk == 0 || sql_int(0, used, "l", nk));
+        ok = sql_exec("INSERT OR IGNORE INTO temp.map VALUES(?,?)", "ll", (int64_t)sqlite3_column_int64(st, 0), nk) == SQLITE_OK;
     }
     sqlite3_finalize(st);
     /* two steps through negative values so that swapped keys cannot collide */
-    ok = ok && sql_exec("UPDATE m.%s SET %s=-1-(SELECT new FROM temp.map WHERE old=%s) WHERE %s IN (SELECT old FROM temp.map);"
-                        "UPDATE m.%s SET %s=-1-%s WHERE %s<0;", t, k, k, k, t, k, k, k) == SQLITE_OK;
-    if (ok && ref_col)
-        ok = sql_exec("UPDATE m.docs SET %s=-1-(SELECT new FROM temp.map WHERE old=%s) WHERE %s IN (SELECT old FROM temp.map);"
-                      "UPDATE m.docs SET %s=-1-%s WHERE %s<0;", ref_col, ref_col, ref_col, ref_col, ref_col, ref_col) == SQLITE_OK;
+    snprintf(q, sizeof q, "UPDATE m.%s SET %s=-1-(SELECT new FROM temp.map WHERE old=%s) WHERE %s IN (SELECT old FROM temp.map);"
+             "UPDATE m.%s SET %s=-1-%s WHERE %s<0;", t, k, k, k, t, k, k, k);
+    ok = ok && sql_exec(q, "") == SQLITE_OK;
+    if (ok && ref_col) {
+        snprintf(q, sizeof q, "UPDATE m.docs SET %s=-1-(SELECT new FROM temp.map WHERE old=%s) WHERE %s IN (SELECT old FROM temp.map);"
+                 "UPDATE m.docs SET %s=-1-%s WHERE %s<0;", ref_col, ref_col, ref_col, ref_col, ref_col, ref_col);
+        ok = sql_exec(q, "") == SQLITE_OK;
+    }
     return ok;
 }
 
 static int merge_table(const char *t)
 {
-    return sql_exec("INSERT OR REPLACE INTO main.%s SELECT r.* FROM m.%s r JOIN main.%s l USING(guid) WHERE r.mt>l.mt;"
-                    "INSERT INTO main.%s SELECT * FROM m.%s WHERE guid NOT IN (SELECT guid FROM main.%s);",
-                    t, t, t, t, t, t) == SQLITE_OK;
+    char q[300]; /* the fixed table name put in */
+    snprintf(q, sizeof q, "INSERT OR REPLACE INTO main.%s SELECT r.* FROM m.%s r JOIN main.%s l USING(guid) WHERE r.mt>l.mt;"
+             "INSERT INTO main.%s SELECT * FROM m.%s WHERE guid NOT IN (SELECT guid FROM main.%s);", t, t, t, t, t, t);
+    return sql_exec(q, "") == SQLITE_OK;
 }
 
 static void merge_cleanup(void)
 {
-    sql_exec("DETACH DATABASE m");
+    sql_exec("DETACH DATABASE m", "");
     if (g_merge_file[0]) unlink(g_merge_file);
     g_merge_file[0] = 0;
     g_merge_open = 0;
@@ -620,18 +672,18 @@ EXPORT uint32_t libMergeDB(const uint8_t *data, uint32_t size, const char *sFile
     db_lock();
     set_err(0, "");
     if (!db_require()) { db_unlock(); return 0; }
-    if (g_merge_open) { sql_exec("ROLLBACK"); merge_cleanup(); }
+    if (g_merge_open) { sql_exec("ROLLBACK", ""); merge_cleanup(); }
     snprintf(g_merge_file, sizeof g_merge_file, "%s/database/MergeDB.tmp", g_data_path);
     uint32_t state = 0;
-    if (!write_blob(data, size, g_merge_file) || sql_exec("ATTACH DATABASE %Q AS m", g_merge_file) != SQLITE_OK) {
+    if (!write_blob(data, size, g_merge_file) || sql_exec("ATTACH DATABASE ? AS m", "t", g_merge_file) != SQLITE_OK) {
         set_err(E_FILEIO, "Die Cloud-Datenbank kann nicht gelesen werden.");
         unlink(g_merge_file);
         g_merge_file[0] = 0;
         db_unlock();
         return 0;
     }
-    int64_t fmt = sql_int(-1, "SELECT v FROM m.meta WHERE k='format'");
-    char *salt = sql_text("SELECT v FROM m.meta WHERE k='salt'"), *ver = sql_text("SELECT v FROM m.meta WHERE k='verifier'"), v[65];
+    int64_t fmt = sql_int(-1, "SELECT v FROM m.meta WHERE k='format'", "");
+    char *salt = sql_text("SELECT v FROM m.meta WHERE k='salt'", ""), *ver = sql_text("SELECT v FROM m.meta WHERE k='verifier'", ""), v[65];
     key_verifier(g_key, salt ? salt : "", v);
     int keyok = ver && strcmp(v, ver) == 0;
     free(salt);
@@ -642,23 +694,23 @@ EXPORT uint32_t libMergeDB(const uint8_t *data, uint32_t size, const char *sFile
         db_unlock();
         return 0;
     }
-    int64_t remote_new = sql_int(-1, "SELECT count(*) FROM m.history WHERE guid NOT IN (SELECT guid FROM main.history)");
-    int64_t local_new = sql_int(-1, "SELECT count(*) FROM main.history WHERE guid NOT IN (SELECT guid FROM m.history)");
-    int ok = remote_new >= 0 && local_new >= 0 && sql_exec("BEGIN") == SQLITE_OK;
+    int64_t remote_new = sql_int(-1, "SELECT count(*) FROM m.history WHERE guid NOT IN (SELECT guid FROM main.history)", "");
+    int64_t local_new = sql_int(-1, "SELECT count(*) FROM main.history WHERE guid NOT IN (SELECT guid FROM m.history)", "");
+    int ok = remote_new >= 0 && local_new >= 0 && sql_exec("BEGIN", "") == SQLITE_OK;
     if (ok && remote_new > 0) {
         ok = remap("doctypes", "id", "doctype", 0) && remap("tags", "id", NULL, 0) && remap("addr", "key", "partner", 1) &&
              remap("queue", "key", NULL, 1) && remap("docs", "key", NULL, 1) && merge_table("doctypes") &&
              merge_table("tags") && merge_table("addr") && merge_table("queue") && merge_table("docs") &&
              sql_exec("INSERT INTO main.history(guid,t,user,device,otype,ctype,key,data) SELECT guid,t,user,device,"
                       "otype,ctype,key,data FROM m.history WHERE guid NOT IN (SELECT guid FROM main.history) ORDER BY seq;"
-                      "INSERT OR IGNORE INTO main.devices SELECT * FROM m.devices;") == SQLITE_OK;
-        sqlite3_stmt *st = ok ? sql_prep("SELECT key FROM main.docs WHERE guid IN (SELECT guid FROM m.docs)") : NULL;
+                      "INSERT OR IGNORE INTO main.devices SELECT * FROM m.devices;", "") == SQLITE_OK;
+        sqlite3_stmt *st = ok ? sql_prep("SELECT key FROM main.docs WHERE guid IN (SELECT guid FROM m.docs)", "") : NULL;
         while (st && sqlite3_step(st) == SQLITE_ROW) ft_reindex((uint32_t)sqlite3_column_int64(st, 0));
         sqlite3_finalize(st);
     }
     if (!ok) {
         set_err(E_NOTVALID, "Merge fehlgeschlagen");
-        sql_exec("ROLLBACK");
+        sql_exec("ROLLBACK", "");
         merge_cleanup();
     } else if (local_new > 0) {
         /* local changes the cloud lacks: keep the transaction for CloseMergeDB; C# reads the move log */
@@ -672,8 +724,8 @@ EXPORT uint32_t libMergeDB(const uint8_t *data, uint32_t size, const char *sFile
         g_merge_open = 1;
         state = 3;
     } else {
-        ok = sql_exec("COMMIT") == SQLITE_OK;
-        if (!ok) sql_exec("ROLLBACK");
+        ok = sql_exec("COMMIT", "") == SQLITE_OK;
+        if (!ok) sql_exec("ROLLBACK", "");
         merge_cleanup();
         state = !ok ? 0 : remote_new > 0 ? 2 : 1;
     }
@@ -693,9 +745,9 @@ EXPORT int32_t libCloseMergeDB(uint32_t MergeState, int32_t Commit)
             meta_set("cloud_rev", g_merge_rev);
             meta_set_int("cloud_tlast", g_merge_tlast);
             meta_set_int("last_sync", now_sec());
-            ok = sql_exec("COMMIT") == SQLITE_OK;
+            ok = sql_exec("COMMIT", "") == SQLITE_OK;
         }
-        if (!Commit || !ok) sql_exec("ROLLBACK");
+        if (!Commit || !ok) sql_exec("ROLLBACK", "");
         merge_cleanup();
     }
     db_unlock();
@@ -732,10 +784,10 @@ EXPORT int32_t libReadDBInfo(const uint8_t *data, uint32_t size, const char *sPa
     static const char *lk[5] = {"lic_customer", "lic_serial", "lic_typ", "lic_ablauf", "lic_option"};
     int64_t rdocs = 0, rlast = 0;
     if (ok) {
-        *pnRows = rdocs = sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0");
-        *pTimeStamp = rlast = sql_int(0, "SELECT max(t) FROM history");
-        *pnCountUser = sql_int(0, "SELECT count(DISTINCT user) FROM devices");
-        *pnCountDevices = sql_int(0, "SELECT count(*) FROM devices");
+        *pnRows = rdocs = sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0", "");
+        *pTimeStamp = rlast = sql_int(0, "SELECT max(t) FROM history", "");
+        *pnCountUser = sql_int(0, "SELECT count(DISTINCT user) FROM devices", "");
+        *pnCountDevices = sql_int(0, "SELECT count(*) FROM devices", "");
         *pnNutzung = *pnCountDevices > 1 ? 2 : *pnCountUser > 1 ? 3 : 1;
         id = meta_get("dbid");
         for (int i = 0; i < 5; i++) lic[i] = meta_get(lk[i]);
@@ -743,10 +795,10 @@ EXPORT int32_t libReadDBInfo(const uint8_t *data, uint32_t size, const char *sPa
     if (g_db) sqlite3_close(g_db);
     g_db = saved;
     if (ok) {
-        int64_t ldocs = g_db ? sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0") : 0;
+        int64_t ldocs = g_db ? sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0", "") : 0;
         char *lid = g_db ? meta_get("dbid") : NULL;
         *pnDBState = rdocs == 0 ? (ldocs == 0 ? 7 : 4) : ldocs == 0 ? 5 : (!lid || !id || strcmp(lid, id) != 0) ? 1
-                   : rlast < sql_int(0, "SELECT max(t) FROM history") ? 2 : 3;
+                   : rlast < sql_int(0, "SELECT max(t) FROM history", "") ? 2 : 3;
         free(lid);
     }
     if (ok && nRestore == 1) { /* replace the local database by the cloud copy and open it */
@@ -869,8 +921,8 @@ EXPORT uint32_t libOpenHistory(void)
     free(g_hist);
     g_hist = NULL;
     g_hist_n = g_hist_pos = 0;
-    uint32_t n = g_db ? sql_int(0, "SELECT count(*) FROM history") : 0;
-    sqlite3_stmt *st = n ? sql_prep("SELECT seq FROM history ORDER BY seq") : NULL;
+    uint32_t n = g_db ? sql_int(0, "SELECT count(*) FROM history", "") : 0;
+    sqlite3_stmt *st = n ? sql_prep("SELECT seq FROM history ORDER BY seq", "") : NULL;
     g_hist = calloc(n + 1, sizeof *g_hist);
     while (st && sqlite3_step(st) == SQLITE_ROW && g_hist_n < n) g_hist[g_hist_n++] = sqlite3_column_int64(st, 0);
     sqlite3_finalize(st);
@@ -884,7 +936,7 @@ EXPORT char *libHistoryFetchNext(_ReturnHistoryRow *r)
     db_lock();
     char *ret = NULL;
     sqlite3_stmt *st = g_hist_pos < g_hist_n
-        ? sql_prep("SELECT seq,t,otype,ctype,key,user,device,data FROM history WHERE seq=%u", g_hist[g_hist_pos++]) : NULL;
+        ? sql_prep("SELECT seq,t,otype,ctype,key,user,device,data FROM history WHERE seq=?", "u", g_hist[g_hist_pos++]) : NULL;
     if (st && sqlite3_step(st) == SQLITE_ROW) {
         sbuf b = {0};
         r->m_Sequenz = sqlite3_column_int64(st, 0);
@@ -909,7 +961,7 @@ EXPORT int32_t libDumpHistoryToFile(const char *sFilename)
     char *p = norm_path(sFilename);
     db_lock();
     FILE *fp = g_db ? fopen(p, "w") : NULL;
-    sqlite3_stmt *st = fp ? sql_prep("SELECT seq,t,device,otype,ctype,key,data FROM history ORDER BY seq") : NULL;
+    sqlite3_stmt *st = fp ? sql_prep("SELECT seq,t,device,otype,ctype,key,data FROM history ORDER BY seq", "") : NULL;
     while (st && sqlite3_step(st) == SQLITE_ROW)
         fprintf(fp, "%lld\t%lld\t%s\t%d\t%d\t%lld\t%s\n", (long long)sqlite3_column_int64(st, 0),
                 (long long)sqlite3_column_int64(st, 1), col(st, 2), sqlite3_column_int(st, 3), sqlite3_column_int(st, 4),
@@ -946,7 +998,7 @@ EXPORT char *libReadShareSignature(void)
 EXPORT int32_t libWriteCloudConfig(uint32_t nProvider, const char *sData)
 {
     db_lock();
-    int ok = db_require() && sql_exec("INSERT OR REPLACE INTO cloudcfg VALUES(%u,%Q)", nProvider, sData) == SQLITE_OK;
+    int ok = db_require() && sql_exec("INSERT OR REPLACE INTO cloudcfg VALUES(?,?)", "ut", nProvider, sData) == SQLITE_OK;
     db_unlock();
     return ok;
 }
@@ -954,7 +1006,7 @@ EXPORT int32_t libWriteCloudConfig(uint32_t nProvider, const char *sData)
 EXPORT char *libReadCloudConfig(uint32_t nProvider)
 {
     db_lock();
-    char *v = g_db ? sql_text("SELECT data FROM cloudcfg WHERE provider=%u", nProvider) : NULL, *r = v ? tl_ret(8, v) : NULL;
+    char *v = g_db ? sql_text("SELECT data FROM cloudcfg WHERE provider=?", "u", nProvider) : NULL, *r = v ? tl_ret(8, v) : NULL;
     free(v);
     db_unlock();
     return r;
@@ -966,14 +1018,14 @@ EXPORT int32_t libWriteConfigData2(uint32_t nMailProvider, uint32_t nFlags, cons
     db_lock();
     int ok = db_require();
     if (ok) {
-        sql_exec("BEGIN");
+        sql_exec("BEGIN", "");
         meta_set_int("mail_provider", nMailProvider);
         meta_set_int("mail_flags", nFlags);
         meta_set("mail_server", sMailServer);
         meta_set("mail_email", sEMail);
         meta_set("mail_password", Password);
         meta_set("mail_folder", sFolder);
-        ok = sql_exec("COMMIT") == SQLITE_OK;
+        ok = sql_exec("COMMIT", "") == SQLITE_OK;
     }
     db_unlock();
     return ok;
@@ -1011,10 +1063,10 @@ EXPORT uint32_t libWriteNotification(uint32_t AccessKey, const char *Title, cons
     db_lock();
     uint32_t key = 0;
     if (db_require()) {
-        if (AccessKey && sql_int(0, "SELECT count(*) FROM notif WHERE key=%u", AccessKey)) {
-            sql_exec("UPDATE notif SET title=%Q, msg=%Q, t=%u WHERE key=%u", Title, Message, dateTimeUTC, AccessKey);
+        if (AccessKey && sql_int(0, "SELECT count(*) FROM notif WHERE key=?", "u", AccessKey)) {
+            sql_exec("UPDATE notif SET title=?, msg=?, t=? WHERE key=?", "ttuu", Title, Message, dateTimeUTC, AccessKey);
             key = AccessKey;
-        } else if (sql_exec("INSERT INTO notif(ref,title,msg,t) VALUES(%u,%Q,%Q,%u)", AccessKey, Title, Message,
+        } else if (sql_exec("INSERT INTO notif(ref,title,msg,t) VALUES(?,?,?,?)", "uttu", AccessKey, Title, Message,
                             dateTimeUTC) == SQLITE_OK)
             key = (uint32_t)sqlite3_last_insert_rowid(g_db);
     }
@@ -1043,7 +1095,7 @@ EXPORT char *libGetNotification(uint32_t AccessKey, _ReturnNotificationRow *r)
     memset(r, 0, sizeof *r);
     r->m_AccessKey = END_KEY;
     db_lock();
-    char *ret = g_db ? notif_row(sql_prep("SELECT key,t,title,msg FROM notif WHERE key=%u", AccessKey), r, 10) : NULL;
+    char *ret = g_db ? notif_row(sql_prep("SELECT key,t,title,msg FROM notif WHERE key=?", "u", AccessKey), r, 10) : NULL;
     db_unlock();
     return ret;
 }
@@ -1053,7 +1105,7 @@ EXPORT char *libFetchNotification(uint32_t *nIndex, _ReturnNotificationRow *r)
     memset(r, 0, sizeof *r);
     r->m_AccessKey = END_KEY;
     db_lock();
-    char *ret = g_db ? notif_row(sql_prep("SELECT key,t,title,msg FROM notif ORDER BY key LIMIT 1 OFFSET %u", *nIndex), r, 11)
+    char *ret = g_db ? notif_row(sql_prep("SELECT key,t,title,msg FROM notif ORDER BY key LIMIT 1 OFFSET ?", "u", *nIndex), r, 11)
                      : NULL;
     if (ret) (*nIndex)++;
     db_unlock();
@@ -1063,7 +1115,7 @@ EXPORT char *libFetchNotification(uint32_t *nIndex, _ReturnNotificationRow *r)
 EXPORT int32_t libDeleteNotification(uint32_t AccessKey)
 {
     db_lock();
-    int ok = db_require() && sql_exec("DELETE FROM notif WHERE key=%u", AccessKey) == SQLITE_OK &&
+    int ok = db_require() && sql_exec("DELETE FROM notif WHERE key=?", "u", AccessKey) == SQLITE_OK &&
              sqlite3_changes(g_db) > 0;
     db_unlock();
     return ok;
@@ -1076,10 +1128,10 @@ EXPORT int32_t libDynContentUpdateOrInsert(uint32_t ID, uint16_t Type, uint16_t 
 {
     db_lock();
     int ok = db_require() &&
-             sql_exec("INSERT INTO dyn(id,type,prio,trig,cnt,tage,url,txt,ab,bis) VALUES(%u,%d,%d,%d,%d,%d,%Q,%Q,%u,%u)"
+             sql_exec("INSERT INTO dyn(id,type,prio,trig,cnt,tage,url,txt,ab,bis) VALUES(?,?,?,?,?,?,?,?,?,?)"
                       " ON CONFLICT(id) DO UPDATE SET type=excluded.type, prio=excluded.prio, trig=excluded.trig,"
                       " cnt=excluded.cnt, tage=excluded.tage, url=excluded.url, txt=excluded.txt, ab=excluded.ab,"
-                      " bis=excluded.bis", ID, Type, Prio, Trigger, nCount, nTage, sURL, sText, GueltigAb, GueltigBis) == SQLITE_OK;
+                      " bis=excluded.bis", "uiiiiittuu", ID, Type, Prio, Trigger, nCount, nTage, sURL, sText, GueltigAb, GueltigBis) == SQLITE_OK;
     db_unlock();
     return ok;
 }
@@ -1089,7 +1141,7 @@ EXPORT int32_t libDynContentSave(void) { return g_db != NULL; } /* every change 
 EXPORT int32_t libDynContentShown(uint32_t ID, uint32_t RetryIn)
 {
     db_lock();
-    int ok = db_require() && sql_exec("UPDATE dyn SET shown=shown+1, next=%u+86400*max(%u,tage) WHERE id=%u", now_sec(),
+    int ok = db_require() && sql_exec("UPDATE dyn SET shown=shown+1, next=?+86400*max(?,tage) WHERE id=?", "uuu", now_sec(),
                                       RetryIn, ID) == SQLITE_OK && sqlite3_changes(g_db) > 0;
     db_unlock();
     return ok;
@@ -1101,9 +1153,9 @@ EXPORT char *libGetDynContent(uint32_t enTrigger, _ReturnDynContentItem *item)
     db_lock();
     char *ret = NULL;
     uint32_t now = now_sec();
-    sqlite3_stmt *st = g_db ? sql_prep("SELECT id,type,url,txt FROM dyn WHERE trig=%u AND (ab=0 OR ab<=%u) AND (bis=0 OR bis>=%u)"
-                                       " AND (cnt=0 OR shown<cnt) AND next<=%u ORDER BY prio DESC, id LIMIT 1",
-                                       enTrigger, now, now, now) : NULL;
+    sqlite3_stmt *st = g_db ? sql_prep("SELECT id,type,url,txt FROM dyn WHERE trig=?1 AND (ab=0 OR ab<=?2) AND (bis=0 OR bis>=?2)"
+                                       " AND (cnt=0 OR shown<cnt) AND next<=?2 ORDER BY prio DESC, id LIMIT 1",
+                                       "uu", enTrigger, now) : NULL;
     if (st && sqlite3_step(st) == SQLITE_ROW) {
         sbuf b = {0};
         item->ID = sqlite3_column_int64(st, 0);

@@ -26,15 +26,20 @@ int search_push(uint32_t key)
     return 1;
 }
 
-static int32_t run_search(const char *where)
+/* where: " AND ..." conditions with ? parameters whose values are in a (the limit is added to a) */
+static int32_t run_search(const char *where, sql_args *a)
 {
     uint16_t max = cfg_maxresult();
-    char lim[32] = "";
-    if (max) snprintf(lim, sizeof lim, " LIMIT %u", max);
+    sbuf q = {0};
+    sb_add(&q, "SELECT d.key FROM docs d WHERE d.deleted=0");
+    sb_add(&q, where);
+    sb_add(&q, " ORDER BY d.ablage DESC, d.key DESC LIMIT ?");
+    sa_int(a, max ? max : -1); /* -1: no limit */
     search_reset();
-    sqlite3_stmt *st = sql_prep("SELECT d.key FROM docs d WHERE d.deleted=0%s ORDER BY d.ablage DESC, d.key DESC%s", where, lim);
+    sqlite3_stmt *st = sql_prep_a(q.s, a);
     while (st && sqlite3_step(st) == SQLITE_ROW) search_push((uint32_t)sqlite3_column_int64(st, 0));
     sqlite3_finalize(st);
+    free(q.s);
     return (int32_t)g_res_n;
 }
 
@@ -59,12 +64,12 @@ void ft_reindex(uint32_t key)
 {
     sqlite3_stmt *st = sql_prep("SELECT d.bez||' '||d.tags||' '||coalesce(a.name1,'')||' '||coalesce(p.txt,'') FROM docs d"
                                 " LEFT JOIN addr a ON a.key=d.partner AND d.partner<>0 LEFT JOIN ft.pages p ON p.key=d.key"
-                                " WHERE d.key=%u AND d.deleted=0", key);
+                                " WHERE d.key=? AND d.deleted=0", "u", key);
     char *text = st && sqlite3_step(st) == SQLITE_ROW ? dupstr(col(st, 0)) : NULL;
     sqlite3_finalize(st);
-    sql_exec("DELETE FROM ft.words WHERE key=%u", key);
+    sql_exec("DELETE FROM ft.words WHERE key=?", "u", key);
     if (!text) return;
-    sqlite3_stmt *ins = sql_prep("INSERT OR IGNORE INTO ft.words VALUES(?1,%u)", key);
+    sqlite3_stmt *ins = sql_prep("INSERT OR IGNORE INTO ft.words VALUES(?1,?2)", "tu", "", key);
     char w[128];
     for (const char *p = text; ins && next_word(&p, w, sizeof w);) {
         if (strlen(w) < 2) continue;
@@ -76,18 +81,22 @@ void ft_reindex(uint32_t key)
     free(text);
 }
 
-/* "AND key has every word" for the given text; sqlite-allocated, caller frees */
-static char *words_where(const char *text, const char *extra_or)
+/* appends "AND key has every word" of text to where, the words to a; extra_or: a fixed SQL expression
+ * whose text may hold the word instead */
+static void words_where(sbuf *where, sql_args *a, const char *text, const char *extra_or)
 {
-    char *r = sqlite3_mprintf(""), w[128];
+    char w[128];
     for (const char *p = text; next_word(&p, w, sizeof w);) {
-        char *n = extra_or
-            ? sqlite3_mprintf("%s AND (d.key IN (SELECT key FROM ft.words WHERE word GLOB '%q*') OR instr(lower(%s),%Q)>0)", r, w, extra_or, w)
-            : sqlite3_mprintf("%s AND d.key IN (SELECT key FROM ft.words WHERE word GLOB '%q*')", r, w);
-        sqlite3_free(r);
-        r = n;
+        sb_add(where, " AND (d.key IN (SELECT key FROM ft.words WHERE word GLOB ?||'*')");
+        sa_text(a, w);
+        if (extra_or) {
+            sb_add(where, " OR instr(lower(");
+            sb_add(where, extra_or);
+            sb_add(where, "),?)>0");
+            sa_text(a, w);
+        }
+        sb_add(where, ")");
     }
-    return r;
 }
 
 /* ---- OCR words of the current document: <data>/aktDokuPages/OCRPage_<n>.txt, one word a line,
@@ -132,7 +141,7 @@ EXPORT int32_t libFulltextAddAktDocument(uint32_t AccessKey, int32_t bSaveDB, ui
     (void)bSaveDB; /* every document is committed at once */
     *nTexte = 0;
     db_lock();
-    int ok = db_require() && sql_int(0, "SELECT count(*) FROM docs WHERE key=%u AND deleted=0", AccessKey) > 0;
+    int ok = db_require() && sql_int(0, "SELECT count(*) FROM docs WHERE key=? AND deleted=0", "u", AccessKey) > 0;
     if (ok) {
         sbuf b = {0};
         sb_add(&b, "");
@@ -143,10 +152,10 @@ EXPORT int32_t libFulltextAddAktDocument(uint32_t AccessKey, int32_t bSaveDB, ui
             if (t && *t) { if (b.n) sb_add(&b, "\n"); sb_add(&b, t); }
             free(t);
         }
-        sql_exec("BEGIN");
-        sql_exec("INSERT OR REPLACE INTO ft.pages VALUES(%u,%Q)", AccessKey, b.s);
+        sql_exec("BEGIN", "");
+        sql_exec("INSERT OR REPLACE INTO ft.pages VALUES(?,?)", "ut", AccessKey, b.s);
         ft_reindex(AccessKey);
-        ok = sql_exec("COMMIT") == SQLITE_OK;
+        ok = sql_exec("COMMIT", "") == SQLITE_OK;
         free(b.s);
     } else if (g_db)
         set_err(E_NOTFOUND, "Dokument %u nicht gefunden", AccessKey);
@@ -157,9 +166,13 @@ EXPORT int32_t libFulltextAddAktDocument(uint32_t AccessKey, int32_t bSaveDB, ui
 EXPORT int32_t libFulltextSearch(const char *sText)
 {
     db_lock();
-    char *w = words_where(sText, NULL);
-    int32_t n = db_require() ? run_search(w) : 0;
-    sqlite3_free(w);
+    sbuf w = {0};
+    sql_args a = {0};
+    sb_add(&w, "");
+    words_where(&w, &a, sText, NULL);
+    int32_t n = db_require() ? run_search(w.s, &a) : 0;
+    free(w.s);
+    sa_free(&a);
     db_unlock();
     return n;
 }
@@ -174,7 +187,7 @@ static void file_name(uint32_t key, uint32_t pages, uint32_t version, char *out,
 
 static void index_data(uint32_t key, char *out, size_t n)
 {
-    sqlite3_stmt *st = sql_prep("SELECT version,date,doctype,bez,partner,tags,flags&1,betrag,nrows FROM docs WHERE key=%u", key);
+    sqlite3_stmt *st = sql_prep("SELECT version,date,doctype,bez,partner,tags,flags&1,betrag,nrows FROM docs WHERE key=?", "u", key);
     if (st && sqlite3_step(st) == SQLITE_ROW)
         snprintf(out, n, "Version:%d; Datum:%d; DocType:%d; Bezeichnung:%s; Partner:%lld; Tags:%s; Steuer:%d; Betrag:%lld; Pages:%d",
                  sqlite3_column_int(st, 0), sqlite3_column_int(st, 1), sqlite3_column_int(st, 2), col(st, 3),
@@ -195,17 +208,17 @@ static uint32_t add_row(uint32_t partner, uint32_t date, uint16_t doctype, int64
     char g[17], fn[128], data[2048];
     snprintf(g, sizeof g, "%08X%08X", now_sec(), rnd32());
     file_name(key, nrows, 1, fn, sizeof fn);
-    sql_exec("BEGIN");
+    sql_exec("BEGIN", "");
     int ok = sql_exec("INSERT INTO docs(key,guid,partner,date,doctype,betrag,flags,bez,tags,nrows,ablage,userdev,device,"
-                      "version,filename,mt) VALUES(%u,%Q,%u,%u,%d,%lld,%d,%Q,%Q,%d,%u,%u,%Q,1,%Q,%lld)",
-                      key, g, partner, date, doctype, (long long)betrag, (steuer ? 1 : 0) | (bezahlt ? 2 : 0), bez, tags,
-                      nrows, ablage ? ablage : now_sec(), userdev, g_device, fn, (long long)mtime_us()) == SQLITE_OK;
+                      "version,filename,mt) VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,1,?,?)", "utuuilittiuuttl",
+                      key, g, partner, date, doctype, betrag, (steuer ? 1 : 0) | (bezahlt ? 2 : 0), bez, tags,
+                      nrows, ablage ? ablage : now_sec(), userdev, g_device, fn, mtime_us()) == SQLITE_OK;
     if (ok) {
         index_data(key, data, sizeof data);
         history_add(1, 0, key, data);
         ft_reindex(key);
     }
-    if (sql_exec(ok ? "COMMIT" : "ROLLBACK") != SQLITE_OK || !ok) {
+    if (sql_exec(ok ? "COMMIT" : "ROLLBACK", "") != SQLITE_OK || !ok) {
         set_err(E_FILEIO, "Dokument nicht gespeichert");
         return 0;
     }
@@ -239,24 +252,24 @@ EXPORT int32_t libUpdateRow(int32_t bDocChanged, uint32_t AccessKey, uint32_t Ac
 {
     db_lock();
     int ok = db_require();
-    int version = ok ? (int)sql_int(-1, "SELECT version FROM docs WHERE key=%u AND deleted=0", AccessKey) : -1;
+    int version = ok ? (int)sql_int(-1, "SELECT version FROM docs WHERE key=? AND deleted=0", "u", AccessKey) : -1;
     if (ok && version < 0) { set_err(E_NOTFOUND, "Dokument %u nicht gefunden", AccessKey); ok = 0; }
     if (ok) {
         char fn[128], data[2048];
-        char *old = sql_text("SELECT filename FROM docs WHERE key=%u", AccessKey);
+        char *old = sql_text("SELECT filename FROM docs WHERE key=?", "u", AccessKey);
         if (bDocChanged) file_name(AccessKey, nRows, ++version, fn, sizeof fn);
         else snprintf(fn, sizeof fn, "%s", old ? old : "");
         free(old);
-        sql_exec("BEGIN");
-        ok = sql_exec("UPDATE docs SET partner=%u,date=%u,doctype=%d,betrag=%lld,flags=%d,bez=%Q,tags=%Q,nrows=%d,version=%d,"
-                      "filename=%Q,mt=%lld WHERE key=%u", AccessKeyPartner, Date, DocType, (long long)Betrag,
+        sql_exec("BEGIN", "");
+        ok = sql_exec("UPDATE docs SET partner=?,date=?,doctype=?,betrag=?,flags=?,bez=?,tags=?,nrows=?,version=?,"
+                      "filename=?,mt=? WHERE key=?", "uuilittiitlu", AccessKeyPartner, Date, DocType, Betrag,
                       (bSteuerRelevant ? 1 : 0) | (bBezahlt ? 2 : 0), Bezeichnung, Tags, nRows, version, fn,
-                      (long long)mtime_us(), AccessKey) == SQLITE_OK;
+                      mtime_us(), AccessKey) == SQLITE_OK;
         index_data(AccessKey, data, sizeof data);
         history_add(1, 1, AccessKey, data);
         if (bDocChanged) history_add(0, 1, AccessKey, fn);
         ft_reindex(AccessKey);
-        ok = sql_exec(ok ? "COMMIT" : "ROLLBACK") == SQLITE_OK && ok;
+        ok = sql_exec(ok ? "COMMIT" : "ROLLBACK", "") == SQLITE_OK && ok;
     }
     db_unlock();
     return ok;
@@ -276,14 +289,14 @@ EXPORT int32_t libDeleteRow(uint32_t AccessKey)
 {
     db_lock();
     int ok = db_require();
-    char *fn = ok ? sql_text("SELECT filename FROM docs WHERE key=%u AND deleted=0", AccessKey) : NULL;
+    char *fn = ok ? sql_text("SELECT filename FROM docs WHERE key=? AND deleted=0", "u", AccessKey) : NULL;
     if (ok && !fn) { set_err(E_NOTFOUND, "Dokument %u nicht gefunden", AccessKey); ok = 0; }
     if (ok) {
-        sql_exec("BEGIN");
-        sql_exec("UPDATE docs SET deleted=1, mt=%lld WHERE key=%u", (long long)mtime_us(), AccessKey);
-        sql_exec("DELETE FROM ft.words WHERE key=%u; DELETE FROM ft.pages WHERE key=%u", AccessKey, AccessKey);
+        sql_exec("BEGIN", "");
+        sql_exec("UPDATE docs SET deleted=1, mt=? WHERE key=?", "lu", mtime_us(), AccessKey);
+        sql_exec("DELETE FROM ft.words WHERE key=?; DELETE FROM ft.pages WHERE key=?", "u", AccessKey);
         history_add(1, 2, AccessKey, fn);
-        ok = sql_exec("COMMIT") == SQLITE_OK;
+        ok = sql_exec("COMMIT", "") == SQLITE_OK;
         if (ok && meta_int("cloud_provider", 0) != 0) /* WorkerCloud deletes the cloud copy */
             cache_file("cloudUploadCache", fn, ".DEL", fn, strlen(fn));
     }
@@ -296,7 +309,7 @@ void doc_row(uint32_t key, _ReturnDataRow *r, sbuf *txt, int *found)
 {
     sqlite3_stmt *st = sql_prep("SELECT d.key,d.partner,d.date,d.ablage,d.betrag,d.doctype,d.flags,d.nrows,"
                                 "coalesce(a.name1,''),coalesce(a.ort,''),d.bez,d.tags FROM docs d LEFT JOIN addr a"
-                                " ON a.key=d.partner AND d.partner<>0 AND a.deleted=0 WHERE d.key=%u AND d.deleted=0", key);
+                                " ON a.key=d.partner AND d.partner<>0 AND a.deleted=0 WHERE d.key=? AND d.deleted=0", "u", key);
     *found = st && sqlite3_step(st) == SQLITE_ROW;
     if (*found) {
         r->AccessKey = sqlite3_column_int64(st, 0);
@@ -340,7 +353,7 @@ static char *get_row(const char *where_key, uint32_t key, const char *full, _Ret
     sbuf b = {0};
     sb_add(&b, "");
     if (g_db) {
-        if (where_key == NULL) key = (uint32_t)sql_int(0, "SELECT key FROM docs WHERE guid=%Q AND deleted=0", full);
+        if (where_key == NULL) key = (uint32_t)sql_int(0, "SELECT key FROM docs WHERE guid=? AND deleted=0", "t", full);
         if (key) doc_row(key, r, &b, &found);
     }
     db_unlock();
@@ -354,7 +367,7 @@ EXPORT char *libGetRowFullAccessKey(const char *FullAccessKey, _ReturnDataRow *r
 EXPORT char *libGetFullAccessKey(uint32_t nAccessKey)
 {
     db_lock();
-    char *v = g_db ? sql_text("SELECT guid FROM docs WHERE key=%u", nAccessKey) : NULL, *r = v ? tl_ret(13, v) : NULL;
+    char *v = g_db ? sql_text("SELECT guid FROM docs WHERE key=?", "u", nAccessKey) : NULL, *r = v ? tl_ret(13, v) : NULL;
     free(v);
     db_unlock();
     return r;
@@ -363,8 +376,8 @@ EXPORT char *libGetFullAccessKey(uint32_t nAccessKey)
 EXPORT char *libGetDocFilename(uint32_t AccessKey)
 {
     db_lock();
-    char *v = g_db ? sql_text("SELECT filename FROM docs WHERE key=%u", AccessKey) : NULL, *r = NULL;
-    if (!v && g_db && sql_int(0, "SELECT count(*) FROM queue WHERE key=%u", AccessKey)) {
+    char *v = g_db ? sql_text("SELECT filename FROM docs WHERE key=?", "u", AccessKey) : NULL, *r = NULL;
+    if (!v && g_db && sql_int(0, "SELECT count(*) FROM queue WHERE key=?", "u", AccessKey)) {
         char q[32];
         snprintf(q, sizeof q, "Q%08X.DAT", AccessKey);
         v = dupstr(q);
@@ -381,7 +394,7 @@ EXPORT char *libGetNextDocToLoad(uint32_t *AccessKey)
     db_lock();
     char *r = NULL;
     sqlite3_stmt *st = g_db && meta_int("cloud_provider", 0) != 0
-        ? sql_prep("SELECT key, filename FROM docs WHERE deleted=0 ORDER BY ablage DESC") : NULL;
+        ? sql_prep("SELECT key, filename FROM docs WHERE deleted=0 ORDER BY ablage DESC", "") : NULL;
     while (st && sqlite3_step(st) == SQLITE_ROW) {
         char f[1500];
         snprintf(f, sizeof f, "%s/dokumentes/%s", g_data_path, col(st, 1));
@@ -402,7 +415,7 @@ EXPORT char *libGetSubject(uint32_t AccessKey)
 {
     db_lock();
     char out[600] = "Vellaza Dokument";
-    sqlite3_stmt *st = g_db && AccessKey ? sql_prep("SELECT bez, date, ablage FROM docs WHERE key=%u", AccessKey) : NULL;
+    sqlite3_stmt *st = g_db && AccessKey ? sql_prep("SELECT bez, date, ablage FROM docs WHERE key=?", "u", AccessKey) : NULL;
     if (st && sqlite3_step(st) == SQLITE_ROW) {
         uint32_t d = sqlite3_column_int64(st, 1);
         if (!d) {
@@ -421,55 +434,57 @@ EXPORT char *libGetSubject(uint32_t AccessKey)
 /* ---- search ---- */
 #define NO_BETRAG_BELOW (INT64_MIN / 2) /* BETRAG_EMPTY * 100 arrives as INT64_MIN */
 
+/* a search condition with one value */
+static void cond(sbuf *w, sql_args *a, int on, const char *sql, int64_t v)
+{
+    if (on) { sb_add(w, sql); sa_int(a, v); }
+}
+
 EXPORT int32_t libSearch(uint32_t AblageDatumVon, uint32_t AblageDatumBis, uint32_t AccessKeyPartner, uint32_t DateVon,
                          uint32_t DateBis, uint16_t DocType, int64_t BetragVon, int64_t BetragBis, uint32_t Flags,
                          uint32_t SearchValidFlags, const char *sBezeichnung, const char *Tags, const char *Volltext)
 {
     sbuf w = {0};
+    sql_args a = {0};
     sb_add(&w, "");
-    if (AblageDatumVon) sb_printf(&w, " AND d.ablage>=%u", AblageDatumVon);
-    if (AblageDatumBis) sb_printf(&w, " AND d.ablage<=%u", AblageDatumBis);
-    if (AccessKeyPartner) sb_printf(&w, " AND d.partner=%u", AccessKeyPartner);
-    if (DateVon) sb_printf(&w, " AND d.date>=%u", DateVon);
-    if (DateBis) sb_printf(&w, " AND d.date<=%u", DateBis);
-    if (DocType) sb_printf(&w, " AND d.doctype=%u", DocType);
-    if (BetragVon > NO_BETRAG_BELOW) sb_printf(&w, " AND d.betrag>=%lld", (long long)BetragVon);
-    if (BetragBis > NO_BETRAG_BELOW) sb_printf(&w, " AND d.betrag<=%lld", (long long)BetragBis);
+    cond(&w, &a, AblageDatumVon, " AND d.ablage>=?", AblageDatumVon);
+    cond(&w, &a, AblageDatumBis, " AND d.ablage<=?", AblageDatumBis);
+    cond(&w, &a, AccessKeyPartner, " AND d.partner=?", AccessKeyPartner);
+    cond(&w, &a, DateVon, " AND d.date>=?", DateVon);
+    cond(&w, &a, DateBis, " AND d.date<=?", DateBis);
+    cond(&w, &a, DocType, " AND d.doctype=?", DocType);
+    cond(&w, &a, BetragVon > NO_BETRAG_BELOW, " AND d.betrag>=?", BetragVon);
+    cond(&w, &a, BetragBis > NO_BETRAG_BELOW, " AND d.betrag<=?", BetragBis);
     uint32_t mask = SearchValidFlags & 3;
-    if (mask) sb_printf(&w, " AND (d.flags&%u)=%u", mask, Flags & mask);
-    if (sBezeichnung && *sBezeichnung) {
-        char *q = sqlite3_mprintf(" AND instr(lower(d.bez),lower(%Q))>0", sBezeichnung);
-        sb_add(&w, q);
-        sqlite3_free(q);
-    }
+    if (mask) { sb_add(&w, " AND (d.flags&?)=?"); sa_int(&a, mask); sa_int(&a, Flags & mask); }
+    if (sBezeichnung && *sBezeichnung) { sb_add(&w, " AND instr(lower(d.bez),lower(?))>0"); sa_text(&a, sBezeichnung); }
     char *tags = dupstr(Tags), *save = NULL;
     for (char *t = strtok_r(tags, ";", &save); t; t = strtok_r(NULL, ";", &save)) {
         while (*t == ' ') t++;
         size_t l = strlen(t);
         while (l && t[l - 1] == ' ') t[--l] = 0;
         if (!l) continue;
-        char *q = sqlite3_mprintf(" AND instr(';'||d.tags||';',';'||%Q||';')>0", t);
-        sb_add(&w, q);
-        sqlite3_free(q);
+        sb_add(&w, " AND instr(';'||d.tags||';',';'||?||';')>0");
+        sa_text(&a, t);
     }
     free(tags);
-    char *ft = words_where(Volltext ? Volltext : "", NULL);
-    sb_add(&w, ft);
-    sqlite3_free(ft);
+    words_where(&w, &a, Volltext ? Volltext : "", NULL);
     db_lock();
-    int32_t n = db_require() ? run_search(w.s) : 0;
+    int32_t n = db_require() ? run_search(w.s, &a) : 0;
     db_unlock();
     free(w.s);
+    sa_free(&a);
     return n;
 }
 
 EXPORT int32_t libSearchBezeichnung(const char *Bezeichnung)
 {
-    char *q = sqlite3_mprintf(" AND instr(lower(d.bez),lower(%Q))>0", Bezeichnung);
+    sql_args a = {0};
+    sa_text(&a, Bezeichnung);
     db_lock();
-    int32_t n = db_require() ? run_search(q) : 0;
+    int32_t n = db_require() ? run_search(" AND instr(lower(d.bez),lower(?))>0", &a) : 0;
     db_unlock();
-    sqlite3_free(q);
+    sa_free(&a);
     return n;
 }
 
@@ -491,20 +506,24 @@ static void *af_thread(void *arg)
         const char *all = "d.bez||' '||d.tags||' '||coalesce((SELECT name1 FROM addr WHERE key=d.partner AND d.partner<>0),'')"
                           "||' '||coalesce((SELECT name FROM doctypes WHERE id=d.doctype),'')";
         if (j->flags == 0) { /* search: the rows are read with libFetchNext */
-            char *w = words_where(j->text, all);
-            run_search(w);
-            sqlite3_free(w);
+            sbuf w = {0};
+            sql_args a = {0};
+            sb_add(&w, "");
+            words_where(&w, &a, j->text, all);
+            run_search(w.s, &a);
+            free(w.s);
+            sa_free(&a);
         } else { /* suggestions, one a line */
             char w[128] = "";
             const char *p = j->text;
             next_word(&p, w, sizeof w);
             sqlite3_stmt *st = sql_prep(
-                "SELECT s FROM (SELECT bez s, 1 o FROM docs WHERE deleted=0 AND instr(lower(bez),lower(%Q))>0"
-                " UNION SELECT name, 2 FROM tags WHERE deleted=0 AND instr(lower(name),lower(%Q))>0"
-                " UNION SELECT name, 3 FROM doctypes WHERE deleted=0 AND instr(lower(name),lower(%Q))>0"
-                " UNION SELECT name1, 4 FROM addr WHERE deleted=0 AND instr(lower(name1),lower(%Q))>0"
-                " UNION SELECT word, 5 FROM ft.words WHERE %d AND word GLOB '%q*')"
-                " WHERE s<>'' GROUP BY s ORDER BY min(o), s LIMIT 20", j->text, j->text, j->text, j->text, w[0] != 0, w);
+                "SELECT s FROM (SELECT bez s, 1 o FROM docs WHERE deleted=0 AND instr(lower(bez),lower(?1))>0"
+                " UNION SELECT name, 2 FROM tags WHERE deleted=0 AND instr(lower(name),lower(?1))>0"
+                " UNION SELECT name, 3 FROM doctypes WHERE deleted=0 AND instr(lower(name),lower(?1))>0"
+                " UNION SELECT name1, 4 FROM addr WHERE deleted=0 AND instr(lower(name1),lower(?1))>0"
+                " UNION SELECT word, 5 FROM ft.words WHERE ?2 AND word GLOB ?3||'*')"
+                " WHERE s<>'' GROUP BY s ORDER BY min(o), s LIMIT 20", "tit", j->text, w[0] != 0, w);
             while (st && sqlite3_step(st) == SQLITE_ROW) {
                 char *s = dupstr(col(st, 0));
                 for (char *c = s; *c; c++) if (*c == '\n' || *c == '\r') *c = ' ';
@@ -550,15 +569,21 @@ EXPORT int32_t libSearchAutoFillAbort(void)
 
 /* ---- tags and document types (small ids probed from 1 upward; soft-deleted so ids stay) ---- */
 typedef struct { const char *table; int otype; const char *use; } named_t; /* use: docs that carry it */
-static const named_t TAGS = {"tags", 4, "instr(';'||tags||';',';'||%Q||';')>0"};
-static const named_t TYPES = {"doctypes", 5, "doctype=%d"};
+static const named_t TAGS = {"tags", 4, "instr(';'||tags||';',';'||?||';')>0"}; /* ? = the name */
+static const named_t TYPES = {"doctypes", 5, "doctype=?"};                          /* ? = the id */
+
+/* SQL text with the fixed table name of t put in for %s; values stay parameters */
+static const char *tsql(char q[256], const named_t *t, const char *fmt)
+{
+    snprintf(q, 256, fmt, t->table);
+    return q;
+}
 
 static uint32_t uses(const named_t *t, int32_t id, const char *name)
 {
-    char *cond = t == &TAGS ? sqlite3_mprintf(t->use, name) : sqlite3_mprintf(t->use, id);
-    uint32_t n = sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0 AND %s", cond);
-    sqlite3_free(cond);
-    return n;
+    char q[256];
+    snprintf(q, sizeof q, "SELECT count(*) FROM docs WHERE deleted=0 AND %s", t->use);
+    return t == &TAGS ? sql_int(0, q, "t", name) : sql_int(0, q, "i", id);
 }
 
 static int32_t named_add(const named_t *t, const char *name)
@@ -566,18 +591,19 @@ static int32_t named_add(const named_t *t, const char *name)
     db_lock();
     set_err(0, "");
     int32_t id = 0;
+    char q[256];
     if (!db_require())
         id = 0;
     else if (!name || !*name)
         set_err(E_PARAM, "Der Name ist leer.");
-    else if ((id = sql_int(0, "SELECT id FROM %s WHERE deleted=0 AND name=%Q COLLATE NOCASE", t->table, name))) {
+    else if ((id = sql_int(0, tsql(q, t, "SELECT id FROM %s WHERE deleted=0 AND name=? COLLATE NOCASE"), "t", name))) {
         set_err(E_DUPLICATE, "%s ist bereits vorhanden.", name);
         id = -id;
     } else {
         char g[17];
         snprintf(g, sizeof g, "%08X%08X", now_sec(), rnd32());
-        id = sql_int(0, "SELECT max(id) FROM %s", t->table) + 1;
-        if (sql_exec("INSERT INTO %s(id,guid,name,mt) VALUES(%d,%Q,%Q,%lld)", t->table, id, g, name, (long long)mtime_us()) != SQLITE_OK)
+        id = sql_int(0, tsql(q, t, "SELECT max(id) FROM %s"), "") + 1;
+        if (sql_exec(tsql(q, t, "INSERT INTO %s(id,guid,name,mt) VALUES(?,?,?,?)"), "ittl", id, g, name, mtime_us()) != SQLITE_OK)
             id = 0;
         else history_add(t->otype, 0, id, name);
     }
@@ -588,11 +614,11 @@ static int32_t named_add(const named_t *t, const char *name)
 static char *named_get(const named_t *t, int32_t id, uint32_t *nCount, int slot)
 {
     db_lock();
-    char *r = NULL;
-    if (!g_db || id > sql_int(0, "SELECT max(id) FROM %s", t->table)) {
+    char *r = NULL, q[256];
+    if (!g_db || id > sql_int(0, tsql(q, t, "SELECT max(id) FROM %s"), "")) {
         *nCount = END_KEY; /* past the last id: the caller's loop ends */
     } else {
-        char *name = sql_text("SELECT name FROM %s WHERE id=%d AND deleted=0", t->table, id);
+        char *name = sql_text(tsql(q, t, "SELECT name FROM %s WHERE id=? AND deleted=0"), "i", id);
         *nCount = name ? uses(t, id, name) : 0;
         if (name) r = tl_ret(slot, name);
         free(name);
@@ -606,20 +632,20 @@ static int32_t named_update(const named_t *t, int32_t id, const char *name)
     db_lock();
     set_err(0, "");
     int ok = db_require();
-    char *old = ok ? sql_text("SELECT name FROM %s WHERE id=%d AND deleted=0", t->table, id) : NULL;
+    char q[256], *old = ok ? sql_text(tsql(q, t, "SELECT name FROM %s WHERE id=? AND deleted=0"), "i", id) : NULL;
     if (ok && !old) { set_err(E_NOTFOUND, "Eintrag %d nicht gefunden.", id); ok = 0; }
     else if (ok && (!name || !*name)) { set_err(E_PARAM, "Der Name ist leer."); ok = 0; }
-    else if (ok && sql_int(0, "SELECT count(*) FROM %s WHERE deleted=0 AND id<>%d AND name=%Q COLLATE NOCASE", t->table, id, name)) {
+    else if (ok && sql_int(0, tsql(q, t, "SELECT count(*) FROM %s WHERE deleted=0 AND id<>? AND name=? COLLATE NOCASE"), "it", id,
+                           name)) {
         set_err(E_DUPLICATE, "%s ist bereits vorhanden.", name);
         ok = 0;
     }
     if (ok) {
-        sql_exec("BEGIN");
-        sql_exec("UPDATE %s SET name=%Q, mt=%lld WHERE id=%d", t->table, name, (long long)mtime_us(), id);
+        sql_exec("BEGIN", "");
+        sql_exec(tsql(q, t, "UPDATE %s SET name=?, mt=? WHERE id=?"), "tli", name, mtime_us(), id);
         if (t == &TAGS) { /* the documents carry tag names: rename them there too */
-            char *cond = sqlite3_mprintf(t->use, old);
-            sqlite3_stmt *st = sql_prep("SELECT key, tags FROM docs WHERE deleted=0 AND %s", cond);
-            sqlite3_free(cond);
+            snprintf(q, sizeof q, "SELECT key, tags FROM docs WHERE deleted=0 AND %s", t->use);
+            sqlite3_stmt *st = sql_prep(q, "t", old);
             while (st && sqlite3_step(st) == SQLITE_ROW) {
                 uint32_t key = sqlite3_column_int64(st, 0);
                 char *tags = dupstr(col(st, 1)), *save = NULL;
@@ -629,7 +655,7 @@ static int32_t named_update(const named_t *t, int32_t id, const char *name)
                     if (nt.n) sb_add(&nt, ";");
                     sb_add(&nt, strcmp(p, old) == 0 ? name : p);
                 }
-                sql_exec("UPDATE docs SET tags=%Q, mt=%lld WHERE key=%u", nt.s, (long long)mtime_us(), key);
+                sql_exec("UPDATE docs SET tags=?, mt=? WHERE key=?", "tlu", nt.s, mtime_us(), key);
                 ft_reindex(key);
                 free(nt.s);
                 free(tags);
@@ -637,7 +663,7 @@ static int32_t named_update(const named_t *t, int32_t id, const char *name)
             sqlite3_finalize(st);
         }
         history_add(t->otype, 1, id, name);
-        ok = sql_exec("COMMIT") == SQLITE_OK;
+        ok = sql_exec("COMMIT", "") == SQLITE_OK;
     }
     free(old);
     db_unlock();
@@ -649,14 +675,14 @@ static int32_t named_remove(const named_t *t, int32_t id)
     db_lock();
     set_err(0, "");
     int ok = db_require();
-    char *name = ok ? sql_text("SELECT name FROM %s WHERE id=%d AND deleted=0", t->table, id) : NULL;
+    char q[256], *name = ok ? sql_text(tsql(q, t, "SELECT name FROM %s WHERE id=? AND deleted=0"), "i", id) : NULL;
     if (ok && !name) { set_err(E_NOTFOUND, "Eintrag %d nicht gefunden.", id); ok = 0; }
     else if (ok && uses(t, id, name)) {
         set_err(E_CONNECTED, "Es gibt noch Dokumente, die damit verknüpft sind.");
         ok = 0;
     }
     if (ok) {
-        ok = sql_exec("UPDATE %s SET deleted=1, mt=%lld WHERE id=%d", t->table, (long long)mtime_us(), id) == SQLITE_OK;
+        ok = sql_exec(tsql(q, t, "UPDATE %s SET deleted=1, mt=? WHERE id=?"), "li", mtime_us(), id) == SQLITE_OK;
         history_add(t->otype, 2, id, name);
     }
     free(name);
@@ -676,7 +702,7 @@ EXPORT int32_t libRemoveDokuTyp(int32_t n) { return named_remove(&TYPES, n); }
 EXPORT int32_t libGetTagByName(const char *Tag)
 {
     db_lock();
-    int32_t id = g_db ? sql_int(0, "SELECT id FROM tags WHERE deleted=0 AND name=%Q COLLATE NOCASE", Tag) : 0;
+    int32_t id = g_db ? sql_int(0, "SELECT id FROM tags WHERE deleted=0 AND name=? COLLATE NOCASE", "t", Tag) : 0;
     db_unlock();
     return id;
 }
@@ -690,8 +716,8 @@ EXPORT uint32_t libInQueueAdd(void)
         char g[17];
         key = new_key("queue");
         snprintf(g, sizeof g, "%08X%08X", now_sec(), rnd32());
-        if (sql_exec("INSERT INTO queue(key,guid,ablage,opened,retry,user,device,mt) VALUES(%u,%Q,%u,0,0,%Q,%Q,%lld)", key, g,
-                     now_sec(), g_user, g_device, (long long)mtime_us()) == SQLITE_OK)
+        if (sql_exec("INSERT INTO queue(key,guid,ablage,opened,retry,user,device,mt) VALUES(?,?,?,0,0,?,?,?)", "ututtl", key, g,
+                     now_sec(), g_user, g_device, mtime_us()) == SQLITE_OK)
             history_add(3, 0, key, "");
         else key = 0;
     }
@@ -705,7 +731,7 @@ EXPORT char *libInQueueGet(uint32_t index, _ReturnInQueueRow *r)
     db_lock();
     char *ret = NULL;
     sqlite3_stmt *st = g_db ? sql_prep("SELECT key,ablage,opened,retry,user,device FROM queue WHERE deleted=0"
-                                       " ORDER BY ablage, key LIMIT 1 OFFSET %u", index) : NULL;
+                                       " ORDER BY ablage, key LIMIT 1 OFFSET ?", "u", index) : NULL;
     if (st && sqlite3_step(st) == SQLITE_ROW) {
         sbuf b = {0};
         r->AccessKey = sqlite3_column_int64(st, 0);
@@ -726,8 +752,8 @@ EXPORT char *libInQueueOpen(uint32_t AccessKey)
 {
     db_lock();
     char *r = NULL;
-    if (db_require() && sql_exec("UPDATE queue SET opened=%u, user=%Q, device=%Q, mt=%lld WHERE key=%u AND deleted=0", now_sec(),
-                                 g_user, g_device, (long long)mtime_us(), AccessKey) == SQLITE_OK && sqlite3_changes(g_db) > 0) {
+    if (db_require() && sql_exec("UPDATE queue SET opened=?, user=?, device=?, mt=? WHERE key=? AND deleted=0", "uttlu", now_sec(),
+                                 g_user, g_device, mtime_us(), AccessKey) == SQLITE_OK && sqlite3_changes(g_db) > 0) {
         char q[32];
         snprintf(q, sizeof q, "Q%08X.DAT", AccessKey);
         g_q_open = AccessKey;
@@ -742,7 +768,7 @@ EXPORT char *libInQueueOpen(uint32_t AccessKey)
 EXPORT int32_t libInQueueRemove(uint32_t AccessKey)
 {
     db_lock();
-    int ok = db_require() && sql_exec("UPDATE queue SET deleted=1, mt=%lld WHERE key=%u AND deleted=0", (long long)mtime_us(),
+    int ok = db_require() && sql_exec("UPDATE queue SET deleted=1, mt=? WHERE key=? AND deleted=0", "lu", mtime_us(),
                                       AccessKey) == SQLITE_OK && sqlite3_changes(g_db) > 0;
     if (ok) {
         uint32_t target = AccessKey == g_q_open ? g_q_target : 0; /* 0: delete the job, else move it to that document */
@@ -760,8 +786,8 @@ EXPORT int32_t libInQueueRemove(uint32_t AccessKey)
 EXPORT int32_t libInQueueSetRetry(uint32_t AccessKey, uint32_t RetryDateTime)
 {
     db_lock();
-    int ok = db_require() && sql_exec("UPDATE queue SET retry=%u, mt=%lld WHERE key=%u AND deleted=0", RetryDateTime,
-                                      (long long)mtime_us(), AccessKey) == SQLITE_OK && sqlite3_changes(g_db) > 0;
+    int ok = db_require() && sql_exec("UPDATE queue SET retry=?, mt=? WHERE key=? AND deleted=0", "ulu", RetryDateTime,
+                                      mtime_us(), AccessKey) == SQLITE_OK && sqlite3_changes(g_db) > 0;
     db_unlock();
     return ok;
 }

@@ -240,7 +240,7 @@ EXPORT char *libAnalyzeDoc(uint32_t AccessKey, _ReturnDataRow *row, _ReturnAdres
     memset(&f, 0, sizeof f);
     memset(ana, 0, sizeof *ana);
     db_lock();
-    char *txt = g_db ? sql_text("SELECT txt FROM ft.pages WHERE key=%u", AccessKey) : NULL;
+    char *txt = g_db ? sql_text("SELECT txt FROM ft.pages WHERE key=?", "u", AccessKey) : NULL;
     db_unlock();
     if (txt) analyse_text(txt, &f);
     free(txt);

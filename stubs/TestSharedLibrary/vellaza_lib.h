@@ -125,11 +125,21 @@ void sb_add(sbuf *b, const char *s);
 void sb_printf(sbuf *b, const char *fmt, ...);
 uint16_t sb_field(sbuf *b, const char *s);  /* append, return its UTF-16 length */
 
-/* sqlite helpers (db.c) */
-int sql_exec(const char *fmt, ...);         /* printf-style with sqlite %q/%Q; returns SQLITE_OK */
-sqlite3_stmt *sql_prep(const char *fmt, ...);
-int64_t sql_int(int64_t dflt, const char *fmt, ...);
-char *sql_text(const char *fmt, ...);       /* malloc'd first column of first row or NULL */
+/* sqlite helpers (db.c). Values never go into the SQL text: they are bound to its parameters (? or ?NNN).
+ * types has one code per value, in parameter order: t text (const char *, NULL binds NULL), i int32,
+ * u uint32, l int64 (int64_t); "" for none. In a statement list (sql_exec) every statement binds its
+ * parameters 1..n from the same values. SQL text may only be pieced together from fixed fragments. */
+typedef struct { char t; int64_t i; char *s; } sql_val;
+typedef struct { sql_val *v; int n, cap; } sql_args;  /* values collected for a dynamic WHERE; {0} = empty */
+void sa_text(sql_args *a, const char *s);   /* copies s */
+void sa_int(sql_args *a, int64_t i);
+void sa_free(sql_args *a);
+int sql_exec_a(const char *sql, const sql_args *a);
+sqlite3_stmt *sql_prep_a(const char *sql, const sql_args *a);
+int sql_exec(const char *sql, const char *types, ...);  /* returns SQLITE_OK */
+sqlite3_stmt *sql_prep(const char *sql, const char *types, ...);
+int64_t sql_int(int64_t dflt, const char *sql, const char *types, ...);
+char *sql_text(const char *sql, const char *types, ...); /* malloc'd first column of first row or NULL */
 char *meta_get(const char *k);              /* malloc'd or NULL */
 void meta_set(const char *k, const char *v);
 int64_t meta_int(const char *k, int64_t dflt);
