@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Builds everything (native stand-in, stubs, program) and runs the tests.
+# Builds everything (native stand-in, stubs, program, tests) and runs the tests. Any build error
+# fails it. The server tests need the IMAP and WebDAV servers that .ci/run starts (VELLAZA_TEST_*).
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -10,9 +11,9 @@ for p in stubs/*/*.csproj; do
   dotnet build "$p" -nologo -v q
 done
 
-# Until the program compiles, its build errors are counted and reported, not fatal.
-if dotnet build src/CysaTia/CysaTia.csproj -nologo -v q > program-build.log 2>&1; then
-  echo "program: build succeeded"
-else
-  echo "program: $(grep -c ' error ' program-build.log || true) error lines (see program-build.log)"
-fi
+dotnet build src/CysaTia/CysaTia.csproj -nologo -v q
+dotnet build tests/CysaTia.Tests -nologo -v q
+
+# The tests trust the test servers' certificate through SSL_CERT_FILE (only for the test run).
+env ${VELLAZA_TEST_SSL_CERT_FILE:+SSL_CERT_FILE=$VELLAZA_TEST_SSL_CERT_FILE} \
+  dotnet test tests/CysaTia.Tests --no-build -nologo

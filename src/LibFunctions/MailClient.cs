@@ -290,8 +290,9 @@ namespace LibFunctions
             string sTraceLine = (sNOP == "PASS" || sNOP == "LOGIN") ? sNOP + " ***\r\n" : sCommandLine;
             Tracer.Info("<< " + sTraceLine);
             this._SslStream.Write(this._Buffer, 0, this._Buffer.Length);
-            // Reads only the first reply line. IMAP callers read the rest themselves until bEOS.
-            if (!ReadResponceLine()) return false;
+            // Reads only the first reply line. IMAP callers read the rest themselves until bEOS. A
+            // tagged NO or BAD (bEOS set) goes on to the error codes below.
+            if (!ReadResponceLine() && !bEOS) return false;
 
             switch (this._MODE)
             {
@@ -701,7 +702,9 @@ namespace LibFunctions
                             }
                             if (!bHeader)
                             {
-                                mailContent.AppendLine(sLastLine);
+                                // The FETCH reply closes with ')' right after the literal, often on
+                                // its last base64 line; it is not part of the data.
+                                mailContent.AppendLine(sLastLine.TrimEnd(')'));
                             }
                             sLastLine = sLastLine.TrimEnd('\r');
                             sLastLine = sLastLine.TrimEnd('\n');

@@ -22,6 +22,7 @@ namespace CysaTia.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
             Environment.SetEnvironmentVariable("HOME", Root);
             Directory.CreateDirectory(Path.Combine(Root, "Documents"));
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(Root, true);
         }
 
         /// <summary>Folder of MainDB.dat and the page files (the mapper's AppPath "...\Vellaza").</summary>
@@ -31,7 +32,7 @@ namespace CysaTia.Tests
         /// A new DatabaseManager over a new, empty archive that is open with Password. The program
         /// makes the archive in DatabaseMapper.CreateDB, which also reads App.databaseManager (WPF);
         /// here the mapper's own libCreateDB declaration is called with the arguments CreateDB passes,
-        /// and the device configuration is then written as CreateDB writes it.
+        /// and the setup's default device configuration is then written as CreateDB writes it.
         /// </summary>
         public static DatabaseManager Create()
         {
@@ -40,7 +41,7 @@ namespace CysaTia.Tests
             string appPath = Field(mapper, "AppPath");
             Assert.True(Lib<bool>("libCreateDB", appPath, appPath, Utf8(Field(mapper, "Device")), Utf8(mapper.getUserAccount()),
                 Utf8(Password), dm.deviceConfig.PasswordStore, Field(mapper, "PublicPath")));
-            Assert.True(dm.ReadDeviceConfig(false));
+            Assert.True(dm.ReadDeviceConfig(true));
             Assert.True(mapper.WriteDeviceConfig(ref dm.deviceConfig));
             return dm;
         }
