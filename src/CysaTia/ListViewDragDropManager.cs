@@ -1,6 +1,6 @@
 // Written from its caller (the type was missing): lets the user reorder the items of a ListView
 // whose ItemsSource is an ObservableCollection<T> by dragging one item onto another place. After
-// the move it raises ProcessDrop with the item's new index.
+// the move it raises ProcessDrop with the item's old and new index.
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
@@ -13,12 +13,18 @@ namespace CysaTia
     public class ProcessDropEventArgs : EventArgs
     {
         /// <summary>
+        /// 0-basierter Index, von dem das Element verschoben wurde
+        /// </summary>
+        public int OldIndex { get; }
+
+        /// <summary>
         /// 0-basierter Index, an den das Element verschoben wurde
         /// </summary>
         public int NewIndex { get; }
 
-        public ProcessDropEventArgs(int newIndex)
+        public ProcessDropEventArgs(int oldIndex, int newIndex)
         {
+            OldIndex = oldIndex;
             NewIndex = newIndex;
         }
     }
@@ -123,7 +129,7 @@ namespace CysaTia
 
             items.Move(oldIndex, newIndex);
 
-            ProcessDrop?.Invoke(this, new ProcessDropEventArgs(newIndex));
+            ProcessDrop?.Invoke(this, new ProcessDropEventArgs(oldIndex, newIndex));
         }
     }
 }

@@ -66,6 +66,7 @@ namespace CysaTia
             // becomes the current page.
             dragMgr.ProcessDrop += async (s, e) =>
             {
+                App.imageManager.MovePage((uint)e.OldIndex + 1, (uint)e.NewIndex + 1);
                 await EnableWrapAnimation(true, false);
                 App.DocViewer.SetPageNumber((uint)e.NewIndex + 1);
                 App.DocViewer.SetCurrentPageIndex((uint)e.NewIndex + 1);
