@@ -326,9 +326,9 @@ namespace CysaTia
             ShowSeiten();
         }
 
-        private void DeleteSelectedPages_Click(object sender, RoutedEventArgs e)
+        private async void DeleteSelectedPages_Click(object sender, RoutedEventArgs e)
         {
-            App.MainWindow.DoVellazaFunction(MainWindow.VellazaFunction.DeleteSelectedPages);
+            await App.MainWindow.DoVellazaFunction(MainWindow.VellazaFunction.DeleteSelectedPages);
         }
 
         private void ClearPageSelection_Click(object sender, RoutedEventArgs e)

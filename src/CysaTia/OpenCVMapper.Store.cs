@@ -359,12 +359,12 @@ namespace CysaTia
                     return 0;
                 }
                 string sName = Path.GetFileName(sFilename);
-                Directory.CreateDirectory(DataDir("dokumentes"));
-                File.WriteAllBytes(DocFile("dokumentes", sName), data);
                 if (!uint.TryParse(sName.TrimStart('Q').Split('_', '.')[0], System.Globalization.NumberStyles.HexNumber, null, out uint AccessKey))
                 {
                     return 0;
                 }
+                Directory.CreateDirectory(DataDir("dokumentes"));
+                File.WriteAllBytes(DocFile("dokumentes", sName), data);
                 byte[] stamp = StampOfDocData(data);
                 if (stamp != null)
                 {

@@ -143,15 +143,7 @@ namespace LibFunctions
             Boolean rc = true;
             if (bInstall)
             {
-                //Ordner nur erstellen, wenn sie noch nicht existieren
-                if (!await checkFolders())
-                {
-                    rc = await createFolders();
-                    if (rc) //Lockfiles erzeugen (für 1. Client)
-                        rc = await GenerateFileIds(true);
-                }
-                if (rc) //DB-Zustand prüfen, ggf hochladen
-                    rc = await Startup();
+                rc = await InitStorage(User, ClientEmail, User, Password);
             }
             else
             {

@@ -107,6 +107,7 @@ namespace CysaTia.Tests
             Assert.Equal(new[] { "Auszug Mai" }, Titles(dm, None, None, 0, None, None, 0, NoAmount, NoAmount, null, "", "", "überweisung"));
             Assert.Equal(new[] { "Auszug Mai" }, Titles(dm, None, None, 0, None, None, 0, NoAmount, NoAmount, null, "", "", "Sparkasse Kontoauszug"));
             Assert.Empty(Titles(dm, None, None, 0, None, None, 0, NoAmount, NoAmount, null, "", "", "Sparkasse Girokonto"));
+            File.Delete(Path.Combine(pages, "OCRPage_1.txt"));
         }
     }
 }
