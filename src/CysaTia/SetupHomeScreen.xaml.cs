@@ -12,9 +12,9 @@ namespace CysaTia
     public static class SetupHelper
     {
       /// <summary>
-      /// The roaming AppData folder plus \Vellaza.
+      /// The roaming AppData folder plus \Vellaza, or the folder chosen in SetupHomeScreen.Speicherort_Click.
       /// </summary>
-      private static string installPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\Vellaza";
+      internal static string installPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\Vellaza";
 
       /// <summary>
       /// Points the database manager at the install folder and creates or resets the database with
@@ -251,7 +251,7 @@ namespace CysaTia
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // Cancelling the dialog keeps the previous path.
-                installPath = dialog.SelectedPath;
+                SetupHelper.installPath = dialog.SelectedPath;
             }
         }
     }
