@@ -554,6 +554,12 @@ namespace CysaTia
             {
                 StartWorkerMail(mailConfigData);
             }
+            // A configured cloud syncs from the start. The null check keeps the worker that a cloud
+            // install in setup already started.
+            if (workerCloud == null && databaseManager.AktCloudProvider.Type != LibFunctions.CloudProvider.ProviderTypes.NoCloud)
+            {
+                databaseManager.startWorkerThreadCloud(true);
+            }
             imageManager.Startup();
             // A negative count means pages still being processed were inconsistent and were
             // dropped. The message is shown without awaiting, so startup carries on.
