@@ -267,6 +267,8 @@ namespace CysaTia
             xPanelLeft.DockWidth = new GridLength(0.75, GridUnitType.Star);
             xPanelMiddle.DockWidth = new GridLength(1.4, GridUnitType.Star);
             xPanelRight.DockWidth = new GridLength(0.85, GridUnitType.Star);
+            // The layout saved on close replaces these defaults; the first start keeps them as the default layout.
+            DockPlacement.LoadSettings(dockMain);
         }
 
         private async void MainWindow_Closing(object? sender, CancelEventArgs e)
