@@ -1032,40 +1032,42 @@ namespace CysaTia
                         }
                     }
 
-                    // The database did open, only the full-text index is empty. This returns true
-                    // so the caller can rebuild the index.
+                    // The database did open, only the full-text index is empty. bVolltextNoData tells
+                    // the caller to rebuild the index; the licence check below still runs.
                     if (lastError == 16)
                     {
                         bVolltextNoData = true;
                         Error = "Volltext Datenbank muss neu aufgebaut werden";
-                        return true;
                     }
-                    // From here on every failure closes the app. Checks above this line must stay
-                    // above it.
-                    bCloseApp = true;
+                    else
+                    {
+                        // From here on every failure closes the app. Checks above this line must stay
+                        // above it.
+                        bCloseApp = true;
 
-                    if (lastError == 21)
-                    {
-                        openDBError = LibFunctions.DatabaseManager.OpenDBError.VersionTooOld;
-                        Error = "Die aktuelle Version ist veraltet und wird nicht mehr unterstützt. Bitte laden Sie das neueste Update.";
+                        if (lastError == 21)
+                        {
+                            openDBError = LibFunctions.DatabaseManager.OpenDBError.VersionTooOld;
+                            Error = "Die aktuelle Version ist veraltet und wird nicht mehr unterstützt. Bitte laden Sie das neueste Update.";
+                            return false;
+                        }
+                        // With a stored password, a remaining failure is treated as a lost key store
+                        // so the user can type the password in.
+                        if (deviceConfig.PasswordStore == 1)
+                        {
+                            openDBError = LibFunctions.DatabaseManager.OpenDBError.KeystoreLost;
+                            Error = "Passwort konnte nicht ermittelt werden. Bitte geben Sie es manuell ein.";
+                            return false;
+                        }
+                        if (deviceConfig.bAppDataSD && ExtStoragePath.Length == 0)
+                        {
+                            Error = "SD Karte nicht verfügbar. Bitte setzen Sie die SD Karte wieder ein.\n\nDie App wird jetzt beendet.";
+                            return false;
+                        }
+                        //Sonst ist die DB kaputt.
+                        Error = "Die Datenbank kann nicht geöffnet werden.\n\nDie App wird jetzt beendet.";
                         return false;
                     }
-                    // With a stored password, a remaining failure is treated as a lost key store
-                    // so the user can type the password in.
-                    if (deviceConfig.PasswordStore == 1)
-                    {
-                        openDBError = LibFunctions.DatabaseManager.OpenDBError.KeystoreLost;
-                        Error = "Passwort konnte nicht ermittelt werden. Bitte geben Sie es manuell ein.";
-                        return false;
-                    }
-                    if (deviceConfig.bAppDataSD && ExtStoragePath.Length == 0)
-                    {
-                        Error = "SD Karte nicht verfügbar. Bitte setzen Sie die SD Karte wieder ein.\n\nDie App wird jetzt beendet.";
-                        return false;
-                    }
-                    //Sonst ist die DB kaputt.
-                    Error = "Die Datenbank kann nicht geöffnet werden.\n\nDie App wird jetzt beendet.";
-                    return false;
                 }
 
                 UInt32 Status = 0;

@@ -140,6 +140,32 @@ namespace CysaTia.Tests
         }
 
         /// <summary>
+        /// An archive whose full-text index file was deleted (error 16) is refused without a licence
+        /// and opens with one: the open marks the index for rebuilding and then checks the licence as
+        /// any other. (Without a licence Lizenz.CheckRefreshLizenz decides; it reaches App (WPF), which
+        /// cannot load here, and OpenDB refuses through its exception handler.)
+        /// </summary>
+        [Fact]
+        public void ArchiveWithoutFullTextIndexStillNeedsALicence()
+        {
+            var dm = Archive.Create();
+            Assert.NotEqual(0u, dm.databaseMapper.AddRow(0, new DateTime(2024, 3, 5), 0, DatabaseManager.BETRAG_EMPTY, 0, "Vertrag", "", 1, 0));
+            File.Delete(Path.Combine(Archive.DataDir, "database", "FulltextDB.dat"));
+
+            string error = "";
+            bool close = false, noFullText = false;
+            var openError = DatabaseManager.OpenDBError.NoError;
+            Assert.False(dm.databaseMapper.OpenDB(dm.deviceConfig, ref error, Archive.Password, false, ref close, ref noFullText, ref openError));
+            Assert.Equal((true, true), (close, noFullText));
+
+            Assert.True(dm.RegisterLizenz(4711, 1234, 5, DateTime.Now.AddDays(30), 0));
+            File.Delete(Path.Combine(Archive.DataDir, "database", "FulltextDB.dat"));
+            noFullText = false;
+            Assert.True(dm.databaseMapper.OpenDB(dm.deviceConfig, ref error, Archive.Password, false, ref close, ref noFullText, ref openError));
+            Assert.Equal(("Volltext Datenbank muss neu aufgebaut werden", false, true), (error, close, noFullText));
+        }
+
+        /// <summary>
         /// Nothing grants a licence: a new archive has none, the desktop option cannot be set and no
         /// token is issued. A licence reads back only as this test registered it, and not past its expiry.
         /// </summary>
