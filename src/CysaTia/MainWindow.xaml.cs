@@ -2268,7 +2268,7 @@ namespace CysaTia
                         // are skipped.
                         var rows = args.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                         AppCenterManager.TrackEvent("SearchAutoFillCount", rows.Length);
-                        SearchBar?.FillData(rows);
+                        SearchBar?.FillData(rows, true);
                         return;
                     }
                 }

@@ -33,7 +33,9 @@ namespace Vellaza
 			string sLine = "";
 			try
 			{
-				sLine = File.ReadAllText(sFileName, System.Text.Encoding.Default);
+				// An Excel CSV is in the Windows ANSI code page (1252); a UTF-8 file with its mark reads as UTF-8.
+				System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+				sLine = File.ReadAllText(sFileName, System.Text.Encoding.GetEncoding(1252));
 			}
 			catch (Exception ex)
 			{

@@ -45,8 +45,9 @@ namespace Vellaza
             try
             {
                 _FilePath = Path.Combine(Path.GetTempPath(), sFileName + ".CSV");
-                // This overwrites any existing file and writes in the system's ANSI code page.
-                _CSVFile = new StreamWriter(_FilePath, false, Encoding.Default);
+                // This overwrites any existing file and writes in the Windows ANSI code page (1252), as Excel reads it.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                _CSVFile = new StreamWriter(_FilePath, false, Encoding.GetEncoding(1252));
             }
             catch (Exception ex)
             {

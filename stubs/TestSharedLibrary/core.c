@@ -397,6 +397,7 @@ static void default_config(_DeviceConfig *c)
     c->JPG_Quality = 80;
     c->MaxResultSet = 500;
     c->MaxLetzeDokumente = 50;
+    c->bOCRAktiv = 1;
 }
 
 #define CFG_MAGIC 0x43445A56u /* "VZDC" */

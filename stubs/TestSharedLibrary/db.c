@@ -292,8 +292,8 @@ EXPORT int32_t libCreateDB(const char *Path, const char *sDataPath, const char *
     meta_set("user", g_user);
     meta_set_int("created", now_sec());
     meta_set_int("pwstore", PasswordStoreMode);
-    /* the document types the program expects; id 8 is its default for new documents */
-    static const char *types[] = {"Rechnung", "Quittung", "Vertrag", "Kontoauszug", "Bescheid",
+    /* the document types the program expects; AusgabenPage sums id 5 by default, id 8 is the default for new documents */
+    static const char *types[] = {"Bescheid", "Quittung", "Vertrag", "Kontoauszug", "Rechnung",
                                   "Versicherung", "Brief", "Sonstiges"};
     for (int i = 0; i < 8; i++)
         sql_exec("INSERT INTO doctypes(id,guid,name,mt) VALUES(?1,'DT'||?1,?2,?3)", "itl", i + 1, types[i], mtime_us());
@@ -505,7 +505,7 @@ EXPORT int32_t libGetStatus(_StatusData *s, uint32_t Mode)
     memset(s, 0, sizeof *s);
     db_lock();
     if (!db_require()) { db_unlock(); return 0; }
-    s->m_tLastSync = meta_int("last_sync", 0);
+    s->m_tLastSync = meta_int("last_sync", 86400); /* never synced: 2 Jan 1970, read as 1970 in every time zone */
     s->m_tLastSyncUpdate = meta_int("cloud_tlast", 0);
     s->m_tLastStore = sql_int(0, "SELECT max(ablage) FROM docs WHERE deleted=0", "");
     s->m_nDocs = sql_int(0, "SELECT count(*) FROM docs WHERE deleted=0", "");

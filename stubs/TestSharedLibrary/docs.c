@@ -505,24 +505,38 @@ static void *af_thread(void *arg)
     if (current && g_db) {
         const char *all = "d.bez||' '||d.tags||' '||coalesce((SELECT name1 FROM addr WHERE key=d.partner AND d.partner<>0),'')"
                           "||' '||coalesce((SELECT name FROM doctypes WHERE id=d.doctype),'')";
-        if (j->flags == 0) { /* search: the rows are read with libFetchNext */
+        if (j->flags == 0) { /* search: the rows are read with libFetchNext; a suggestion's prefix names its field */
+            static const char *pre[4][2] = {
+                {"Bezeichnung:", " AND instr(lower(d.bez),lower(?))>0"},
+                {"Adresse:", " AND d.partner IN (SELECT key FROM addr WHERE deleted=0 AND instr(lower(name1),lower(?))>0)"},
+                {"Schlagwort:", " AND instr(';'||d.tags||';',';'||?||';')>0"},
+                {"Ort:", " AND d.partner IN (SELECT key FROM addr WHERE deleted=0 AND instr(lower(ort),lower(?))>0)"}};
             sbuf w = {0};
             sql_args a = {0};
             sb_add(&w, "");
-            words_where(&w, &a, j->text, all);
+            int k = 0;
+            while (k < 4 && strncmp(j->text, pre[k][0], strlen(pre[k][0])) != 0) k++;
+            if (k < 4) {
+                const char *v = j->text + strlen(pre[k][0]);
+                while (*v == ' ') v++;
+                sb_add(&w, pre[k][1]);
+                sa_text(&a, v);
+            } else
+                words_where(&w, &a, j->text, all);
             run_search(w.s, &a);
             free(w.s);
             sa_free(&a);
-        } else { /* suggestions, one a line */
+        } else { /* suggestions, one a line as AutoComplete.FillData reads them: "0;" and the kind's prefix */
             char w[128] = "";
             const char *p = j->text;
             next_word(&p, w, sizeof w);
             sqlite3_stmt *st = sql_prep(
-                "SELECT s FROM (SELECT bez s, 1 o FROM docs WHERE deleted=0 AND instr(lower(bez),lower(?1))>0"
-                " UNION SELECT name, 2 FROM tags WHERE deleted=0 AND instr(lower(name),lower(?1))>0"
+                "SELECT '0;'||s FROM (SELECT 'Bezeichnung: '||bez s, 1 o FROM docs WHERE deleted=0 AND instr(lower(bez),lower(?1))>0"
+                " UNION SELECT 'Schlagwort: '||name, 2 FROM tags WHERE deleted=0 AND instr(lower(name),lower(?1))>0"
                 " UNION SELECT name, 3 FROM doctypes WHERE deleted=0 AND instr(lower(name),lower(?1))>0"
-                " UNION SELECT name1, 4 FROM addr WHERE deleted=0 AND instr(lower(name1),lower(?1))>0"
-                " UNION SELECT word, 5 FROM ft.words WHERE ?2 AND word GLOB ?3||'*')"
+                " UNION SELECT 'Adresse: '||name1, 4 FROM addr WHERE deleted=0 AND instr(lower(name1),lower(?1))>0"
+                " UNION SELECT 'Ort: '||ort, 5 FROM addr WHERE deleted=0 AND instr(lower(ort),lower(?1))>0"
+                " UNION SELECT word, 6 FROM ft.words WHERE ?2 AND word GLOB ?3||'*')"
                 " WHERE s<>'' GROUP BY s ORDER BY min(o), s LIMIT 20", "tit", j->text, w[0] != 0, w);
             while (st && sqlite3_step(st) == SQLITE_ROW) {
                 char *s = dupstr(col(st, 0));

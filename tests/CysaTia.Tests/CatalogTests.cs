@@ -58,6 +58,7 @@ namespace CysaTia.Tests
         public void DocumentTypeIsAddedRenamedAndDeletedOnlyWhenNoDocumentUsesIt()
         {
             var dm = Archive.Create();
+            Assert.Equal(("Rechnung", "Sonstiges"), (DocTypes(dm)[5].Name, DocTypes(dm)[8].Name)); // AusgabenPage's default, DocType.DefaultID
             int before = DocTypes(dm).Count;
             int kfz = dm.AddDokuType("KFZ-Unterlagen");
             int arzt = dm.AddDokuType("Arztbrief");

@@ -88,6 +88,44 @@ namespace CysaTia.Tests
         }
 
         /// <summary>
+        /// Quick search (MainWindow.SearchBar_TextChanged, SearchBar_ItemSelected): the suggestions arrive as
+        /// "N;text" lines with the prefix of their kind, as AutoComplete.FillData reads them; a chosen suggestion
+        /// (flags 0) searches the field its prefix names. The library's answer is taken where
+        /// DatabaseMapper.SearchAutoFillReady takes it (it hands it on to App, WPF).
+        /// </summary>
+        [Fact]
+        public void QuickSearchSuggestsByKindAndFindsTheChosenSuggestion()
+        {
+            var dm = Archive.Create();
+            var ready = new System.Collections.Concurrent.BlockingCollection<string>();
+            Action<IntPtr> onReady = p => ready.Add(Archive.Lib<string>("StringFromNativeUtf8", p));
+            string Answer() => ready.Take(new CancellationTokenSource(10000).Token);
+            var mapperType = dm.databaseMapper.GetType();
+            var callback = Delegate.CreateDelegate(mapperType.GetNestedType("CallbackSearchAutoFillReady", System.Reflection.BindingFlags.NonPublic), onReady.Target, onReady.Method);
+            mapperType.GetMethod("libSetCallbackSearchAutoFillReady", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { callback });
+            uint partner = dm.AdressAddRow(0, "Bergmann GmbH", "", "", "DE", "69117", "Heidelberg", "", "", "", "", "", "");
+            dm.AddTag("Bergtour");
+            dm.AddDokuType("Bergsport");
+            dm.databaseMapper.AddRow(partner, new DateTime(2024, 6, 1), 5, 80, 0, "Rechnung Bergmann", "Bergtour", 1, 0);
+            dm.databaseMapper.AddRow(0, new DateTime(2024, 6, 2), 8, 0, 0, "Heidelberg Ausflug", "", 1, 0);
+
+            Assert.True(dm.SearchAutofill("berg", 1));
+            Assert.Equal(new[] { "0;Bezeichnung: Heidelberg Ausflug", "0;Bezeichnung: Rechnung Bergmann", "0;Schlagwort: Bergtour", "0;Bergsport",
+                "0;Adresse: Bergmann GmbH", "0;Ort: Heidelberg", "0;bergmann", "0;bergtour" }, Answer().Split('\n', StringSplitOptions.RemoveEmptyEntries));
+            string Chosen(string suggestion)
+            {
+                Assert.True(dm.SearchAutofill(suggestion, 0));
+                Answer();
+                return Hits(dm, 1).Single().Bezeichnung;
+            }
+            Assert.Equal("Rechnung Bergmann", Chosen("Ort: Heidelberg"));
+            Assert.Equal("Rechnung Bergmann", Chosen("Adresse: Bergmann GmbH"));
+            Assert.Equal("Rechnung Bergmann", Chosen("Schlagwort: Bergtour"));
+            Assert.Equal("Heidelberg Ausflug", Chosen("Bezeichnung: Heidelberg Ausflug"));
+            GC.KeepAlive(callback);
+        }
+
+        /// <summary>
         /// The OCR words of the current document's pages (aktDokuPages/OCRPage_n.txt, one word a line
         /// "Left\tTop\tRight\tBottom\tText", as OpenCVMapper.FulltextWriteOCRFile writes them) go into
         /// the full-text index and are found by the search page's full-text field, all words required.

@@ -8,7 +8,7 @@ namespace CysaTia.Tests
     /// <summary>Export of the hit list, the Fileee import and the page bookkeeping of TextManager.</summary>
     public class FileJobTests
     {
-        /// <summary>Without Excel the list goes to %TEMP%\name.CSV: every value quoted and closed by ';', rows by CR LF.</summary>
+        /// <summary>Without Excel the list goes to %TEMP%\name.CSV in code page 1252: every value quoted and closed by ';', rows by CR LF.</summary>
         [Fact]
         public void ListExporterWritesTheHitListAsCsv()
         {
@@ -24,7 +24,8 @@ namespace CysaTia.Tests
             exporter.Close();
 
             string file = Path.Combine(Path.GetTempPath(), name + ".CSV");
-            Assert.Equal("\"Datum\";\"Bezeichnung\";\r\n\"05.03.2024\";\"Rechnung Müller\";\r\n", File.ReadAllText(file));
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            Assert.Equal("\"Datum\";\"Bezeichnung\";\r\n\"05.03.2024\";\"Rechnung Müller\";\r\n", File.ReadAllText(file, System.Text.Encoding.GetEncoding(1252)));
             File.Delete(file);
         }
 

@@ -76,11 +76,15 @@ namespace CysaTia.Tests
             Assert.True(dm.GetNotification(b, ref title, ref message, ref t));
         }
 
-        /// <summary>The device configuration is kept in the data folder; its MaxResultSet caps every hit list.</summary>
+        /// <summary>
+        /// The device configuration (OCR on in a new one) is kept in the data folder; its MaxResultSet caps every hit
+        /// list. The status counts the documents; without a sync its last sync lies in 1970.
+        /// </summary>
         [Fact]
         public void DeviceConfigurationIsKeptAndCapsTheHitList()
         {
             var dm = Archive.Create();
+            Assert.True(dm.deviceConfig.bOCRAktiv);
             dm.deviceConfig.MaxResultSet = 2;
             dm.deviceConfig.SyncTimeIntervall = 90;
             dm.deviceConfig.bUploadNurBeiWLAN = true;
@@ -94,7 +98,8 @@ namespace CysaTia.Tests
                 dm.databaseMapper.AddRow(0, DateTime.Today, 1, i, 0, "Beleg " + i, "", 1, 0);
             Assert.Equal(2, dm.Search(DateTime.MinValue, DateTime.MinValue, 0, DateTime.MinValue, DateTime.MinValue, 0, DatabaseManager.BETRAG_EMPTY, DatabaseManager.BETRAG_EMPTY));
             dm.CloseSearch();
-            Assert.Equal(3u, dm.GetStatusData(2).m_nDocs);
+            StatusData status = dm.GetStatusData(2);
+            Assert.Equal((3u, 1970), (status.m_nDocs, status.m_tLastSync.Year)); // 1970: not synced yet (StatusPage, SettingsPage)
         }
 
         [Fact]
