@@ -273,6 +273,7 @@ namespace CysaTia
             }
             else
             {
+                RemoveTestRectAdorner();
                 App.imageManager.GoToPage(nPage);
                 LoadEditImage(false);
             }
@@ -397,7 +398,10 @@ namespace CysaTia
             textPage.Visibility = bText ? Visibility.Visible : Visibility.Collapsed;
             pdfViewer.Visibility = !bText && IsPDFMode ? Visibility.Visible : Visibility.Collapsed;
             imgScroll.Visibility = !bText && !IsPDFMode ? Visibility.Visible : Visibility.Collapsed;
-            AddPageScanButton.Visibility = (_Mode == enMode.enScanDoc || _Mode == enMode.enEditDoc || _Mode == enMode.enEditStoredPDF || _Mode == enMode.enEditScannedReadOnlyDoc) ? Visibility.Visible : Visibility.Collapsed;
+            bool bEditMode = _Mode == enMode.enScanDoc || _Mode == enMode.enEditDoc || _Mode == enMode.enEditStoredPDF || _Mode == enMode.enEditScannedReadOnlyDoc;
+            foreach (UIElement element in new UIElement[] { AddPageScanButton, ColorModeMenu, CutAutoButton, CutButton, LoadOrgButton })
+                element.Visibility = bEditMode ? Visibility.Visible : Visibility.Collapsed;
+            RotateButton.Visibility = bEditMode || IsPDFMode ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>
@@ -470,6 +474,20 @@ namespace CysaTia
             if (testRectAdorner != null)
                 AdornerLayer.GetAdornerLayer(imgViewEdit)?.Remove(testRectAdorner);
             testRectAdorner = null;
+            CutButton.IsChecked = false;
+        }
+
+        /// <summary>
+        /// After a page edit the page and its thumbnail are shown anew; a failed edit is reported.
+        /// </summary>
+        private void ShowEditedPage(bool rc)
+        {
+            RemoveTestRectAdorner();
+            if (!rc)
+                App.MainWindow.showSnackbar("Die Seite konnte nicht bearbeitet werden.", "OK");
+            else
+                App.ListViewer?.stampListPages?.ReloadPage(currentPageIndex);
+            LoadEditImage(false);
         }
 
         private void PreviousPage_Click(object sender, RoutedEventArgs e)
@@ -499,6 +517,92 @@ namespace CysaTia
         private async void AddPageScan_Click(object sender, RoutedEventArgs e)
         {
             await App.MainWindow.DoVellazaFunction(MainWindow.VellazaFunction.AddPageScan);
+        }
+
+        /// <summary>
+        /// Turns the page a quarter to the right; in the PDF viewer all pages are turned on screen.
+        /// </summary>
+        private void Rotate_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsPDFMode)
+                pdfViewer.Rotate();
+            else
+                ShowEditedPage(App.imageManager.Rotate(1));
+        }
+
+        /// <summary>
+        /// Shows the page in the chosen colour mode (Tag: 0 colour automatic, 1 grey, 2 black and
+        /// white, 3 colour) with its contrast and brightness, until it is taken or dropped.
+        /// </summary>
+        private void ColorMode_Click(object sender, RoutedEventArgs e)
+        {
+            ColorMode colorMode = null;
+            if (!App.imageManager.GetColorModeAktPage(ref colorMode))
+                return;
+            colorMode.m_ColorMode = short.Parse((string)((MenuItem)sender).Tag);
+            App.imageManager.LoadAktPageColorMode(colorMode);
+            LoadEditImage(false);
+        }
+
+        /// <summary>
+        /// Writes the page in the colour mode of the preview.
+        /// </summary>
+        private void ConvertColor_Click(object sender, RoutedEventArgs e)
+        {
+            ColorMode colorMode = null;
+            ShowEditedPage(App.imageManager.GetColorModeAktPage(ref colorMode) && App.imageManager.ConvertAktImage(colorMode.m_ColorMode));
+        }
+
+        private void CancelColor_Click(object sender, RoutedEventArgs e)
+        {
+            App.imageManager.CancelColorEdit();
+            LoadEditImage(false);
+        }
+
+        /// <summary>
+        /// The outline found on the page (CalcCliping) is given to the optimiser as the only
+        /// preview outline (StatusAufnahme), so that CutAuto cuts the page to it.
+        /// </summary>
+        private void CutAuto_Click(object sender, RoutedEventArgs e)
+        {
+            App.imageManager.clearRaute();
+            App.imageManager.CalcCliping();
+            App.imageManager.StatusAufnahme();
+            ShowEditedPage(App.imageManager.CutAuto(false, false));
+        }
+
+        /// <summary>
+        /// First click: shows the corners of raute (the outline found on the page, mapped onto the
+        /// shown image by RautePointStill) to be moved with the mouse. Second click: cuts the page
+        /// to the moved corners, mapped back to page pixels by PointToManualCut.
+        /// </summary>
+        private void Cut_Click(object sender, RoutedEventArgs e)
+        {
+            Size size = GetCurrentImageSize();
+            App.imageManager.aufnahmeAktPara.SetAktWindowSize((int)size.Width, (int)size.Height);
+            if (testRectAdorner == null)
+            {
+                App.imageManager.CalcCliping();
+                CutRaute shown = new CutRaute();
+                for (int i = 0; i < 4; i++)
+                    shown.ap[i] = App.imageManager.RautePointStill(i);
+                InitTestRectAdorner(shown);
+                CutButton.IsChecked = testRectAdorner != null;
+                return;
+            }
+            Point[] points = GetTestRectAdornerPoints();
+            CutRaute raute = App.imageManager.raute;
+            for (int i = 0; i < 4; i++)
+                raute.ap[i] = App.imageManager.PointToManualCut(new System.Drawing.Point((int)points[i].X, (int)points[i].Y));
+            ShowEditedPage(App.imageManager.Cut(raute.ap[0], raute.ap[1], raute.ap[2], raute.ap[3]));
+        }
+
+        /// <summary>
+        /// Takes back every edit of the page (cut, rotation, colour).
+        /// </summary>
+        private void LoadOrg_Click(object sender, RoutedEventArgs e)
+        {
+            ShowEditedPage(App.imageManager.LoadOrg());
         }
 
         /// <summary>
