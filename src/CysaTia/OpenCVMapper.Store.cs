@@ -256,6 +256,12 @@ namespace CysaTia
                         {
                             Tracer.Error("OpenCVMapper BuildDokumentAndStore VolltextAddAktDocument failed AccessKey:" + AccessKey);
                         }
+                        // The inbox entry goes once its document is stored; AddRowFromQueue holds the
+                        // DB lock, so the mapper is called directly.
+                        if (bUpdate == ImageManager.DocUpdateMode.AblageQueueDoc && !Db.databaseMapper.inQueueRemove(AccessKeyQueue))
+                        {
+                            Tracer.Error("OpenCVMapper BuildDokumentAndStore inQueueRemove failed AccessKeyQueue:" + AccessKeyQueue);
+                        }
                     }
                 }
                 if (!bToQueue && Db.deviceConfig.PDFFormatStorePublic != 0)
