@@ -1913,6 +1913,8 @@ namespace CysaTia
                     if (pages > 0 && !WantsToEditPDF && App.DocViewer.GetMode() != DocViewer.enMode.enEditScannedReadOnlyDoc && App.DocViewer.GetMode() != DocViewer.enMode.enEditStoredPDF)
                     {
                         App.imageManager!.LoadDocFile(filesToImport.Files[0], ImageManager.DocFormat.PDF, pages);
+                        // The converter asked for the page stamps before the PDF was loaded.
+                        App.ListViewer.RefreshScanstapel();
                     }
                     Mouse.OverrideCursor = null;
                     if (App.IsWin10)
@@ -1957,6 +1959,12 @@ namespace CysaTia
                         App.imageManager.LoadOrgFileAsync(fileName);
                     }
                 });
+                // Viewer and page stack were shown before the pages were loaded; once the load
+                // jobs are done the first page and the pages are shown.
+                await App.imageManager.BackgroundSchedulerWaitToFinishedJob(30000);
+                App.imageManager.GoToPage(1);
+                App.DocViewer!.LoadEditImage(false);
+                App.ListViewer.RefreshScanstapel();
                 await App.Indexinfos.WaitForOCR();
             }
             Mouse.OverrideCursor = null;
