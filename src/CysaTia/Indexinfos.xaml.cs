@@ -504,6 +504,8 @@ namespace CysaTia
 
             Mouse.OverrideCursor = Cursors.Wait;
             IndexGrid.IsEnabled = false;
+            // The words of a page still being read are written before the document is built.
+            await WaitForOCR();
             uint accessKey = 0;
             // Off the UI thread: storing can wait on a message box (BuildDokumentAndStore).
             bool rc = await Task.Run(() =>
