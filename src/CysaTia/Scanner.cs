@@ -270,6 +270,7 @@ namespace CysaTia
                 {
                     // A positive rc marks an open failure already shown to the user by Open, so
                     // the check after the task shows no second error.
+                    await App.MainWindow.HideProgressdialog(0);
                     rc = 1;
                     return;
                 }
