@@ -28,6 +28,8 @@ namespace LibFunctions
         private string sUrl = "";
         private string sPassword = "";
         private Boolean bIgnoreCertificate = false;
+        // ETag of the lock file as last read or written by this client (as OneDrive's sLockCTag).
+        private string sLockCTag = "";
 
         /// <summary>
         /// Eine Antwort aus einem PROPFIND (multistatus).
@@ -120,8 +122,12 @@ namespace LibFunctions
             string sNewUrl = string.IsNullOrWhiteSpace(sUserUrl) ? sBaseUrl() : sUserUrl.Trim();
             sNewUrl = sNewUrl.TrimEnd('/');
             Uri uri;
+            // The progress window (shown by WebDavLoginPage before this call) is hidden on every way out.
             if (!Uri.TryCreate(sNewUrl, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
+            {
+                if (pd != null) await pd.Hide();
                 return SetLastError(enError.UngueltigeDaten, $"Die Adresse {sNewUrl} ist ungültig", "InstallLogin");
+            }
 
             sUrl = sNewUrl;
             userName = User;
@@ -137,7 +143,10 @@ namespace LibFunctions
             }
             // Address and credentials are checked before anything is stored.
             if (!await CheckCloudConnect())
+            {
+                if (pd != null) await pd.Hide();
                 return false;
+            }
             writeConfig();
 
             Boolean rc = true;
@@ -150,6 +159,7 @@ namespace LibFunctions
                 await checkFolders();
                 Tracer.Info($"InstallLogin neue Zugangsdaten erfolgreich gespeichert. {sProvider}");
             }
+            if (pd != null) await pd.Hide();
             return rc;
         }
 
@@ -406,15 +416,29 @@ namespace LibFunctions
         }
 
         /// <summary>
-        /// Schreibt die Lockdatei nur, wenn sie seit dem Lesen (sRevisionRead = ETag) unverändert
-        /// ist; sonst VersionError.
+        /// Merkt sich den ETag der gelesenen Lockdatei für das nächste WriteLockFile.
+        /// </summary>
+        public override async Task<byte[]> ReadLockFile(Boolean bAutoUnlock)
+        {
+            byte[] data = await downloadFile(KnownFiles.LockFile, Folders.Documents);
+            sLockCTag = AktFileInfo.FileRevision;
+            return data;
+        }
+
+        /// <summary>
+        /// Schreibt die Lockdatei nur, wenn sie seit dem letzten Lesen oder eigenen Schreiben
+        /// (sLockCTag) unverändert ist; sonst VersionError. sRevisionRead ist beim Freigeben
+        /// (DeleteLockFile) die Revision vor dem eigenen Schreiben und wird deshalb nicht benutzt.
         /// </summary>
         public override async Task<CloudLockReturn> WriteLockFile(string sData, string sRevisionRead, Boolean bCreate = false)
         {
             // A weak ETag never matches If-Match, so only a strong one is sent.
-            string sIfMatch = (sRevisionRead != null && !sRevisionRead.StartsWith("W/")) ? sRevisionRead : "";
+            string sIfMatch = !sLockCTag.StartsWith("W/") ? sLockCTag : "";
             if (await PutFile(Encoding.UTF8.GetBytes(sData), KnownFiles.LockFile, Folders.Documents, "", sIfMatch))
+            {
+                sLockCTag = AktFileInfo.FileRevision;
                 return CloudLockReturn.NoError;
+            }
             if (LastErrorId == enError.ETagWrong)
                 return CloudLockReturn.VersionError;
             return CloudLockReturn.TechnicalError;

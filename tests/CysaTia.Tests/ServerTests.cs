@@ -117,7 +117,11 @@ namespace CysaTia.Tests
             Assert.Empty(Directory.GetFiles(config));
         }
 
-        /// <summary>The cloud lock file is replaced only while it still has the revision (ETag) read before.</summary>
+        /// <summary>
+        /// The cloud lock file, read and written as CloudLock does: it is replaced only while it still
+        /// has the revision (ETag) the device read, and the device that wrote it can release it,
+        /// although the release (DeleteLockFile) passes the revision read before its own write.
+        /// </summary>
         [Fact]
         public async Task WebDavLockFileIsWrittenOnlyOverTheRevisionRead()
         {
@@ -126,17 +130,23 @@ namespace CysaTia.Tests
             dav.readConfig(config, true);
             Assert.True(await dav.InstallLogin(Env("VELLAZA_TEST_WEBDAV_USER"), Env("VELLAZA_TEST_WEBDAV_PASSWORD"), Env("VELLAZA_TEST_WEBDAV"), false, null, false));
             Assert.True(await dav.createFolders());
+            eAREST other = eAREST.Create(CloudProvider.ProviderTypes.UnknownWebDAV);
+            Assert.True(other.readConfig(config));
 
             Assert.Equal(eAREST.CloudLockReturn.NoError, await dav.WriteLockFile("1;Gerät A", "", true));
             // Apache gives a weak ETag during the second after a change, and WriteLockFile sends
             // no condition with a weak one; the revision is read once it is strong.
             await Task.Delay(1100);
-            Assert.True(await dav.fileInfo(eAREST.KnownFiles.LockFile));
+            Assert.NotNull(await other.ReadLockFile(false));
+            Assert.NotNull(await dav.ReadLockFile(false));
             string revision = dav.AktFileInfo.FileRevision;
             Assert.StartsWith("\"", revision);
             Assert.Equal(eAREST.CloudLockReturn.NoError, await dav.WriteLockFile("2;Gerät A", revision));
-            Assert.Equal(eAREST.CloudLockReturn.VersionError, await dav.WriteLockFile("3;Gerät B", revision));
-            Assert.Equal(eAREST.enError.ETagWrong, dav.LastErrorId);
+            Assert.Equal(eAREST.CloudLockReturn.VersionError, await other.WriteLockFile("3;Gerät B", revision));
+            Assert.Equal(eAREST.enError.ETagWrong, other.LastErrorId);
+            // The release as DeleteLockFile writes it, with the revision CloudLock read before its own write.
+            await dav.WriteLockFile("1;Gerät A", revision);
+            Assert.Equal("1;Gerät A", Encoding.UTF8.GetString(await dav.downloadFile(eAREST.KnownFiles.LockFile)));
         }
     }
 }
