@@ -517,8 +517,17 @@ namespace LibFunctions
         /// <returns></returns>
         public bool Logout()
         {
-            if (!this.WriteCommand("LOGOUT"))
-                return false;
+            try
+            {
+                if (!this.WriteCommand("LOGOUT"))
+                    return false;
+            }
+            catch (Exception ex)
+            {
+                // A dead connection (never connected, already logged out or broken) counts as a
+                // failed LOGOUT.
+                return SetLastError(ErrorCode.UNKNOWN_ERROR, "Error: {0}", ex.Message);
+            }
 
             // Closing the reader also closes the SslStream beneath it. If LOGOUT fails, both stay
             // open.

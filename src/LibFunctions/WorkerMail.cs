@@ -48,18 +48,17 @@ namespace LibFunctions
             while(_shouldState != WorkerBase.ThreadShouldState.shouldStop)
             {
                 bool ok = true ;//verbindung ok ? 
-                if(bConnect) {
-                    ok = mailClient.Connect();
-                }
-                if (ok)
-                {
-                    bConnect = false ;
-                    ok = mailClient.OpenFolder(_MailConfigData.Folder);
-                }
                 int step = 0;
                 try
                 {
-                                     
+                    if(bConnect) {
+                        ok = mailClient.Connect();
+                    }
+                    if (ok)
+                    {
+                        bConnect = false ;
+                        ok = mailClient.OpenFolder(_MailConfigData.Folder);
+                    }
                     // The header fetch runs only while the connection and folder open succeeded; a
                     // failed connect or open skips straight to the wait, and reconnecting is
                     // retried next round only if an exception set bConnect.

@@ -55,6 +55,7 @@ namespace CysaTia.Tests
             Assert.True(mail.DeteteMail(), mail.LastError);
             Assert.False(mail.FetchNext(MailClient.FetchDataType.Header));
             Assert.True(mail.Logout());
+            Assert.False(mail.Logout());
 
             var again = Imap(Env("VELLAZA_TEST_IMAP_PASSWORD"));
             Assert.True(again.Connect() && again.OpenFolder(null), again.LastError);
