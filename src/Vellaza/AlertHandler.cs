@@ -5,6 +5,7 @@ using CysaTia;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Interop;
 using System.Windows.Threading;
 
 namespace Vellaza
@@ -23,8 +24,9 @@ namespace Vellaza
     /// the method returns; awaiting it, .Wait() and .Result all work, also on the UI thread.
     /// Calls from other threads are passed to the UI thread.
     /// bMainWindow = true shows the box on the main window's dialog host; otherwise (and whenever
-    /// that host is busy or the window is not shown) it gets its own PopupWindow, which also works
-    /// above other popups and modal windows. Before the main window exists a MessageBox is used.
+    /// that host is busy, the window is not shown or a modal window such as PopupBrowser has
+    /// disabled it) it gets its own PopupWindow, which also works above other popups and modal
+    /// windows. Before the main window exists a MessageBox is used.
     /// </summary>
     public static class AlertHandler
     {
@@ -138,7 +140,7 @@ namespace Vellaza
                 {
                     popup.result = ShowMessageBox(sTitle, sMessage, sOkButton, sNoButton, bCancelable, sHyperlink, sHyperlinkText);
                 }
-                else if (bMainWindow && App.MainWindow.IsVisible && !App.MainWindow.OuterPopupDialog.IsOpen)
+                else if (bMainWindow && App.MainWindow.IsVisible && !App.MainWindow.OuterPopupDialog.IsOpen && !ComponentDispatcher.IsThreadModal)
                 {
                     // A nested frame keeps the UI running until the popup leaves the dialog host,
                     // when it is closed by its buttons or the host is closed otherwise.
