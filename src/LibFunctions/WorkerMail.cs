@@ -149,12 +149,20 @@ namespace LibFunctions
         /// </summary>
         public void FetchEmailAttachments()
         {
-            MailClient mailClient = new MailClient(MailClient.MODE.IMAP, "outlook.office365.com", 993,
-           "inbox@mailbox.example", "<PASSWORD>");
+            // Server ("host" or "host:port"), mailbox, password, folder and bDelete come from the
+            // stored mail account, as for WorkerMail; without one there is nothing to fetch.
+            if (!App.databaseManager.ReadMailConfigData(out MailConfigData mailConfigData) || string.IsNullOrEmpty(mailConfigData.UrlMailserver))
+            {
+                Tracer.Error("FetchEmailAttachments kein E-Mail Konto gespeichert");
+                return;
+            }
+            string[] aServer = mailConfigData.UrlMailserver.Split(':');
+            MailClient mailClient = new MailClient(MailClient.MODE.IMAP, aServer[0], aServer.Length > 1 && int.TryParse(aServer[1], out int nPort) ? nPort : 993,
+           mailConfigData.Postfach, mailConfigData.Password);
           bool ok = mailClient.Connect();
             if (ok)
             {
-                ok = mailClient.OpenFolder("Ordner unterhalb Eingang");
+                ok = mailClient.OpenFolder(mailConfigData.Folder);
             }
 
             if (ok)
@@ -191,7 +199,10 @@ namespace LibFunctions
 
                         }
                         step=20;
-                        mailClient.DeteteMail();
+                        if (mailConfigData.bDelete)
+                            mailClient.DeteteMail();
+                        else
+                            mailClient.MarkSeen();
                         step=21;
                     }
                 }
