@@ -599,14 +599,17 @@ namespace CysaTia
             return isAdmin;
         }
 
+        /// <summary>
+        /// A running worker (after a new login: the earlier account) is stopped first, so the new
+        /// account is used at once. A background thread, so a blocked IMAP read (also in a worker
+        /// that did not stop in time) does not keep the process running after closing.
+        /// </summary>
         public static void StartWorkerMail(LibFunctions.MailConfigData mailConfigData)
         {
-            if (workerMail == null)
-            {
-                workerMail = new LibFunctions.WorkerMail(mailConfigData);
-                workerThreadMail = new Thread(new ThreadStart(workerMail.DoWork));
-                workerThreadMail.Start();
-            }
+            workerMail?.Stop(20);
+            workerMail = new LibFunctions.WorkerMail(mailConfigData);
+            workerThreadMail = new Thread(new ThreadStart(workerMail.DoWork)) { IsBackground = true };
+            workerThreadMail.Start();
         }
 
         public static void SetNeedsLoadDocs()
