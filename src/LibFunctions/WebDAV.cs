@@ -420,7 +420,7 @@ namespace LibFunctions
         /// </summary>
         public override async Task<byte[]> ReadLockFile(Boolean bAutoUnlock)
         {
-            byte[] data = await downloadFile(KnownFiles.LockFile, Folders.Documents);
+            byte[] data = await base.ReadLockFile(bAutoUnlock);
             sLockCTag = AktFileInfo.FileRevision;
             return data;
         }
