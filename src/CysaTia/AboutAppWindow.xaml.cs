@@ -84,7 +84,8 @@ namespace CysaTia
         }
 
         /// <summary>
-        /// Returns OK when the shell starts the file; native error 2 maps to FileNotFound.
+        /// Returns OK when the shell starts the file; native error 2 maps to FileNotFound, 1155 to
+        /// NoApplication.
         /// </summary>
         public static enStartError ShowFile(string sFile)
         {
@@ -94,11 +95,16 @@ namespace CysaTia
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
-                // Any other Win32 error falls through the catch and still ends with OK.
+                // Any other Win32 error is reported as a general error.
                 if (ex.NativeErrorCode == 2)
                 {
                     return enStartError.FileNotFound;
                 }
+                if (ex.NativeErrorCode == 1155)
+                {
+                    return enStartError.NoApplication;
+                }
+                return enStartError.Error;
             }
             catch (Exception)
             {
@@ -127,10 +133,10 @@ namespace CysaTia
                 // running, so there is no handle to restore.
                 if (proc != null)
                 {
-                    var h = proc.MainWindowHandle;
-
                     try
                     {
+                        var h = proc.MainWindowHandle;
+
                         // MainWindowHandle can throw or be zero while the new process is still
                         // starting; the inner catch only logs this.
                         var mwindow = proc.MainWindowHandle; //exception if not initialized
