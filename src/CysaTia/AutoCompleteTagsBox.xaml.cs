@@ -160,7 +160,7 @@ namespace CysaTia
 			if (bAppend == true)
 				TagsWrapPanel.Children.Add(tagAnzeigen);
 			else
-				TagsWrapPanel.Children.Insert(TagsWrapPanel.Children.Count - 1, tagAnzeigen);
+				TagsWrapPanel.Children.Insert(0, tagAnzeigen);
 		}
 
 		/// <summary>
