@@ -129,6 +129,12 @@ namespace CysaTia.Classes
 					{
 						var sLine = sr.ReadLine();
 
+						// A record continues on the next line while a quoted field is still open.
+						while (sLine != null && sLine.Count(c => c == '\"') % 2 != 0 && !sr.EndOfStream)
+						{
+							sLine += "\n" + sr.ReadLine();
+						}
+
 						string[] cols;
 
 						// Splits only on commas followed by an even number of quotes, so commas
