@@ -50,12 +50,12 @@ namespace CysaTia.Classes
 		/// </summary>
 		public static bool SendNoMapiEML(string To, string Subject, string Body, string PathName)
 		{
-			var message = new MailMessage();
+			using var message = new MailMessage();
 
 			if (!string.IsNullOrEmpty(To))
 			{
-				// The recipient is set as Reply-To, not To.
-				message.ReplyTo = new MailAddress(To);
+				// The recipient is set as To.
+				message.To.Add(new MailAddress(To));
 			}
 			message.Subject = Subject;
 			message.IsBodyHtml = true;
