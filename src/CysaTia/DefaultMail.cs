@@ -239,7 +239,7 @@ namespace CysaTia
             if (OutlookHandle > 0)
                 mailClientTyp = MailClientTyp.Outlook;
             else if (WindowsHandle > 0)
-                mailClientTyp = MailClientTyp.Outlook;
+                mailClientTyp = MailClientTyp.MAPI;
             else
                 mailClientTyp = MailClientTyp.Windows10;
             return mailClientTyp;
