@@ -28,9 +28,8 @@ namespace CysaTia
 				var currentContentsList = dockManager.Layout.Descendents().OfType<LayoutContent>().Where(c => c.ContentId != null).ToArray();
 
 				var _state = Properties.Settings.Default.DefaultAvalonDockLayout;
-				// Encoding.Default (ANSI) is used here, while the XML serializer writes UTF-8;
-				// non-ASCII titles may be changed by the round trip.
-				byte[] byteArray = Encoding.Default.GetBytes(_state);
+				// UTF-8 is used here, matching what the XML serializer writes.
+				byte[] byteArray = Encoding.UTF8.GetBytes(_state);
 				MemoryStream stream = new MemoryStream();
 				stream.Write(byteArray, 0, byteArray.Length);
 				stream.Seek(0, SeekOrigin.Begin);
@@ -103,7 +102,7 @@ namespace CysaTia
             // If AvalonDockLayout is empty or holds bad XML, Deserialize throws; unlike
             // ResetSettings, nothing here catches it.
             var _state = Properties.Settings.Default.AvalonDockLayout;
-            byte[] byteArray = Encoding.Default.GetBytes(_state);
+            byte[] byteArray = Encoding.UTF8.GetBytes(_state);
             MemoryStream stream_def = new MemoryStream();
             stream_def.Write(byteArray, 0, byteArray.Length);
             stream_def.Seek(0, SeekOrigin.Begin);
