@@ -108,6 +108,33 @@ namespace CysaTia
         private int lineIndex;
 
         /// <summary>
+        /// Maps an index in the plain text of a range to a position in the document.
+        /// </summary>
+        private static TextPointer GetPointerAtTextIndex(TextPointer start, int index)
+        {
+            TextPointer navigator = start;
+            int count = 0;
+            while(navigator!=null)
+            {
+                TextPointerContext context = navigator.GetPointerContext(LogicalDirection.Forward);
+                if(context==TextPointerContext.Text)
+                {
+                    int runLength = navigator.GetTextRunLength(LogicalDirection.Forward);
+                    if(count+runLength>=index)
+                        return navigator.GetPositionAtOffset(index-count);
+                    count+=runLength;
+                }
+                else if((context==TextPointerContext.ElementEnd&&navigator.GetAdjacentElement(LogicalDirection.Forward) is Paragraph)
+                    ||(context==TextPointerContext.ElementStart&&navigator.GetAdjacentElement(LogicalDirection.Forward) is LineBreak))
+                {
+                    count+=Environment.NewLine.Length;
+                }
+                navigator=navigator.GetNextContextPosition(LogicalDirection.Forward);
+            }
+            return null;
+        }
+
+        /// <summary>
         /// canceled is first set to true so that a pass already running ends. Inside the lock it is
         /// cleared again for this pass.
         /// </summary>
@@ -128,6 +155,7 @@ namespace CysaTia
                     SetValue(MatchCountPropertyKey, 0);
                     lineIndex=-1;
                     TextRange tr = new TextRange(this.Document.ContentStart, this.Document.ContentEnd);
+                    tr.ApplyPropertyValue(TextElement.ForegroundProperty, Foreground);
                     // Terms shorter than two characters, an empty document and a box without size
                     // give no highlights.
                     if(string.IsNullOrEmpty(MatchText)==false&&string.IsNullOrEmpty(tr.Text)==false&&MatchText.Length>1&&ActualHeight!=0&&ActualWidth!=0)
@@ -142,8 +170,8 @@ namespace CysaTia
                             if(startIndex==-1)
                                 break;
 
-                            TextPointer start = tr.Start.GetPositionAtOffset(startIndex);
-                            TextPointer end = tr.Start.GetPositionAtOffset(startIndex+MatchText.Length);
+                            TextPointer start = GetPointerAtTextIndex(tr.Start, startIndex);
+                            TextPointer end = GetPointerAtTextIndex(tr.Start, startIndex+MatchText.Length);
 
                             TextRange range = new TextRange(start, end);
                             range.ApplyPropertyValue(TextElement.ForegroundProperty, Brushes.Red);
