@@ -167,7 +167,7 @@ namespace CysaTia
              new Typeface("Verdana"),
              32, Brushes.White);
             formattedText.TextAlignment = TextAlignment.Center;
-            drawingContext.DrawText(formattedText, new Point(rect.Width / 4, rect.Height / 4));
+            drawingContext.DrawText(formattedText, new Point(rect.X + rect.Width / 4, rect.Y + rect.Height / 4));
 
             base.OnRender(drawingContext);
         }
