@@ -157,8 +157,12 @@ namespace CysaTia
                     text =  "Vellaza erkennt Textbausteine automatisch.\n" +
                         "Diese können Sie nutzen, um die Indexinformationen automatisch zu füllen, anstatt sie manuell zu tippen.";
                     // This mode ignores the passed position and uses the current mouse position
-                    // relative to the main window.
-                    MousePos = Mouse.GetPosition(Application.Current.MainWindow);
+                    // in screen coordinates.
+                    Window mainWindow = Application.Current.MainWindow;
+                    MousePos = mainWindow.PointToScreen(Mouse.GetPosition(mainWindow));
+                    PresentationSource source = PresentationSource.FromVisual(mainWindow);
+                    if (source != null && source.CompositionTarget != null)
+                        MousePos = source.CompositionTarget.TransformFromDevice.Transform(MousePos);
                     break;
             }
             // Waits up to 29 × 100 ms for the control to become visible, then shows the hint
