@@ -730,7 +730,10 @@ namespace CysaTia
                         App.ListViewer.AllowDragDrop(true);
 
                         if (!await App.DocViewer.SetMode(DocViewer.enMode.enEditDoc))
+                        {
+                            Mouse.OverrideCursor = null;
                             return false;
+                        }
 
                         await Task.Delay(100);
 
@@ -756,12 +759,17 @@ namespace CysaTia
                 case VellazaFunction.StartEditReadOnlyDoc:
                     {
                         AppCenterManager.TrackEvent("MainWindow", "StartEditReadOnlyDoc");
+                        bool toolbarWasEnabled = StackPanelWindows.IsEnabled;
                         EnableMainToolbar(false);
 
                         Mouse.OverrideCursor = Cursors.Wait;
 
                         if (!await App.DocViewer.SetMode(DocViewer.enMode.enEditScannedReadOnlyDoc))
+                        {
+                            EnableMainToolbar(toolbarWasEnabled);
+                            Mouse.OverrideCursor = null;
                             return false;
+                        }
 
                         App.Indexinfos.ShowEditButton(false);
                         App.ListViewer.AllowDragDrop(true);
