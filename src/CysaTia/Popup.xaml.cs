@@ -206,6 +206,7 @@ namespace CysaTia
                 {
                     LibFunctions.Tracer.LogException(nameof(ShowPopup), ex);
                     result = false;
+                    closed = true;
                 }
             }));
 
