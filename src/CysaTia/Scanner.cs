@@ -282,6 +282,7 @@ namespace CysaTia
                     if (!OpenDefaultTemplate())
                     {
                         _State = enScannerState.Error;
+                        await App.MainWindow.HideProgressdialog(0);
                         return;
                     }
                 }
