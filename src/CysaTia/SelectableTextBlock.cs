@@ -36,6 +36,8 @@ namespace CysaTia
         {
             base.OnMouseUp(e);
             this.ReleaseMouseCapture();
+            if (StartSelectPosition == null)
+                return;
 
             System.Windows.Point ptClickPoint = e.GetPosition(this);
             EndSelectPosition = this.GetPositionFromPoint(ptClickPoint, true);
