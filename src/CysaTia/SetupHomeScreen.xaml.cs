@@ -127,7 +127,7 @@ namespace CysaTia
                 WindowsRegistry registry = new WindowsRegistry();
                 if (!(registry.Open()))
                 {
-                    AlertHandler.ShowErrorSupport(AlertHandler.enQuelle.App, "Die Daten können nicht in die Registry geschrieben werden.");
+                    return await (AlertHandler.ShowErrorSupport(AlertHandler.enQuelle.App, "Die Daten können nicht in die Registry geschrieben werden."));
                 }
 
                 // BaseDir receives the static installPath of this class.
