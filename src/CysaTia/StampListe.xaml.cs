@@ -324,13 +324,12 @@ namespace CysaTia
 
                 if (bAppend == false)
                 {
-                    // Because && binds tighter than ||, initialStampsLoaded on its own is enough
-                    // to skip the reload whatever the mode; cards and saved thumbnails also skip
-                    // when their own flag is set. Skipping only re-applies the template, panel,
+                    // Each mode skips the reload only when its own flag is set; all page modes
+                    // share initialStampsLoaded. Skipping only re-applies the template, panel,
                     // selection and view mode to the existing items.
                     if (((mode == enMode.enCard) && initialCardsLoaded) || 
-                        (mode == enMode.enTumbnails) && initialSavedStampsLoaded || 
-                        initialStampsLoaded)
+                        ((mode == enMode.enTumbnails) && initialSavedStampsLoaded) || 
+                        ((mode != enMode.enCard) && (mode != enMode.enTumbnails) && initialStampsLoaded))
                     {
                         // nichts neu laden, da evtl der alte worker noch nicht fertig ist und falsche Darstellungen auftreten!
                         Tracer.Info($"Seitenvorschau AccessKey:{nAccessKeyStampLoaded} Mode:{mode} nur neu geöffnet, nichts tun");
@@ -576,27 +575,30 @@ namespace CysaTia
 
             // The loop reads listTreffer live from the worker thread; a null entry is logged and
             // skipped, and it produces no placeholder.
-            for (int i = 0; i < listTreffer.Count && !bCancelBackgroundWorker; i++)
+            lock (lockObject)
             {
-                try
+                for (int i = 0; i < listTreffer.Count && !bCancelBackgroundWorker; i++)
                 {
-                    DocInfo item = listTreffer[i];
-                    if (item == null)
+                    try
                     {
-                        Tracer.Error($"{nameof(StampListe)} worker_DoTrefferliste item == null index:{i}, count:{listTreffer?.Count}");
-                        continue;
+                        DocInfo item = listTreffer[i];
+                        if (item == null)
+                        {
+                            Tracer.Error($"{nameof(StampListe)} worker_DoTrefferliste item == null index:{i}, count:{listTreffer?.Count}");
+                            continue;
+                        }
+
+                        uint accessKey = item.AccessKey;
+
+                        (sender as BackgroundWorker).ReportProgress(((i + 1) * 100) / listTreffer.Count, new ImageAndText(this, App.imageManager.GetDocStamp(accessKey), item, item.AccessKey == currentAccessKey));
                     }
-
-                    uint accessKey = item.AccessKey;
-
-                    (sender as BackgroundWorker).ReportProgress(((i + 1) * 100) / listTreffer.Count, new ImageAndText(this, App.imageManager.GetDocStamp(accessKey), item, item.AccessKey == currentAccessKey));
+                    catch (Exception ex)
+                    {
+                        Tracer.LogException($"{nameof(StampListe)} worker_DoTrefferliste index:{i}, count:{listTreffer?.Count}", ex);
+                    }
                 }
-                catch (Exception ex)
-                {
-                    Tracer.LogException($"{nameof(StampListe)} worker_DoTrefferliste index:{i}, count:{listTreffer?.Count}", ex);
-                }
+                bCancelBackgroundWorker = false;
             }
-            bCancelBackgroundWorker = false;
 
             Tracer.Info("Exit worker_DoTrefferliste " + listTreffer.Count);
             e.Result = 0;
@@ -605,10 +607,10 @@ namespace CysaTia
         //------------------------------------------------------------------------------------------------
         private async void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            // While a cancel is pending, reports that are still queued from the old worker are
-            // dropped. This keeps them from being written into the list that the new load is
-            // filling.
-            if (bCancelBackgroundWorker)
+            // Reports are dropped while a cancel is pending and when they come from a worker that a
+            // newer load has replaced, so they are never written into the list that the new load
+            // is filling.
+            if (bCancelBackgroundWorker || sender != worker)
                 return;
 
             if (e.UserState != null)
