@@ -235,6 +235,7 @@ namespace CysaTia
         private async void Konsistenz_Click(object sender, RoutedEventArgs e)
         {
             string FileName = Path.Combine(BasePath, "CheckData.TXT");
+            string sResult = "Die Überprüfung der Daten wurde abgeschlossen.";
 
             Tracer.Info("Konsistenz_Click " + FileName);
 
@@ -259,6 +260,8 @@ namespace CysaTia
             }
             catch (Exception ex)
             {
+                Tracer.LogException("Konsistenz_Click " + FileName, ex);
+                sResult = "Die Überprüfung der Daten ist fehlgeschlagen: " + ex.Message;
             }
 
             if (App.databaseManager.AktCloudProvider.Type != CloudProvider.ProviderTypes.NoCloud)
@@ -269,7 +272,7 @@ namespace CysaTia
             Mouse.OverrideCursor = null;
             // Set before ShowFinischButtons because that method uses the current text as the start
             // of the user message.
-            lbStatus.Text = "Die Überprüfung der Daten wurde abgeschlossen.";
+            lbStatus.Text = sResult;
 
             // The check log in BasePath is sent as the extra attachment together with History.txt.
             ShowFinischButtons(true, FileName);
@@ -516,7 +519,7 @@ namespace CysaTia
                 return null;
             }
             int iSteuer = 0;
-            int.TryParse(sTags, out iSteuer);
+            int.TryParse(sBetrag, out iSteuer);
             if(iSteuer != 0)
             {
                 docInfo.bSteuerRelevant = true;
@@ -777,6 +780,7 @@ namespace CysaTia
         private async void SynMissing_Click(object sender, RoutedEventArgs e)
         {
             string FileName = Path.Combine(App.databaseManager.GetAppPath(), "CheckRepairData.TXT");
+            string sResult = "Logfile: " + FileName;
 
             if (await AlertHandler.Question("Sind Sie sich sicher, dass Sie automatische Reparaturen durchführen möchten?", "Nein", "Ja") != 1)
             {
@@ -801,6 +805,8 @@ namespace CysaTia
             }
             catch (Exception ex)
             {
+                Tracer.LogException("SynMissing_Click " + FileName, ex);
+                sResult = "Die Reparatur ist fehlgeschlagen: " + ex.Message;
             }
 
             if (App.databaseManager.AktCloudProvider.Type != CloudProvider.ProviderTypes.NoCloud)
@@ -809,7 +815,7 @@ namespace CysaTia
             }
 
             Mouse.OverrideCursor = null;
-            AlertHandler.ShowInfo("Logfile: " + FileName);
+            AlertHandler.ShowInfo(sResult);
         }
 
         /// <summary>
@@ -818,6 +824,7 @@ namespace CysaTia
         private async void SynMissingUpload_Click(object sender, RoutedEventArgs e)
         {
             string FileName = Path.Combine(App.databaseManager.GetAppPath(), "CheckRepairFullData.TXT");
+            string sResult = "Logfile: " + FileName;
 
             if (await AlertHandler.Question("Sind Sie sich sicher, dass Sie automatische Reparaturen durchführen möchten?", "Nein", "Ja") != 1)
             {
@@ -842,6 +849,8 @@ namespace CysaTia
             }
             catch (Exception ex)
             {
+                Tracer.LogException("SynMissingUpload_Click " + FileName, ex);
+                sResult = "Die Reparatur ist fehlgeschlagen: " + ex.Message;
             }
 
             if (App.databaseManager.AktCloudProvider.Type != CloudProvider.ProviderTypes.NoCloud)
@@ -850,7 +859,7 @@ namespace CysaTia
             }
 
             Mouse.OverrideCursor = null;
-            AlertHandler.ShowInfo("Logfile: " + FileName);
+            AlertHandler.ShowInfo(sResult);
         }
 
         /// <summary>
