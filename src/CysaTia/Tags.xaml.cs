@@ -139,6 +139,8 @@ namespace CysaTia
 
             if (!App.databaseManager._DBLock.Lock(LibFunctions.DatabaseManager.DBLock.LockedBy.Search, 20000))
             {
+                lvTags.Visibility = Visibility.Visible;
+                Mouse.OverrideCursor = null;
                 return false;
             }
             
