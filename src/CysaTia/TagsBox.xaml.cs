@@ -50,12 +50,11 @@ namespace CysaTia
                 if (TagsWrapPanel.Children.Count == 0)
                     TagsTextBox.Text = "";
             };
-            // With bAppend the chip goes to the end; otherwise it is inserted before the panel's
-            // current last child.
+            // With bAppend the chip goes to the end; otherwise it is inserted first.
             if (bAppend)
                 TagsWrapPanel.Children.Add(tagchip);
             else
-                TagsWrapPanel.Children.Insert(TagsWrapPanel.Children.Count - 1, tagchip);
+                TagsWrapPanel.Children.Insert(0, tagchip);
             // A single space marks that chips are present; the text is reset to an empty string
             // when the last chip is deleted or the control is hidden.
             TagsTextBox.Text = " ";
