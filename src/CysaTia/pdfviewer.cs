@@ -364,6 +364,7 @@ namespace CysaTia
             {
                 // Each notch multiplies or divides by 1.2, so one notch in and one out restore the
                 // zoom: 1.0 → 1.2 → 1.0.
+                SetDefaultZoom();
                 newZoom = delta > 0 ? Zoom * 1.2f : Zoom / 1.2f;
             }
 
