@@ -67,6 +67,7 @@ namespace CysaTia
             {
                 LibFunctions.Tracer.LogException("MailConfigData ShowPopup", ex);
                 result = false;
+                closed = true;
             }
 
             // Returns only after ClosePopup has set closed, however Show finished.
