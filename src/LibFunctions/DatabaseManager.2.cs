@@ -342,8 +342,7 @@ namespace LibFunctions
                         {
 
                             // Only rows that must have a local copy are counted as missing local
-                            // files, although a stamp-only repair also adds to
-                            // nMissingLocalFilesRestored.
+                            // files, and only those are counted as restored local files.
                             if (bLocalMust)
                                 nMissingLocalFiles++;
 
@@ -373,10 +372,13 @@ namespace LibFunctions
                                             sRepairMsg = "lokale Datei aus Cloud geladen";
                                         }
                                         Log.Warning(Row.AccessKey, sRepairMsg);
-                                        nMissingLocalFilesRestored++;
-                                        // Counts the restored file, so the summary shows the
-                                        // folder as it is after the repair.
-                                        nLocalFiles++;
+                                        if (bLocalMust)
+                                        {
+                                            nMissingLocalFilesRestored++;
+                                            // Counts the restored file, so the summary shows the
+                                            // folder as it is after the repair.
+                                            nLocalFiles++;
+                                        }
                                         // Marks the stamp as already handled by this download, so
                                         // the stamp step below does not rebuild it a second time.
                                         bStartupOK = true;
