@@ -514,6 +514,13 @@ namespace LibFunctions
 			rc.LastUpdate = cloudRESTClient.AktFileInfo.LastUpdate;
 
 			rc.data = await cloudRESTClient.downloadFile(eAREST.KnownFiles.AktDB, eAREST.Folders.Documents, "");
+			if (rc.data == null)
+			{
+				await pd?.Hide();
+				await Vellaza.AlertHandler.ShowError(AlertHandler.enQuelle.Cloud, "Die Daten konnten nicht aus der Cloud geladen werden.", "CheckDataOnNewCloud downloadFile failed");
+				rc.State = rcPrepareCloudInstall.enState.Abort;
+				return rc;
+			}
 
 			if (rc.data != null)
 			{
