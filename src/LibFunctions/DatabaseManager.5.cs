@@ -30,6 +30,7 @@ namespace LibFunctions {
                 string FileRev = "";
                 DateTime LastUpdate = DateTime.MinValue;
                 CloudProvider.ProviderTypes provider = CloudProvider.ProviderTypes.NoCloud;
+                CloudProvider.ProviderTypes pullProvider = CloudProvider.ProviderTypes.NoCloud;
                 uint nNewSequenzes = 0;
                 if (!databaseMapper.GetPushPara(ref FilePath, ref FileId, ref FileRev, ref LastUpdate, ref provider, ref nNewSequenzes)) {
                     return false;
@@ -46,6 +47,7 @@ namespace LibFunctions {
                     properties.Add("New provider", cloudRESTClient.ProviderType.ToString());
                     AppCenterManager.TrackEvent("PushDBToCloud Provider gewechselt", properties);
                     provider = cloudRESTClient.ProviderType;
+                    pullProvider = provider;
                 }
                 Tracer.Info("PushDBToCloud GetPushPara");
                 if (!await OpenCloudConnect(provider)) {
@@ -67,7 +69,7 @@ namespace LibFunctions {
                     // when it changes anything.
                     if (cloudRESTClient.AktFileInfo.FileId != FileId || cloudRESTClient.AktFileInfo.FileRevision != FileRev) {
                         Tracer.Info("PushDBToCloud DB in Cloud ist geändert. DB muss gemerged werden");
-                        return await PullDBFromCloud(IsLocked, CloudProvider.ProviderTypes.NoCloud);
+                        return await PullDBFromCloud(IsLocked, pullProvider);
                     }
                 }
                 // An empty file id means no cloud copy was found, so there is nothing to back up
@@ -119,10 +121,10 @@ namespace LibFunctions {
                     Tracer.Error("PushDBToCloud Open DBFile failed. " + exp.Message);
                     return false;
                 }
-                // The upload result becomes the return value, but the stored push parameters are
-                // updated from AktFileInfo whether or not the upload succeeded.
+                // The upload result becomes the return value, and the stored push parameters are
+                // updated from AktFileInfo only when the upload succeeded.
                 rc = await cloudRESTClient.uploadFile(data, eAREST.KnownFiles.AktDB, eAREST.Folders.Documents);
-                if (!databaseMapper.UpdatePushPara(cloudRESTClient.AktFileInfo.FileId, cloudRESTClient.AktFileInfo.FileRevision, cloudRESTClient.AktFileInfo.LastUpdate, provider)) {
+                if (!rc || !databaseMapper.UpdatePushPara(cloudRESTClient.AktFileInfo.FileId, cloudRESTClient.AktFileInfo.FileRevision, cloudRESTClient.AktFileInfo.LastUpdate, provider)) {
                     return false;
                 }
                 Tracer.Info("  PUSH_DB_TO_CLOUD EXIT");
