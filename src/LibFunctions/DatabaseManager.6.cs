@@ -957,6 +957,7 @@ namespace LibFunctions
                     // All items are saved once after the loop, not one by one.
                     databaseMapper.DynContentSave();
                     _DBLock.UnLock(DBLock.LockedBy.UpdateDynContent);
+                    rc = true;
                     return;
                 });
             }
