@@ -583,6 +583,7 @@ namespace LibFunctions
                     // earlier pass.
                     sReadVersion = "";
                     bNewLockedFromOther = false;
+                    bReleased = false;
 
                     // AutoUnlock false keeps the provider-side lock on the file from the read
                     // until the write. Every exit path must release it with UnlockLockFile.
@@ -818,9 +819,9 @@ namespace LibFunctions
             {
                 if (LockMode == CloudLockMode.MoveCloudRunning)
                 {
-                    // Only aData.Length > 5 is checked, yet aData[9] is read, so fewer than ten
-                    // fields throws IndexOutOfRangeException.
-                    if (aData.Length > 5)
+                    // aData[9] is read, so at least ten fields are needed for the detailed
+                    // message.
+                    if (aData.Length > 9)
                     {
                         return String.Format("Am {0} wurde auf dem Gerät {1} das Verschieben der Daten in die Cloud {2}:{3} gestartet.", LocalTimestamp(), sDevice, aData[5], aData[9]);
                     }
@@ -831,7 +832,7 @@ namespace LibFunctions
                 }
                 else if (LockMode == CloudLockMode.CloudMoved || LockMode == CloudLockMode.CloudMovedAndDeleted)
                 {
-                    if (aData.Length > 5)
+                    if (aData.Length > 9)
                     {
                         return String.Format("am {0} in die Cloud {1}:{2} verschoben",
                             LocalTimestamp(), aData[5], aData[9]);
