@@ -347,10 +347,10 @@ namespace LibFunctions
         #region Constructors 
         /// <summary>Konstruktor AdressInfo mit Inhalt des AdressInfo Objekt</summary>
         /// <param name="a">AdressInfo Objekto to be copied to this object</param>
-        public AdressInfo(AdressInfo a)
+        public AdressInfo(AdressInfo a) : this()
         {
-            // A null source leaves every field at its default, so AccessKey is 0 and IsOwnAdress
-            // is true rather than IsNew.
+            // A null source keeps the defaults of the empty constructor, so the copy is IsNew and
+            // IsEmpty rather than IsOwnAdress.
             if (a == null)
                 return;
 
