@@ -80,6 +80,10 @@ namespace LibFunctions
         /// recognised.
         /// </summary>
         private object LockOCRQueue = new object();
+        /// <summary>
+        /// Counts CancelAndClearOCRQueue calls; guarded by LockOCRQueue.
+        /// </summary>
+        private int nOCRQueueClearCount = 0;
 
         /// <summary>
         /// Serialises text reads from the mapper between callers.
@@ -677,6 +681,7 @@ namespace LibFunctions
                 // Queue clear and engine cancel happen under the same lock, so no new page is
                 // taken between them.
                 PageToReadOCR.Clear();
+                nOCRQueueClearCount++;
                 openCVMapper.CancelReadPageOCR();
             }
             return true;
@@ -704,6 +709,7 @@ namespace LibFunctions
             {
                 uint nPageToRead = 0;
                 int nCount = 0;
+                int nClearCount = 0;
                 bool rc = true;
 
                 // Peeks the head instead of dequeuing so the page stays counted in OCRReaderStatus
@@ -722,6 +728,7 @@ namespace LibFunctions
                             nPageToRead = 0;
                         }
                         nCount = PageToReadOCR.Count;
+                        nClearCount = nOCRQueueClearCount;
                     }
                     //eine Seite gefunden die erkannt werden muss
                     if (nPageToRead > 0)
@@ -742,7 +749,7 @@ namespace LibFunctions
                         lock (LockOCRQueue)
                         {
                             //aus der Queue entfernen
-                            if (PageToReadOCR.Count > 0)
+                            if (PageToReadOCR.Count > 0 && nClearCount == nOCRQueueClearCount)
                             {
                                 PageToReadOCR.RemoveAt(0);
                             }
