@@ -421,12 +421,11 @@ namespace LibFunctions
 
         /// <summary>
         /// Returns the next token and moves the cursor past it; for strings and bare values the
-        /// text goes to sAktTooken. Only spaces are skipped; line breaks come back as LFCR and tabs
-        /// fall into the bare value branch.
+        /// text goes to sAktTooken. Only spaces and tabs are skipped; line breaks come back as LFCR.
         /// </summary>
         protected TookenTyp ReadNextTooken()
         {
-            while (AktPos < Len && data[AktPos] == ' ')
+            while (AktPos < Len && (data[AktPos] == ' ' || data[AktPos] == '\t'))
                 AktPos++;
 
             if (AktPos >= Len)
@@ -467,10 +466,13 @@ namespace LibFunctions
                     int posSuche = AktPos;
                     do
                     {
-                        // A quote with a backslash right before it does not end the string, so the
+                        // A quote after an odd number of backslashes does not end the string, so the
                         // search goes on from there. The escapes stay in the token text.
                         posSuche = pos = data.IndexOf('\"', posSuche + 1);
-                        if (pos > 0 && data[pos - 1] == '\\')
+                        int bs = 0;
+                        while (pos - 1 - bs > AktPos && data[pos - 1 - bs] == '\\')
+                            bs++;
+                        if (bs % 2 == 1)
                             pos = 0;
                     } while (pos == 0);
 
@@ -498,9 +500,9 @@ namespace LibFunctions
 
                     sAktTooken = data.Substring(AktPos, posEnde - AktPos);
                     AktPos = posEnde;
-                    // Steps back onto '}' or ',' so the shared increment below leaves the cursor
+                    // Steps back onto '}', ']' or ',' so the shared increment below leaves the cursor
                     // on it and the next call returns it as a token.
-                    if (data[AktPos] == '}' || data[AktPos] == ',')
+                    if (data[AktPos] == '}' || data[AktPos] == ',' || data[AktPos] == ']')
                         AktPos--;
 
                     break;
