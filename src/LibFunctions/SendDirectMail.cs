@@ -64,7 +64,7 @@ namespace LibFunctions
 
             try
             {
-                MailMessage mail = new System.Net.Mail.MailMessage();
+                using MailMessage mail = new System.Net.Mail.MailMessage();
 
                 mail.Subject = sSubject;
                 if (!string.IsNullOrEmpty(_Body))
@@ -92,7 +92,7 @@ namespace LibFunctions
 
                 // Given only a host, SmtpClient uses port 25. EnableSsl then upgrades the
                 // connection with STARTTLS.
-                SmtpClient smtp = new System.Net.Mail.SmtpClient(_URL);
+                using SmtpClient smtp = new System.Net.Mail.SmtpClient(_URL);
                 smtp.UseDefaultCredentials = false;
                 smtp.Credentials = new NetworkCredential(_User, _Password);
                 smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
@@ -106,7 +106,7 @@ namespace LibFunctions
             {
                 // Holds the full exception text including the stack trace. Send reports failure by
                 // returning false, never by throwing.
-                LastError = "SendDirectMail Send failed: " + string.Format(ex.ToString());
+                LastError = "SendDirectMail Send failed: " + ex.ToString();
             }
 
             return false;
