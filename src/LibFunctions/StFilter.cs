@@ -410,10 +410,10 @@ namespace LibFunctions
 				}
 
 				// All edge measurements come from the middle entry of the five.
-				double nWidthTopEdge = System.Math.Sqrt(System.Math.Abs((System.Math.Pow((double)(aRauten[2].ap[0].X - aRauten[2].ap[1].X), 2) - System.Math.Pow((double)(aRauten[2].ap[0].Y - aRauten[2].ap[1].Y), 2))));
-				double nHeightLeftEdge = System.Math.Sqrt(System.Math.Abs((System.Math.Pow((double)(aRauten[2].ap[1].X - aRauten[2].ap[2].X), 2) - System.Math.Pow((double)(aRauten[2].ap[1].Y - aRauten[2].ap[2].Y), 2))));
-				double nWidthBottomEdge = System.Math.Sqrt(System.Math.Abs((System.Math.Pow((double)(aRauten[2].ap[2].X - aRauten[2].ap[3].X), 2) - System.Math.Pow((double)(aRauten[2].ap[2].Y - aRauten[2].ap[3].Y), 2))));
-				double nHeightRightEdge = System.Math.Sqrt(System.Math.Abs((System.Math.Pow((double)(aRauten[2].ap[3].X - aRauten[2].ap[0].X), 2) - System.Math.Pow((double)(aRauten[2].ap[3].Y - aRauten[2].ap[0].Y), 2))));
+				double nWidthTopEdge = System.Math.Sqrt(System.Math.Abs((System.Math.Pow((double)(aRauten[2].ap[0].X - aRauten[2].ap[1].X), 2) + System.Math.Pow((double)(aRauten[2].ap[0].Y - aRauten[2].ap[1].Y), 2))));
+				double nHeightLeftEdge = System.Math.Sqrt(System.Math.Abs((System.Math.Pow((double)(aRauten[2].ap[1].X - aRauten[2].ap[2].X), 2) + System.Math.Pow((double)(aRauten[2].ap[1].Y - aRauten[2].ap[2].Y), 2))));
+				double nWidthBottomEdge = System.Math.Sqrt(System.Math.Abs((System.Math.Pow((double)(aRauten[2].ap[2].X - aRauten[2].ap[3].X), 2) + System.Math.Pow((double)(aRauten[2].ap[2].Y - aRauten[2].ap[3].Y), 2))));
+				double nHeightRightEdge = System.Math.Sqrt(System.Math.Abs((System.Math.Pow((double)(aRauten[2].ap[3].X - aRauten[2].ap[0].X), 2) + System.Math.Pow((double)(aRauten[2].ap[3].Y - aRauten[2].ap[0].Y), 2))));
 
 				// With the default 0.7, the left/right ratio must lie strictly between 0.7 and
 				// 1.3. A zero edge gives Infinity or NaN here, and then the comparison fails.
