@@ -53,7 +53,7 @@ namespace LibFunctions
                             // same word: bNewText stays false and the selection, including words
                             // added to the right, is kept.
                             Rect r2 = new Rect(foundWord.Left, foundWord.Baseline - foundWord.FontSize, (foundWord.Right - foundWord.Left), (foundWord.FontSize));
-                            if (!(r1.IntersectsWith(r2)))
+                            if (listAktWord.Count == 0 || !(r1.IntersectsWith(r2)))
                             {
                                 foundWord.SetValue(word);
                                 listAktWord.Clear();
@@ -199,14 +199,13 @@ namespace LibFunctions
             _bCachendBitmap = false;
             lock (lockObject)
             {
-                // The count check only gates the lookup; a matching entry is still found by page
-                // number, and First throws when none matches, so the catch returns without opening
-                // a page and AktPage stays as it was.
-                if (listCachedBitmap.Count >= nPage)
+                // A matching entry is found by page number; when none matches the page is opened
+                // unscaled.
+                if (listCachedBitmap.Count > 0)
                 {
                     try
                     {
-                        var list = listCachedBitmap.Where(x => x._nPage == nPage).First();
+                        var list = listCachedBitmap.Where(x => x._nPage == nPage).FirstOrDefault();
                         if (list != null)
                         {
                             _xFaktor = list.x;
@@ -323,7 +322,7 @@ namespace LibFunctions
                         listCachedBitmap[i]._nPage = nDestPage;
                     }
                     else
-                    if (nCachedPage > nDestPage && nCachedPage <= nSrcPage)
+                    if (nCachedPage >= nDestPage && nCachedPage <= nSrcPage)
                     {
                         listCachedBitmap[i]._nPage++;
                     }
@@ -352,7 +351,7 @@ namespace LibFunctions
                         textPages[i].nPage = nDestPage;
                     }
                     else
-                    if (nAktPage > nDestPage && nAktPage <= nSrcPage)
+                    if (nAktPage >= nDestPage && nAktPage <= nSrcPage)
                     {
                         textPages[i].nPage++;
                     }
