@@ -16,8 +16,8 @@ namespace LibFunctions
         public string ResourceReferenceProperty { get; set; }
 
         /// <summary>
-        /// Replaces the base stack trace through the StackTrace override; stays empty unless the
-        /// two-string constructor supplies it.
+        /// Replaces the base stack trace through the StackTrace override when the two-string
+        /// constructor supplies it; otherwise the runtime trace is kept.
         /// </summary>
         string sTrace = "";
         #endregion
@@ -57,11 +57,10 @@ namespace LibFunctions
         /// </summary>
         public override string StackTrace
         {
-            // Always returns the stored text, so a thrown instance reports this string, or empty,
-            // instead of the real throw site.
+            // Returns the stored text when one was supplied, otherwise the runtime trace, or empty.
             get
             {
-                return sTrace;
+                return string.IsNullOrEmpty(sTrace) ? (base.StackTrace ?? "") : sTrace;
             }
         }
 
