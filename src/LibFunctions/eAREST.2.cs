@@ -771,10 +771,8 @@ namespace LibFunctions
           // therefore already start with it. The footer closes the body.
           sMetaData = uploadFileMeta(File, folder, fileName, Header);
 
-          // The lengths are counted in characters but sent as ASCII bytes, which are the same only
-          // for ASCII text. With 100 data bytes, 150 meta characters and the 24-character footer,
-          // the length is 274.
-          request.ContentLength = data.Length + sMetaData.Length + sFooter.Length;
+          // The meta text is sent as UTF-8, as its part declares, and counted in bytes.
+          request.ContentLength = data.Length + System.Text.Encoding.UTF8.GetByteCount(sMetaData) + sFooter.Length;
           request.ContentType = "multipart/form-data; boundary=" + sBoundary;
         }
         else
@@ -787,7 +785,7 @@ namespace LibFunctions
         {
           // Den Inhalt unserer Datei an den Stream anhängen (im Speicher ;))
           if (bUseMultipartForm)
-            memStrm.Write(System.Text.Encoding.ASCII.GetBytes(sMetaData), 0, sMetaData.Length);
+            memStrm.Write(System.Text.Encoding.UTF8.GetBytes(sMetaData), 0, System.Text.Encoding.UTF8.GetByteCount(sMetaData));
           memStrm.Write(data, 0, data.Length);
           if (bUseMultipartForm)
             memStrm.Write(System.Text.Encoding.ASCII.GetBytes(sFooter), 0, sFooter.Length);
@@ -960,7 +958,7 @@ namespace LibFunctions
         request.ContentType = "application/json";
         ResetRequestParameter(true);
         string reqBody = moveFileRequestBody(filePath, newFilePath);
-        byte[] bodyBytes = System.Text.Encoding.ASCII.GetBytes(reqBody);
+        byte[] bodyBytes = System.Text.Encoding.UTF8.GetBytes(reqBody);
         request.ContentLength = bodyBytes.Length;
         using (Stream stream = request.GetRequestStream())
         {
@@ -1139,6 +1137,8 @@ namespace LibFunctions
           }
           byte[] buffer = await downloadFile(KnownFiles.ByFilename, folder, item.Filename);
           // downloadFile returns null on failure.
+          if (buffer == null)
+            return false;
           File.WriteAllBytes(sTargetPath, buffer);
         }
         return true;
@@ -1230,7 +1230,7 @@ namespace LibFunctions
     }
     protected bool writeConfig()
     {
-      using (FileStream writer = new FileStream(configFilePath, FileMode.OpenOrCreate))
+      using (FileStream writer = new FileStream(configFilePath, FileMode.Create))
       using (var binWrite = new System.IO.BinaryWriter(writer))
       {
         // configData is cleared first. setConfigData appends to it, so without this the new items
@@ -1466,6 +1466,11 @@ namespace LibFunctions
               return;
             }
             Tracer.Error("eARest iCloud Navigate to " + e.Uri.GetLeftPart(UriPartial.Path));
+            // iCloud's sign-in ends on a page whose URL carries the ckWebAuthToken read below.
+            if (e.Uri.AbsoluteUri.Contains("ckWebAuthToken="))
+            {
+              authCodeLesenUrl = e.Uri.AbsoluteUri;
+            }
           }
           else
           {
@@ -1858,7 +1863,7 @@ namespace LibFunctions
         RequestParameter += "}";
 
       string sBody = RequestParameter;
-      byte[] bodyBytes = System.Text.Encoding.ASCII.GetBytes(sBody);
+      byte[] bodyBytes = System.Text.Encoding.UTF8.GetBytes(sBody);
       Request.ContentLength = bodyBytes.Length;
       using (Stream stream = Request.GetRequestStream())
       {
@@ -1974,8 +1979,16 @@ namespace LibFunctions
         cut = buffer.IndexOf('"', foundkomma);
         string sResult = "";
         // Each \" inside a quoted value is kept as a plain quote, and the value goes on to the
-        // next unescaped quote. "a\"b" gives a"b.
-        while (buffer[cut - 1] == '\\')//wenn es einen geschützten Hochkomma gibt
+        // next unescaped quote. "a\"b" gives a"b. A quote after an odd number of backslashes is
+        // escaped, so "C:\\dir\\" ends at its last quote.
+        bool IsEscaped(int quote)
+        {
+          int bs = 0;
+          while (quote - 1 - bs >= foundkomma && buffer[quote - 1 - bs] == '\\')
+            bs++;
+          return bs % 2 == 1;
+        }
+        while (IsEscaped(cut))//wenn es einen geschützten Hochkomma gibt
         {
           sResult += buffer.Substring(foundkomma, cut - foundkomma - 1);
           sResult += '"';
