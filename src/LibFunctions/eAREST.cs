@@ -138,7 +138,7 @@ namespace LibFunctions
             AddRequestParameter("name", folder, true);
             // Appends the folder facet and closes the JSON object begun by
             // ResetRequestParameter/AddRequestParameter.
-            RequestParameter += ",folder: {}";
+            RequestParameter += ",\"folder\": {}";
             RequestParameter += "}";
             return RequestParameter;
         }
@@ -327,9 +327,8 @@ namespace LibFunctions
                     AddRequestParameter("name", newFileName, true);
                 else AddRequestParameter("name", KnownFileName(newFile), true);
                 RequestParameter += "}";
-                // ASCII encoding turns non-ASCII characters in names into '?', so such names are
-                // sent altered.
-                byte[] ByteArray = Encoding.ASCII.GetBytes(RequestParameter);
+                // UTF-8 encoding keeps non-ASCII characters in names intact.
+                byte[] ByteArray = Encoding.UTF8.GetBytes(RequestParameter);
                 Request.ContentLength = ByteArray.Length;
                 using (Stream DataStream = Request.GetRequestStream())
                 {
@@ -729,15 +728,6 @@ namespace LibFunctions
                 HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(sPartnerEndpoint);
                 Request.Method = "GET";
                 ResetRequestParameter(true);
-                // A request body is written on a GET. HttpWebRequest throws
-                // ProtocolViolationException for that, which the WebException handler does not
-                // catch.
-                using (Stream DataStream = Request.GetRequestStream())
-                {
-                    byte[] ByteArray = Encoding.ASCII.GetBytes(RequestParameter);
-                    DataStream.Write(ByteArray, 0, ByteArray.Length);
-                    DataStream.Close();
-                }
 
                 WebResponse Response = await Request.GetResponseAsync();
                 using (StreamReader ResponseReader = new StreamReader(Response.GetResponseStream()))
@@ -776,13 +766,11 @@ namespace LibFunctions
                 AddRequestParameter("Amount", docInfo.sBetrag, true);
                 AddRequestParameter("Tax", docInfo.Steur, true);
                 RequestParameter += "}";
-                // ContentLength is the character count, and the body is written as ASCII bytes.
-                // The two agree only while every field value is ASCII.
-                Request.ContentLength = RequestParameter.Length;
+                byte[] ByteArray = Encoding.UTF8.GetBytes(RequestParameter);
+                Request.ContentLength = ByteArray.Length;
                 Request.ContentType = "application/json";
                 using (Stream DataStream = Request.GetRequestStream())
                 {
-                    byte[] ByteArray = Encoding.ASCII.GetBytes(RequestParameter);
                     DataStream.Write(ByteArray, 0, ByteArray.Length);
                     DataStream.Close();
                 }
@@ -834,13 +822,13 @@ namespace LibFunctions
                 // part. The opening boundary has no leading CRLF because it starts the body. The
                 // closing boundary adds "--" and a trailing CRLF.
                 sHeader = string.Format("--{0}\r\nContent-Type: application/json; charset=UTF-8\r\nContent-Disposition: form-data; name=VellazaPartnerDoc\r\n\r\n{1}{2}Content-Type: application/PDF\r\nContent-Disposition: form-data; name=\"file\"; filename=\"Doc.PDF\"\r\n\r\n", sBoundary, RequestParameter, sBoundaryMiddle);
-                // ContentLength counts sHeader characters as bytes, so non-ASCII metadata makes it
-                // disagree with the ASCII-encoded header written below.
-                Request.ContentLength = data.Length + sHeader.Length + sUploadData.Length;
+                // ContentLength counts the UTF-8 bytes of sHeader, matching the header written below.
+                byte[] arrHeader = Encoding.UTF8.GetBytes(sHeader);
+                Request.ContentLength = data.Length + arrHeader.Length + sUploadData.Length;
 
                 using (MemoryStream DataStream = new MemoryStream())
                 {
-                    DataStream.Write(Encoding.ASCII.GetBytes(sHeader), 0, sHeader.Length);
+                    DataStream.Write(arrHeader, 0, arrHeader.Length);
                     DataStream.Write(data, 0, data.Length);
                     DataStream.Write(Encoding.ASCII.GetBytes(sUploadData), 0, sUploadData.Length);
                     DataStream.Close();
