@@ -357,8 +357,10 @@ namespace LibFunctions
                     foreach (var f in Arr.Items)
                     {
                         var newFile = new FileListItem(f.GetValueString("name", false));
-                        newFile.LastAccess = DateTime.Parse(f.GetValueString("server_modified", false));
-                        newFile.FileSize = int.Parse(f.GetValueString("size", false));
+                        DateTime dtModified;
+                        if (DateTime.TryParse(f.GetValueString("server_modified", false), out dtModified)) newFile.LastAccess = dtModified;
+                        int iSize;
+                        if (int.TryParse(f.GetValueString("size", false), out iSize)) newFile.FileSize = iSize;
                         FileList.Add(newFile);
                     }
 
