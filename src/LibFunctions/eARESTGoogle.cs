@@ -837,7 +837,7 @@ namespace LibFunctions
                 //https://developers.google.com/drive/api/v3/reference/files/delete
                 if (File == KnownFiles.LockFile) Id = sLockFileId;
                 else Id = await GetFileId(File, folder, fileName);
-                if (Id.Length == 0) return true;    /* File not found ==> ok */
+                if (Id.Length == 0) return File == KnownFiles.LockFile || LastErrorId == enError.NoDataFound;    /* File not found ==> ok */
                 HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(deleteFileEndpoint + "/" + Id);
                 Request.Method = "DELETE";
                 Request.Headers.Add(string.Format("Authorization: Bearer {0}", access_token));
