@@ -168,7 +168,7 @@ namespace LibFunctions
 			AddRequestParameter("name", folder, true);
 			// AddRequestParameter builds the name field. This line then adds the empty folder
 			// facet, and the next line closes the JSON object.
-			RequestParameter += ",folder: {}";
+			RequestParameter += ",\"folder\": {}";
 			RequestParameter += "}";
 			return RequestParameter;
 		}
@@ -368,7 +368,7 @@ namespace LibFunctions
 					AddRequestParameter("name", KnownFileName(newFile), true);
 				RequestParameter += "}";
 
-				byte[] byteArray = Encoding.ASCII.GetBytes(RequestParameter);
+				byte[] byteArray = Encoding.UTF8.GetBytes(RequestParameter);
 				Request.ContentLength = byteArray.Length;
 				using (Stream stream = Request.GetRequestStream())
 				{
