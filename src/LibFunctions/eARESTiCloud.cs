@@ -148,6 +148,8 @@ namespace LibFunctions
             textblock.Text = "Database Dir lesen";
             Tracer.Info(textblock.Text);
             List<FileListItem> FileList = await FilesInFolder(Folders.Database);
+            if (FileList == null)
+                return false;
 
             String iCloudPathName = System.IO.Path.Combine(sPath, "iCloud");
             System.IO.Directory.CreateDirectory(iCloudPathName);
@@ -173,6 +175,11 @@ namespace LibFunctions
                 textblock.Text = String.Format("Database Files laden. {0} von {1} {2}", nFile++, nFiles, file.Filename);
                 Tracer.Info(textblock.Text);
                 byte[] buffer = await downloadFile(KnownFiles.ByFilename, Folders.Database, file.Filename);
+                if (buffer == null)
+                {
+                    checkerLog.Info(String.Format("{0} skipped, download failed.", file.Filename));
+                    continue;
+                }
                 checkerLog.Info(String.Format("{0} LastAccess:{1} Size:{2}", file.Filename, file.LastAccess.ToString(),buffer.Length));
                 String outFileName = LocalTargetPath(pathName, file.Filename);
                 // When the query returns more than one MainDB.dat, each copy gets its LastAccess
@@ -195,6 +202,8 @@ namespace LibFunctions
             textblock.Text = "Documents Dir lesen";
             Tracer.Info(textblock.Text);
             FileList = await FilesInFolder(Folders.Documents);
+            if (FileList == null)
+                return false;
 
             pathName = System.IO.Path.Combine(iCloudPathName, "dokumentes");
             System.IO.Directory.CreateDirectory(pathName);
@@ -208,6 +217,11 @@ namespace LibFunctions
                 textblock.Text = String.Format("Documents Files laden. {0} von {1} {2}", nFile++, nFiles, file.Filename);
                 Tracer.Info(textblock.Text);
                 byte[] buffer = await downloadFile(KnownFiles.ByFilename, Folders.Database, file.Filename);
+                if (buffer == null)
+                {
+                    checkerLog.Info(String.Format("{0} skipped, download failed.", file.Filename));
+                    continue;
+                }
                 checkerLog.Info(String.Format("{0} LastAccess:{1} Size:{2}", file.Filename, file.LastAccess.ToString(), buffer.Length));
                 String outFileName = LocalTargetPath(pathName, file.Filename);
                 if (outFileName == null)
@@ -526,7 +540,7 @@ namespace LibFunctions
                 AddRequestParameterJsonValue("}");
 
 
-                byte[] buffer = Encoding.ASCII.GetBytes(RequestParameter);
+                byte[] buffer = Encoding.UTF8.GetBytes(RequestParameter);
                 Request.ContentLength = buffer.Length;
 
                 using (System.IO.Stream stream = Request.GetRequestStream())
