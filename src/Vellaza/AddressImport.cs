@@ -61,19 +61,19 @@ namespace Vellaza
 
 				Fields = pattern.Split(sLine);
 				// The header must have at least 12 columns in exactly this order, compared
-				// ignoring case; a line with fewer columns throws IndexOutOfRangeException.
+				// ignoring case; a header with fewer columns is reported as wrong.
 				for (int i = 0; i < 12; i++)
 				{
-					if (!aHeader[i].Equals(Fields[i], StringComparison.OrdinalIgnoreCase))
+					if (i >= Fields.Length || !aHeader[i].Equals(Fields[i], StringComparison.OrdinalIgnoreCase))
 					{
-						await AlertHandler.ShowError(AlertHandler.enQuelle.App, string.Format("Der Aufbau der Eingabedatei ist falsch. {0} als {1} Spalte erwartet, {2} erhalten", aHeader[i], i + 1, Fields[i]));
+						await AlertHandler.ShowError(AlertHandler.enQuelle.App, string.Format("Der Aufbau der Eingabedatei ist falsch. {0} als {1} Spalte erwartet, {2} erhalten", aHeader[i], i + 1, i < Fields.Length ? Fields[i] : ""));
 						return false;
 					}
 				}
 
 				// The result file is overwritten and gets an extra leading column holding the new
 				// record key, or 0 on failure.
-				StreamWriter writer = new StreamWriter(sFileName + ".out.csv", false, System.Text.Encoding.UTF8);
+				using StreamWriter writer = new StreamWriter(sFileName + ".out.csv", false, System.Text.Encoding.UTF8);
 				writer.Write("AccessKeyPartner;");
 				writer.WriteLine(sLine);
 				uint uiCode;
@@ -84,8 +84,16 @@ namespace Vellaza
 				while (!string.IsNullOrEmpty(sLine))
 				{
 					nZeile++;
+					// A row continues on the next line while a quoted field is still open.
+					while (sLine.Split('"').Length % 2 == 0 && oReader.Peek() >= 0)
+						sLine += "\n" + oReader.ReadLine();
 
 					Fields = pattern.Split(sLine);
+					if (Fields.Length < 12)
+					{
+						await AlertHandler.ShowError(AlertHandler.enQuelle.App, string.Format("Zeile {0}, {1} Spalten erhalten, 12 erwartet.\n\rDer Import wird abgebrochen.\n\r{2} Adressen importiert.", nZeile, Fields.Length, nZeile - 2));
+						return false;
+					}
 
 					for (int i = 0; i < 12; i++)
 					{
