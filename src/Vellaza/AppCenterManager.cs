@@ -123,6 +123,7 @@ namespace Vellaza
                 // Dispose is called at once so no handle stays open on the marker while the app
                 // runs.
                 File.Create(sFilePath).Dispose();
+                File.SetCreationTime(sFilePath, DateTime.Now);
             }
             catch (Exception ex)
             {
