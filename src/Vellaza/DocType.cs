@@ -111,7 +111,14 @@ namespace Vellaza
 				return false;
 			}
 			// The database is changed first and the cached list only after that succeeds.
-			DocTypeList.Find(x => x.Id == nDocTypId).Text = newText;
+			lock (lockObject)
+			{
+				var dTypUpd = DocTypeList.Find(x => x.Id == nDocTypId);
+				if (dTypUpd != null)
+				{
+					dTypUpd.Text = newText;
+				}
+			}
 
 			return true;
 		}
@@ -149,7 +156,11 @@ namespace Vellaza
 				LoadDocType();
 			}
 
-			var dTyp = DocTypeList.Find(x => x.Id == nDocTypId);
+			DokTypModel dTyp;
+			lock (lockObject)
+			{
+				dTyp = DocTypeList.Find(x => x.Id == nDocTypId);
+			}
 			if (dTyp == null)
 			{
 				return "unknown Doctyp " + nDocTypId.ToString();
@@ -173,7 +184,11 @@ namespace Vellaza
 				return 0;
 			}
 
-			var index = DocTypeList.Find(x => x.Text == dokType);
+			DokTypModel index;
+			lock (lockObject)
+			{
+				index = DocTypeList.Find(x => x.Text == dokType);
+			}
 			if (index == null)
 			{
 				return -1;
