@@ -184,10 +184,18 @@ namespace Vellaza
 
             App.imageManager.FreeAllPages();
 
-            var ret = await Task.Run(() =>
+            bool ret;
+            try
             {
-                return ImportOneFolder(sBasePath, sBaseTag);
-            }, Token);
+                ret = await Task.Run(() =>
+                {
+                    return ImportOneFolder(sBasePath, sBaseTag);
+                }, Token);
+            }
+            finally
+            {
+                _listExporter.Close();
+            }
 
             if (ret)
             {
@@ -201,8 +209,6 @@ namespace Vellaza
                 Tracer.Info(sError);
                 this._Progress.Report(new Tuple<int, string>(nAktFile, sError));
             }
-
-            _listExporter.Close();
 
             if (GenerateRectTestData)
             {
@@ -372,6 +378,7 @@ namespace Vellaza
                     SelectedSteuerrelevant = steuerrelevant;
                     nSelectedDocType = nDocType;
                     nSelectedPartner = nPartner;
+                    string sSelectedPartnerName = sPartnerName;
 
                     FileInfo fileInfo = new FileInfo(FilenamePath);
 
@@ -482,7 +489,7 @@ namespace Vellaza
                                 sBezeichnung = App.Indexinfos.IndexBezeichnungTB.Text;
                                 nSelectedDocType = App.DocType.getDocTypeIndex(App.Indexinfos.IndexDokTypTB.Text);
                                 nSelectedPartner = App.Indexinfos.IndexAdresseTB.Value;
-                                sPartnerName = App.Indexinfos.IndexAdresseTB.Text;
+                                sSelectedPartnerName = App.Indexinfos.IndexAdresseTB.Text;
                                 SelectedSteuerrelevant = Convert.ToByte(App.Indexinfos.IndexSteuerBox.IsChecked); 
                                 SelectedBezahlt = Convert.ToByte(App.Indexinfos.IndexBezahltBox.IsChecked);
                                 sSelectedTags = App.Indexinfos.getTags();
@@ -541,7 +548,7 @@ namespace Vellaza
                             _listExporter.AddColValue(sFolderPath);
                             _listExporter.AddColValue(sAktFile);
                             _listExporter.AddColValue(sBezeichnung);
-                            _listExporter.AddColValue(sPartnerName);
+                            _listExporter.AddColValue(sSelectedPartnerName);
                             _listExporter.AddColValue(App.DocType.getDocType(nSelectedDocType));
                             _listExporter.AddColValue(datum.ToShortDateString());
                             _listExporter.AddColValue(sSelectedTags);
