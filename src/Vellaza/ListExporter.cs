@@ -76,7 +76,7 @@ namespace Vellaza
                 string sCSV = _FilePath;
                 _FilePath = Path.ChangeExtension(sCSV, ".TXT");
 
-                File.Move(sCSV, _FilePath);
+                File.Move(sCSV, _FilePath, true);
                 eError = CysaTia.ShellExecuter.ShowFile(_FilePath);
             }
 
@@ -103,6 +103,11 @@ namespace Vellaza
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
                 {
+                    if (ex.HResult == -2146827284) // Datei kann nicht gespeichert werden.
+                    {
+                        _objExcel.Visible = true;
+                        return;
+                    }
                     Tracer.LogException("ListExporter Excel Close Com1", ex);
                 }
                 catch (Exception ex )
