@@ -190,6 +190,7 @@ namespace Vellaza
                         // The buffer is sized from readStream.Size after encoding, so it holds
                         // exactly the encoded JPEG bytes.
                         var retBuffer = new byte[readStream.Size];
+                        readStream.Seek(0);
                         await readStream.ReadAsync(retBuffer.AsBuffer(), (uint)readStream.Size, Windows.Storage.Streams.InputStreamOptions.None);
                         return retBuffer;
                     }
@@ -221,8 +222,8 @@ namespace Vellaza
                     if (string.IsNullOrEmpty(sPassword))
                     {
                         // This blocks on the asynchronous load with .Result, so this method is
-                        // synchronous. Load errors may arrive wrapped in an AggregateException,
-                        // which the HResult checks below see.
+                        // synchronous. Load errors arrive wrapped in an AggregateException; the
+                        // checks below read the HResult of its inner exception.
                         PdfDoc10 = PdfDocument.LoadFromStreamAsync(memStreamIn.AsRandomAccessStream()).AsTask().Result;
                     }
                     else
@@ -236,7 +237,8 @@ namespace Vellaza
                     // Stream loading of a protected stored document can fail with either HRESULT,
                     // so both count as a wrong password. The file-based Open checks only the first
                     // one.
-                    if (ex.HResult == WrongPassword || ex.HResult == WrongPassword2)
+                    var hResult = ex.GetBaseException().HResult;
+                    if (hResult == WrongPassword || hResult == WrongPassword2)
                     {
                         // The incoming bUserAbort value decides whether a password prompt is
                         // allowed at all. If it is false, a protected document fails quietly and
@@ -410,9 +412,15 @@ namespace Vellaza
                                 // that follows quickly can pass the wait loop before this line
                                 // runs.
                                 isReadingOcr = true;
-                                var OCRReaderWindowsLoc = new OCRReaderWindows();
-                                await OCRReaderWindowsLoc.Recognize(softbitmap, uiNpagetext);
-                                isReadingOcr = false;
+                                try
+                                {
+                                    var OCRReaderWindowsLoc = new OCRReaderWindows();
+                                    await OCRReaderWindowsLoc.Recognize(softbitmap, uiNpagetext);
+                                }
+                                finally
+                                {
+                                    isReadingOcr = false;
+                                }
                             });
                         }
 
