@@ -32,6 +32,7 @@ namespace Vellaza
         protected bool bFirstTryPassword;
         private int DPI = 300;
         private object lockStamp = new object();
+        private bool bRetryingPage = false;
         public PDFFileConverterWin7()
         {
             if (!PdfCommon.IsInitialize)
@@ -321,16 +322,15 @@ namespace Vellaza
                         {
                             LibFunctions.Tracer.LogException("FileConverter PageToBitmapAsync PdfiumException", e);
                             GC.Collect();
-                            // After a Pdfium or out-of-memory error, the page is retried after a
-                            // GC with no limit on attempts. A page that always fails keeps
-                            // recursing.
-                            return PageToBitmapAsync(nPage);
+                            // After a Pdfium or out-of-memory error, the page is retried once
+                            // after a GC. If the retry fails too, null is returned.
+                            return image = RetryPageToBitmap(nPage);
                         }
                         catch (OutOfMemoryException e)
                         {
                             LibFunctions.Tracer.LogException("FileConverter PageToBitmapAsync OutOfMemoryException", e);
                             GC.Collect();
-                            return PageToBitmapAsync(nPage);
+                            return image = RetryPageToBitmap(nPage);
                         }
                     });
                 return image;
@@ -340,6 +340,21 @@ namespace Vellaza
                 LibFunctions.Tracer.LogException("FileConverter PageToBitmapAsync Page: " + nPage.ToString(), e);
             }
             return null;
+        }
+
+        private BitmapSource RetryPageToBitmap(uint nPage)
+        {
+            if (bRetryingPage)
+                return null;
+            bRetryingPage = true;
+            try
+            {
+                return PageToBitmapAsync(nPage);
+            }
+            finally
+            {
+                bRetryingPage = false;
+            }
         }
 
         protected int WritePageMode(PDFFileConverter.enPDFStoreMode storeMode)
@@ -396,7 +411,7 @@ namespace Vellaza
         }
         public virtual async Task<bool> StorePages(PDFFileConverter.enPDFStoreMode storeMode)
         {
-            // Counts down once per page, inside the stamp task. The method's final wait depends on
+            // Counts down once per page, inside the stamp task or when the page fails. The method's final wait depends on
             // this value reaching zero.
             var StampsLeftToLoad = nPages(); // alle Seiten laden
             var nWritePageMode = WritePageMode(storeMode);
@@ -486,13 +501,13 @@ namespace Vellaza
                     {
                         _ = Task.Run(async () =>
                         {
+                            // Tickets are handed out in the order the tasks reach this line,
+                            // not in page order. The task that takes ticket 1 may belong to
+                            // any page, so the ordering covers how recognition calls are
+                            // serialized rather than which page goes first.
+                            int nPageToRead2 = Interlocked.Increment(ref nPageToRead); // wird zurückgesetzt auf 0 bei StorePages
                             try
                             {
-                                // Tickets are handed out in the order the tasks reach this line,
-                                // not in page order. The task that takes ticket 1 may belong to
-                                // any page, so the ordering covers how recognition calls are
-                                // serialized rather than which page goes first.
-                                int nPageToRead2 = Interlocked.Increment(ref nPageToRead); // wird zurückgesetzt auf 0 bei StorePages
                                 // Each OCR task takes a ticket from the shared counter and waits
                                 // on its own handle, so recognition runs strictly in ticket order,
                                 // one page at a time. Only the first handle starts signalled, so
@@ -510,8 +525,7 @@ namespace Vellaza
                                 await OCRReader.Recognize(software, nTextPage);
                                 // Ticket n sets the handle at index n, which releases ticket n+1.
                                 // The last ticket has no successor. If Recognize throws, the catch
-                                // below is reached before this Set, so every later ticket keeps
-                                // waiting.
+                                // below sets the handle instead.
                                 if (nPageToRead2 < listStartedTreadWait.Count)
                                 {
                                     LibFunctions.Tracer.Info($"StorePages Signal {nPageToRead2 + 1}, nTextPage:{nTextPage}");
@@ -529,6 +543,9 @@ namespace Vellaza
                             catch (Exception e)
                             {
                                 LibFunctions.Tracer.LogException("StorePages ReadOCR", e);
+                                if (nPageToRead2 < listStartedTreadWait.Count)
+                                    listStartedTreadWait[nPageToRead2].Set(); // signal: page after me can start
+                                OCRPagesLeftToRead--;
                             }
                         });
 
@@ -542,6 +559,10 @@ namespace Vellaza
                 catch (Exception e)
                 {
                     LibFunctions.Tracer.LogException("PDFFileConverter7 StorePages", e);
+                    lock (lockStamp)
+                        StampsLeftToLoad--;
+                    if (needRunOCR && App.IsWin10)
+                        Interlocked.Decrement(ref OCRPagesLeftToRead); // this page's OCR task was never started
                 }
             }
             if (storeMode == PDFFileConverter.enPDFStoreMode.EditStoredPDF)
@@ -549,7 +570,7 @@ namespace Vellaza
             App.DocViewer.SetPageNumber(App.DocViewer.currentPageIndex);
             // StampsLeftToLoad is decremented only inside lockStamp. The method returns only after
             // every queued stamp task has run. If a page throws before its task is queued, the
-            // counter never reaches zero and this loop never ends.
+            // catch in the loop counts it down instead.
             while (StampsLeftToLoad > 0) // Das Laden Stamp + OCR ist auf einem Thread was die grafische Oberfläche aktuell hält
                 await Task.Delay(50);
 
