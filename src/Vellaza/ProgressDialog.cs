@@ -70,6 +70,7 @@ namespace Vellaza
                     {
                         void changePopUpState()
                         {
+                            if (cancellationToken.IsCancellationRequested) return;
                             Show();
                             Mouse.OverrideCursor = Cursors.Wait;
                         }
@@ -107,12 +108,17 @@ namespace Vellaza
         public async Task<bool> Hide()
         {
             if (cancellationToken != null)
+            {
                 cancellationToken.Cancel();
+                Application.Current.Dispatcher.Invoke(() => Mouse.OverrideCursor = null);
+            }
             return await popup.ClosePopup(default(bool?));
         }
 
         public async void updateText(string updatedText) 
         {
+            // Before the popup is shown the text becomes the one that Show sets.
+            if (!isShown) initialText = updatedText;
             // Waits in 100 ms steps until the popup is actually on screen, so the new text is not
             // overwritten by Show setting the initial text.
             while (!textBlock.IsVisible && isShown)
