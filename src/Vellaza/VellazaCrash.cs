@@ -43,7 +43,7 @@ namespace Vellaza
 			sTrace = Trace;
 		}// ctor
 
-		public override string StackTrace => sTrace;
+		public override string StackTrace => string.IsNullOrEmpty(sTrace) ? (base.StackTrace ?? "") : sTrace;
 
 		public VellazaCrash(string message, Exception inner)
 			: base(message, inner)
