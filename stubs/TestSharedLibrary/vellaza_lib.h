@@ -1,7 +1,7 @@
 /* Stand-in for the native library TestSharedLibrary.Win32.dll that CysaTia/DatabaseMapper.cs and
  * CysaTia/Scanner.cs P/Invoke. Storage is SQLite (database/MainDB.dat, database/FulltextDB.dat).
  * This header holds every layout exchanged with C#; each struct must stay field by field equal to
- * its twin in src/LibFunctions/NativeStructs.cs (_ReturnAdressRow: DatabaseManager.8.cs); sequential,
+ * its twin in src/LibFunctions/NativeStructs.cs (_ReturnAdressRow: DatabaseManager.AdressRow.cs); sequential,
  * natural alignment, no bool/char.
  * ABI: BOOL = int32_t, texts UTF-8, packed-text lengths in UTF-16 units. */
 #ifndef VELLAZA_LIB_H
