@@ -410,7 +410,7 @@ namespace CysaTia
                 App.databaseManager.Search(DateTime.MinValue, DateTime.MinValue,
                                            info.AccessKey,
                                            DateTime.MinValue, DateTime.MinValue,
-                                           0, -92233720368547758.0000, -92233720368547758.0000,
+                                           0, DatabaseManager.BETRAG_EMPTY, DatabaseManager.BETRAG_EMPTY,
                                            null, "",
                                            "", ""
                                           );

@@ -590,7 +590,7 @@ namespace CysaTia
         #region Logging
         public void WriteError(string Msg)
         {
-            libWriteTrace(3, NativeUtf8FromString("DatabaseMapper " + Msg));
+            libWriteTrace(LibFunctions.DatabaseManager.enTrace.Error, NativeUtf8FromString("DatabaseMapper " + Msg));
         }
         #endregion
 

@@ -277,7 +277,7 @@ namespace CysaTia
             App.MainWindow.tabPanelRight.SelectedItem = App.MainWindow.tabListViewer;
             // The type is looked up by its Text through App.DocType, not by Id, and cast to
             // ushort.
-            App.databaseManager.Search(DateTime.MinValue, DateTime.MinValue, 0, DateTime.MinValue, DateTime.MinValue, (ushort)App.DocType.getDocTypeIndex(selectedDokTyp.Text), -9.223372036854776E+16, -9.223372036854776E+16);
+            App.databaseManager.Search(DateTime.MinValue, DateTime.MinValue, 0, DateTime.MinValue, DateTime.MinValue, (ushort)App.DocType.getDocTypeIndex(selectedDokTyp.Text), DatabaseManager.BETRAG_EMPTY, DatabaseManager.BETRAG_EMPTY);
             App.ListViewer.FillResult();
 
             Mouse.OverrideCursor = null;

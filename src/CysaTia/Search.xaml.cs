@@ -13,7 +13,7 @@ namespace CysaTia
         /// Sentinel for an empty amount field. It is passed to the search in place of a missing
         /// bound, and is compared with a 0.001 tolerance rather than with ==.
         /// </summary>
-        private const double NOVALUE = -9.223372036854776E+16;
+        private const double NOVALUE = LibFunctions.DatabaseManager.BETRAG_EMPTY;
 
         SearchData _SearchData;
         public bool initialized = false;

@@ -282,7 +282,7 @@ namespace CysaTia
         {
             // The MinValue dates, zeros, empty strings and large negative amounts are passed as
             // they stand; the loop below then reads every row the search returns.
-            App.databaseManager.Search(DateTime.MinValue, DateTime.MinValue, 0, DateTime.MinValue, DateTime.MinValue, 0, -9.223372036854776E+16, -9.223372036854776E+16, null, "", "", "");
+            App.databaseManager.Search(DateTime.MinValue, DateTime.MinValue, 0, DateTime.MinValue, DateTime.MinValue, 0, DatabaseManager.BETRAG_EMPTY, DatabaseManager.BETRAG_EMPTY, null, "", "", "");
             bool bFound = true;
             string content = "Dateiname;AccessKey;AblageDatum;Datum;Bezeichnung;DokumentenTyp;Betrag;PartnerName;PartnerOrt;SteuerRelevant;Bezahlt;Tags\r\n";
             do

@@ -274,7 +274,7 @@ namespace CysaTia
             {
                 Vellaza.AppCenterManager.TrackEvent("TagsPage", "Searched via tag");
                 App.MainWindow.tabPanelRight.SelectedItem = App.MainWindow.tabListViewer;
-                App.databaseManager.Search(DateTime.MinValue, DateTime.MinValue, 0, DateTime.MinValue, DateTime.MinValue, 0, -9.223372036854776e+16, -9.223372036854776e+16, null, "", clicked.Text, "");
+                App.databaseManager.Search(DateTime.MinValue, DateTime.MinValue, 0, DateTime.MinValue, DateTime.MinValue, 0, LibFunctions.DatabaseManager.BETRAG_EMPTY, LibFunctions.DatabaseManager.BETRAG_EMPTY, null, "", clicked.Text, "");
                 App.ListViewer.FillResult();
             }
         }

@@ -137,7 +137,7 @@ namespace LibFunctions
         {
             databaseMapper.WriteTrace(TraceLevel, sTrace);
         }
-        /// <summary>Trace levels for WriteTrace (3 is the level DatabaseMapper.WriteError writes).</summary>
+        /// <summary>Trace levels for WriteTrace (DatabaseMapper.WriteError writes Error).</summary>
         public static class enTrace
         {
             public const int Error = 3, Warning = 4, Info = 5, Performance = 6;
