@@ -135,8 +135,6 @@ namespace CysaTia
                 {
                     try
                     {
-                        var h = proc.MainWindowHandle;
-
                         // MainWindowHandle can throw or be zero while the new process is still
                         // starting; the inner catch only logs this.
                         var mwindow = proc.MainWindowHandle; //exception if not initialized

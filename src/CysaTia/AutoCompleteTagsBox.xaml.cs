@@ -335,8 +335,7 @@ namespace CysaTia
 				if (Result == 0)
 				{
 					string strError = App.databaseManager.GetLastError();
-					bool bCancel = await AlertHandler.ShowError(AlertHandler.enQuelle.Scanner, strError, "", "", "");
-					return bCancel;
+					return await AlertHandler.ShowError(AlertHandler.enQuelle.Scanner, strError, "", "", "");
 				}
 				else if (Result < 0)
 				{

@@ -200,8 +200,7 @@ namespace CysaTia
             {
                 await System.Threading.Tasks.Task.Delay(50);
             }
-            bool bRet = bOK == true;
-            return bRet;
+            return bOK == true;
         }
         private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {

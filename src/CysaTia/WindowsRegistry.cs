@@ -258,8 +258,7 @@ namespace CysaTia
             if (Key == null) return null;
             // Returns null when the value is missing; a value stored with another type makes the
             // cast throw.
-            byte[] oResult = (byte[])Key.GetValue(sKey, null);
-            return oResult;
+            return (byte[])Key.GetValue(sKey, null);
         }
 
         public string sValue(string sKey)

@@ -262,10 +262,8 @@ namespace LibFunctions
             if (!_DBLock.Lock(DBLock.LockedBy.Search, 20000))
                 return 0;
 
-            var rc = databaseMapper.Search(AblageDatumVon, AblageDatumBis, AccessKeyPartner, DateVon, DateBis, DocType, BetragVon,
+            return databaseMapper.Search(AblageDatumVon, AblageDatumBis, AccessKeyPartner, DateVon, DateBis, DocType, BetragVon,
                 BetragBis, searchFlags, sBezeichnung, Tags, Volltext);
-
-            return rc;
         }
 
         public void CloseSearch()
@@ -885,8 +883,7 @@ namespace LibFunctions
         {
             try
             {
-                String AnonymousIdent = databaseMapper.GetAnonymousIdent();
-                return AnonymousIdent;
+                return databaseMapper.GetAnonymousIdent();
             }
             catch (Exception e)
             {

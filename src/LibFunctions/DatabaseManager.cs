@@ -339,8 +339,7 @@ namespace LibFunctions
 
         public bool ReadDeviceConfig(bool initInSetup)
         {
-            bool rc = databaseMapper.ReadDeviceConfig(ref deviceConfig, initInSetup);
-            return rc;
+            return databaseMapper.ReadDeviceConfig(ref deviceConfig, initInSetup);
         }
 
         public async Task<string> CloudProviderInfo()

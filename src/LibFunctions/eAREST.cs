@@ -710,8 +710,7 @@ namespace LibFunctions
     /// <returns></returns>
     public virtual async Task<byte[]> ReadLockFile(Boolean bAutoUnlock)
     {
-      var bBuffer = await downloadFile(eAREST.KnownFiles.LockFile, eAREST.Folders.Documents);
-      return bBuffer;
+      return await downloadFile(eAREST.KnownFiles.LockFile, eAREST.Folders.Documents);
     }
     /// <summary>
     /// The base version does nothing and reports success.
