@@ -1,9 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
 
-// The fixed rows exchanged with the native library TestSharedLibrary.Win32.dll. They were missing
-// from the sources. Each one is blittable and sequential and must stay field by field equal to its
-// typedef in stubs/TestSharedLibrary/vellaza_lib.h. They are nested where DatabaseMapper.cs finds
+// The fixed rows exchanged with the native library TestSharedLibrary.Win32.dll. Each one is
+// blittable and sequential and must stay field by field equal to its typedef in
+// stubs/TestSharedLibrary/vellaza_lib.h. They are nested where DatabaseMapper.cs finds
 // them through its "using static" lines; _CaptureTemplate sits in the namespace for Scanner and
 // CaptureTemplate.
 namespace LibFunctions

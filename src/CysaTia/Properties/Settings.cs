@@ -1,6 +1,6 @@
-// CysaTia.Properties.Settings, missing from the first commit: the user settings of the program in
-// the form Visual Studio generates for Properties/Settings.settings (ApplicationSettingsBase,
-// stored per user in user.config). Written from its callers (MainWindow, DockPlacement).
+// CysaTia.Properties.Settings: the user settings of the program in the form Visual Studio generates
+// for Properties/Settings.settings (ApplicationSettingsBase, stored per user in user.config).
+// Written from its callers (MainWindow, DockPlacement).
 namespace CysaTia.Properties
 {
     internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
