@@ -328,6 +328,18 @@ namespace LibFunctions
             }
         }
 
+        /// <summary>
+        /// True when the quote at index quote follows an odd number of backslashes, counted back no
+        /// further than index from, so it is escaped and does not end the string.
+        /// </summary>
+        internal static bool IsEscapedQuote(string text, int quote, int from)
+        {
+            int bs = 0;
+            while (quote - 1 - bs >= from && text[quote - 1 - bs] == '\\')
+                bs++;
+            return bs % 2 == 1;
+        }
+
         protected string data;
         protected int AktPos;
         protected int Len;
@@ -469,10 +481,7 @@ namespace LibFunctions
                         // A quote after an odd number of backslashes does not end the string, so the
                         // search goes on from there. The escapes stay in the token text.
                         posSuche = pos = data.IndexOf('\"', posSuche + 1);
-                        int bs = 0;
-                        while (pos - 1 - bs > AktPos && data[pos - 1 - bs] == '\\')
-                            bs++;
-                        if (bs % 2 == 1)
+                        if (IsEscapedQuote(data, pos, AktPos + 1))
                             pos = 0;
                     } while (pos == 0);
 

@@ -1980,14 +1980,7 @@ namespace LibFunctions
         // Each \" inside a quoted value is kept as a plain quote, and the value goes on to the
         // next unescaped quote. "a\"b" gives a"b. A quote after an odd number of backslashes is
         // escaped, so "C:\\dir\\" ends at its last quote.
-        bool IsEscaped(int quote)
-        {
-          int bs = 0;
-          while (quote - 1 - bs >= foundkomma && buffer[quote - 1 - bs] == '\\')
-            bs++;
-          return bs % 2 == 1;
-        }
-        while (IsEscaped(cut))//wenn es einen geschützten Hochkomma gibt
+        while (JsonBase.IsEscapedQuote(buffer, cut, foundkomma))//wenn es einen geschützten Hochkomma gibt
         {
           sResult += buffer.Substring(foundkomma, cut - foundkomma - 1);
           sResult += '"';
