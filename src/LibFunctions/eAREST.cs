@@ -756,7 +756,7 @@ namespace LibFunctions
         AddAdditionalUploadHeader(request, File, folder, fileName);
 
         string sFooter = "";
-        string sMetaData = "";
+        byte[] metaData = new byte[0];
         if (bUseMultipartForm)
         {
           // The boundary text is fixed, so the file data must never contain
@@ -768,10 +768,9 @@ namespace LibFunctions
 
           // The opening delimiter is handed over as the Boundary argument. The meta text must
           // therefore already start with it. The footer closes the body.
-          sMetaData = uploadFileMeta(File, folder, fileName, Header);
-
           // The meta text is sent as UTF-8, as its part declares, and counted in bytes.
-          request.ContentLength = data.Length + System.Text.Encoding.UTF8.GetByteCount(sMetaData) + sFooter.Length;
+          metaData = System.Text.Encoding.UTF8.GetBytes(uploadFileMeta(File, folder, fileName, Header));
+          request.ContentLength = data.Length + metaData.Length + sFooter.Length;
           request.ContentType = "multipart/form-data; boundary=" + sBoundary;
         }
         else
@@ -784,7 +783,7 @@ namespace LibFunctions
         {
           // Den Inhalt unserer Datei an den Stream anhängen (im Speicher ;))
           if (bUseMultipartForm)
-            memStrm.Write(System.Text.Encoding.UTF8.GetBytes(sMetaData), 0, System.Text.Encoding.UTF8.GetByteCount(sMetaData));
+            memStrm.Write(metaData, 0, metaData.Length);
           memStrm.Write(data, 0, data.Length);
           if (bUseMultipartForm)
             memStrm.Write(System.Text.Encoding.ASCII.GetBytes(sFooter), 0, sFooter.Length);
