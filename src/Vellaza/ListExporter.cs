@@ -101,24 +101,19 @@ namespace Vellaza
                     _objExcel.DisplayAlerts = false;
                     _ExcelSheet.SaveAs(_FilePath);
                 }
+                catch (Exception ex) when (ex.HResult == -2146827284) // Datei kann nicht gespeichert werden.
+                {
+                    // In this case Excel is left visible and is not closed, so the user can still
+                    // save the workbook by hand. Excel's COMException is caught here too.
+                    _objExcel.Visible = true;
+                    return;
+                }
                 catch (System.Runtime.InteropServices.COMException ex)
                 {
-                    if (ex.HResult == -2146827284) // Datei kann nicht gespeichert werden.
-                    {
-                        _objExcel.Visible = true;
-                        return;
-                    }
                     Tracer.LogException("ListExporter Excel Close Com1", ex);
                 }
                 catch (Exception ex )
                 {
-                    // In this case Excel is left visible and is not closed, so the user can still
-                    // save the workbook by hand.
-                    if (ex.HResult == -2146827284) // Datei kann nicht gespeichert werden.
-                    {
-                        _objExcel.Visible = true;
-                        return;
-                    }
                     _objExcel.Visible = true;
                     Tracer.LogException("ListExporter Excel Close", ex);
                 }
