@@ -20,6 +20,18 @@ namespace Vellaza
 		private object lockObject = new object();
 
 		/// <summary>
+		/// Looks up the cached list under the lock, since getDokTypList may refill it on another
+		/// thread.
+		/// </summary>
+		private DokTypModel FindDocType(Predicate<DokTypModel> match)
+		{
+			lock (lockObject)
+			{
+				return DocTypeList.Find(match);
+			}
+		}
+
+		/// <summary>
 		/// standard constructor
 		/// Lädt einmalig die vorhandenen Doktypen aus der DB in die Liste DocTypeList
 		/// </summary>
@@ -111,13 +123,10 @@ namespace Vellaza
 				return false;
 			}
 			// The database is changed first and the cached list only after that succeeds.
-			lock (lockObject)
+			var dTypUpd = FindDocType(x => x.Id == nDocTypId);
+			if (dTypUpd != null)
 			{
-				var dTypUpd = DocTypeList.Find(x => x.Id == nDocTypId);
-				if (dTypUpd != null)
-				{
-					dTypUpd.Text = newText;
-				}
+				dTypUpd.Text = newText;
 			}
 
 			return true;
@@ -156,11 +165,7 @@ namespace Vellaza
 				LoadDocType();
 			}
 
-			DokTypModel dTyp;
-			lock (lockObject)
-			{
-				dTyp = DocTypeList.Find(x => x.Id == nDocTypId);
-			}
+			var dTyp = FindDocType(x => x.Id == nDocTypId);
 			if (dTyp == null)
 			{
 				return "unknown Doctyp " + nDocTypId.ToString();
@@ -184,11 +189,7 @@ namespace Vellaza
 				return 0;
 			}
 
-			DokTypModel index;
-			lock (lockObject)
-			{
-				index = DocTypeList.Find(x => x.Text == dokType);
-			}
+			var index = FindDocType(x => x.Text == dokType);
 			if (index == null)
 			{
 				return -1;
