@@ -411,8 +411,8 @@ namespace Vellaza
         }
         public virtual async Task<bool> StorePages(PDFFileConverter.enPDFStoreMode storeMode)
         {
-            // Counts down once per page, inside the stamp task or when the page fails. The method's final wait depends on
-            // this value reaching zero.
+            // Counts down once per page, inside the stamp task or when the page fails. The method's
+            // final wait depends on this value reaching zero.
             var StampsLeftToLoad = nPages(); // alle Seiten laden
             var nWritePageMode = WritePageMode(storeMode);
             // OCR runs only when mode bit 16 is set and OCR is enabled in the device config. On
