@@ -1,5 +1,5 @@
 # Sourced by .ci/run: starts on 127.0.0.1, on free ports, the servers the tests talk to, and exports
-# their addresses: an IMAP server over TLS (Debian's dovecot, one test user with a Maildir) and a
+# their addresses: an IMAP and a POP3 server over TLS (Debian's dovecot, one test user with a Maildir) and a
 # WebDAV server with Basic auth (Debian's apache2 with mod_dav_fs). servers_stop ends them.
 # Needs root (the servers switch to their package users dovecot and www-data).
 
@@ -10,8 +10,9 @@ free_port() {
 servers_start() {
   SRV=$(mktemp -d /tmp/vellaza-servers.XXXXXX)
   chmod 755 "$SRV"
-  local imap_port dav_port
+  local imap_port pop3_port dav_port
   imap_port=$(free_port)
+  pop3_port=$(free_port)
   dav_port=$(free_port)
 
   # a self-signed certificate for 127.0.0.1; build.sh has the test run trust it (SSL_CERT_FILE)
@@ -28,7 +29,7 @@ servers_start() {
 base_dir = $SRV/dovecot
 state_dir = $SRV/dovecot
 log_path = $SRV/dovecot.log
-protocols = imap
+protocols = imap pop3
 listen = 127.0.0.1
 ssl = required
 ssl_cert = <$SRV/cert.pem
@@ -54,6 +55,15 @@ service imap-login {
   }
   inet_listener imaps {
     port = $imap_port
+    ssl = yes
+  }
+}
+service pop3-login {
+  inet_listener pop3 {
+    port = 0
+  }
+  inet_listener pop3s {
+    port = $pop3_port
     ssl = yes
   }
 }
@@ -95,14 +105,15 @@ EOF
   apache2 -f "$SRV/apache.conf" -k start
 
   export VELLAZA_TEST_IMAP="127.0.0.1:$imap_port" VELLAZA_TEST_IMAP_USER=scanner VELLAZA_TEST_IMAP_PASSWORD=Imap-Test-1
+  export VELLAZA_TEST_POP3="127.0.0.1:$pop3_port"
   export VELLAZA_TEST_MAILDIR="$SRV/mail/scanner/Maildir"
   export VELLAZA_TEST_WEBDAV="http://127.0.0.1:$dav_port/dav" VELLAZA_TEST_WEBDAV_USER=archiv VELLAZA_TEST_WEBDAV_PASSWORD=Dav-Test-1
   export VELLAZA_TEST_SSL_CERT_FILE="$SRV/ca-bundle.pem"
 
   # wait until both accept connections
   for _ in $(seq 50); do
-    if python3 -c "import socket,sys; [socket.create_connection(('127.0.0.1', p), 1).close() for p in ($imap_port, $dav_port)]" 2>/dev/null; then
-      echo "servers: IMAP (TLS) $VELLAZA_TEST_IMAP, WebDAV $VELLAZA_TEST_WEBDAV"
+    if python3 -c "import socket,sys; [socket.create_connection(('127.0.0.1', p), 1).close() for p in ($imap_port, $pop3_port, $dav_port)]" 2>/dev/null; then
+      echo "servers: IMAP (TLS) $VELLAZA_TEST_IMAP, POP3 (TLS) $VELLAZA_TEST_POP3, WebDAV $VELLAZA_TEST_WEBDAV"
       return 0
     fi
     sleep 0.2

@@ -623,12 +623,12 @@ namespace LibFunctions
                     if (nPos < 0)
                         return SetLastError(enError.UngueltigeDaten, "UID nicht gefunden");
                     nPos += 4;
-                    int nPos2 = sLastLine.IndexOf(" ", nPos);
+                    int nPos2 = sLastLine.IndexOfAny(new[] { ' ', ')' }, nPos);
                     if (nPos2 < 0)
                         return SetLastError(enError.UngueltigeDaten, "UID Ende nicht gefunden");
                     // Taken from the first reply line. For "* 18 FETCH (UID 790 RFC822.SIZE 835
                     // ...", nPos points after "UID " and nPos2 at the next blank, giving "790".
-                    // The UID must be followed by a blank.
+                    // The UID ends at a blank, or at ')' when it is the last item ("(UID 790)").
                     sAktUID = sLastLine.Substring(nPos, nPos2 - nPos);
 
 
@@ -996,10 +996,11 @@ namespace LibFunctions
             {
                 return SetLastError(enError.UngueltigeDaten, "ResponceLine is null");
             }
-            if (sLastLine.StartsWith("*"))
+            // POP3 replies carry no tag; WriteCommand checks them for "+OK".
+            if (sLastLine.StartsWith("*") || this._MODE == MODE.POP3)
                 return true;
-            // Any line with neither "*" nor the current tag, such as literal data, returns false
-            // but stays in sLastLine.
+            // Any IMAP line with neither "*" nor the current tag, such as literal data, returns
+            // false but stays in sLastLine.
             if (!sLastLine.StartsWith(sAktSequence))
             {
                 return SetLastError(enError.UngueltigeDaten, "ReadResponceLine Ungültige Sequenz");
@@ -1079,21 +1080,19 @@ namespace LibFunctions
                         string str = "";
                         string sfolderResponce = sLastLine;
                         // Matched by substring, so a name contained in another folder's name also
-                        // matches. In the loop, the last matching line wins.
+                        // matches. The LIST reply is read to its end, so SELECT reads its own reply;
+                        // the last matching line wins.
                         if (sLastLine.Contains(sFolder))
                         {
                             str = sLastLine;
                         }
-                        else
+                        while (!bEOS)
                         {
-                            while (!bEOS)
+                            if (!ReadResponceLine()) return false;
+                            sfolderResponce += "\r\n" + sLastLine;
+                            if (sLastLine.Contains(sFolder))
                             {
-                                if (!ReadResponceLine()) return false;
-                                sfolderResponce += "\r\n" + sLastLine;
-                                if (sLastLine.Contains(sFolder))
-                                {
-                                    str = sLastLine;
-                                }
+                                str = sLastLine;
                             }
                         }
                         if(string.IsNullOrEmpty(str))

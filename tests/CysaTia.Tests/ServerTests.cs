@@ -63,6 +63,32 @@ namespace CysaTia.Tests
             again.Logout();
         }
 
+        /// <summary>
+        /// A folder named in the mail account is found in the LIST reply (read to its end before
+        /// SELECT); a fetch of the UID alone ends it with ')'.
+        /// </summary>
+        [Fact]
+        public void MailClientOpensTheNamedFolderAndFetchesTheUidAlone()
+        {
+            Deliver(Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF\n"), "Scan.pdf");
+            var mail = Imap(Env("VELLAZA_TEST_IMAP_PASSWORD"));
+            Assert.True(mail.Connect(), mail.LastError);
+            Assert.True(mail.OpenFolder("INBOX"), mail.LastError);
+            Assert.True(mail.FetchNext(MailClient.FetchDataType.UID), mail.LastError);
+            Assert.True(mail.DeteteMail(), mail.LastError);
+            Assert.True(mail.Logout());
+        }
+
+        /// <summary>POP3 replies carry no tag: the login and the mail list are taken as the server sends them.</summary>
+        [Fact]
+        public void MailClientLogsInOverPop3AndListsTheMails()
+        {
+            string[] server = Env("VELLAZA_TEST_POP3").Split(':');
+            var mail = new MailClient(MailClient.MODE.POP3, server[0], int.Parse(server[1]), Env("VELLAZA_TEST_IMAP_USER"), Env("VELLAZA_TEST_IMAP_PASSWORD"));
+            Assert.True(mail.Connect(), mail.LastError);
+            Assert.True(mail.OpenFolder(null), mail.LastError);
+        }
+
         /// <summary>A tagged NO reply is turned into its IMAP response code (here [AUTHENTICATIONFAILED]).</summary>
         [Fact]
         public void MailClientRefusesAWrongPasswordWithItsErrorCode()
