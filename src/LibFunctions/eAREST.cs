@@ -1767,8 +1767,9 @@ namespace LibFunctions
       // reader takes one item off the front of configData, so reading in a different order, or
       // skipping a reader, misaligns every value after it. A string item is 'S', its length, ':',
       // then exactly that many characters. For "S5:hello" this returns "hello" and leaves what
-      // follows. If the next item is not a string, "" comes back and nothing is consumed.
-      if (configData[0] != 'S')
+      // follows. If the next item is not a string, or no item is left, "" comes back and nothing
+      // is consumed.
+      if (!configData.StartsWith('S'))
         return "";
       int posiColon = configData.IndexOf(':');
       int len = int.Parse(configData.Substring(1, posiColon - 1));
@@ -1798,9 +1799,9 @@ namespace LibFunctions
     }
     protected DateTime readConfigDataDateTime()
     {
-      // A wrong tag gives DateTime.MinValue and consumes nothing. A token read this way counts as
-      // already expired, so the next call refreshes it.
-      if (configData[0] != 'D')
+      // A wrong tag, or no item left, gives DateTime.MinValue and consumes nothing. A token read
+      // this way counts as already expired, so the next call refreshes it.
+      if (!configData.StartsWith('D'))
         return DateTime.MinValue;
       int posiColon = configData.IndexOf(':');
       DateTime result = DateTime.FromBinary(Int64.Parse(configData.Substring(1, posiColon - 1)));
