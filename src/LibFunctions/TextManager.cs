@@ -425,9 +425,13 @@ namespace LibFunctions
             {
                 return false; // RightMouseButton ohne Saveklick zuvor
             }
+            // After Clear, or before any page is open, there is no page to extend or shrink on.
+            if (AktPage == null)
+            {
+                return false;
+            }
             if (bRemove)
             {
-                // AktPage must not be null here; nothing checks it.
                 return AktPage.RemoveRightWord(ref AktWord);
             }
             return AktPage.AddRightWord(ref AktWord);

@@ -85,6 +85,7 @@ namespace CysaTia.Tests
         {
             var text = new TextManager();
             Assert.Equal(0u, text.nAktPage);
+            Assert.False(text.AddRightWord(false, true));
             text.OpenNewPage(1);
             text.AddWord("Rechnung", 10, 10, 90, 30);
             text.OpenNewPage(2);
@@ -125,6 +126,15 @@ namespace CysaTia.Tests
             Assert.True(reader.Read(json));
             Assert.Equal(value, reader.root.GetValueString(key));
             Assert.Equal("7", reader.root.GetValueString("id"));
+        }
+
+        /// <summary>A provider's config file that ends before the last item its reader takes (here Google's id_token) reads that item as empty.</summary>
+        [Fact]
+        public void CloudConfigWithAnItemMissingAtTheEndIsRead()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(Archive.Root, "config-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(folder, "eARESTGoogle.DAT"), "I1:D0:S1:aS1:bS1:c");
+            Assert.True(eAREST.Create(CloudProvider.ProviderTypes.Google).readConfig(folder));
         }
 
         /// <summary>A Dropbox folder listing keeps its files when it also holds a subfolder (no size, no date).</summary>
