@@ -495,8 +495,8 @@ namespace CysaTia
                 Liste.Items.Clear();
 
                 // Only mouse picks without a creation move focus on from here. Keyboard callers
-                // pass null.
-                if (e != null && !AnlageAktiv)
+                // pass null. Suggestion picks move focus on once, below.
+                if (e != null && !AnlageAktiv && _contentTyp != enContentTyp.BezSuggestion)
                 {
                     FocusNext();
                 }
@@ -552,8 +552,8 @@ namespace CysaTia
 
             // Free text without a matching pick is discarded. It is cleared when the key differs
             // from the list selection, and always when no key is set. For Adresse, Clear also
-            // empties the address details.
-            if ((Liste.Items.Count > 0 && _aktValue != ListBoxItem.SelectedValue(Liste)) || _aktValue == 0)
+            // empties the address details. Suggestions carry no key, so their text is kept.
+            if (_contentTyp != enContentTyp.BezSuggestion && ((Liste.Items.Count > 0 && _aktValue != ListBoxItem.SelectedValue(Liste)) || _aktValue == 0))
             {
                 Clear(false);
             }
