@@ -167,7 +167,7 @@ namespace Vellaza
                 _objExcel = Activator.CreateInstance(t);
 
                 dynamic m_objExcelBooks = _objExcel.Workbooks;                
-                _ExcelBook = m_objExcelBooks.Add;
+                _ExcelBook = m_objExcelBooks.Add();
                 dynamic m_objExcelSheets = _ExcelBook.Worksheets;
                 _ExcelSheet = m_objExcelSheets.Item[1];
 
