@@ -827,15 +827,15 @@ namespace LibFunctions
 
             int ToWrite = (int)data.Length;
             int nAKtOffset = 0;
-            int nBockSize = 9830400;
+            // One POST to the upload URL is one whole asset, so the data goes out in one block.
+            int nBockSize = ToWrite;
             String sSize = "";
             String sFileChecksum = "";
             String sWrappingKey = "";
             String sReferenceChecksum = "";
             String sReceipt = "";
-            // The data is sent to the upload session URL in slices of at most nBockSize bytes,
-            // with the offset moving forward after each slice. A 20,000,000-byte buffer goes out
-            // as 9,830,400 + 9,830,400 + 339,200. An empty buffer sends no slice at all.
+            // The data is sent to the upload session URL in one block of nBockSize bytes. An empty
+            // buffer sends nothing.
             while (ToWrite > 0)
             {
                 try
@@ -843,8 +843,6 @@ namespace LibFunctions
                     HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(sUploadSessionUrl);
                     Request.ContentType = "application/octet-stream";
 
-                    // The last slice is whatever is left, so ContentLength never runs past the end
-                    // of data.
                     int nAktBockSize = ToWrite > nBockSize ? nBockSize : ToWrite;
                     Request.ContentLength = nAktBockSize;
                     Request.Method = "POST";
@@ -860,8 +858,8 @@ namespace LibFunctions
                         var sData = await ResponseReader.ReadToEndAsync();
                         Tracer.Info(sData);
 
-                        // Only the response to the last slice is kept, so the asset fields used
-                        // when the record is created below come from the final upload.
+                        // The asset fields of this upload are used when the record is created
+                        // below.
                         sSize = value("size", sData);
                         sFileChecksum = value("fileChecksum", sData);
                         sReceipt = value("receipt", sData);
