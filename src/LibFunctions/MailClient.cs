@@ -519,7 +519,8 @@ namespace LibFunctions
         {
             try
             {
-                if (!this.WriteCommand("LOGOUT"))
+                // POP3 ends the session with QUIT.
+                if (!this.WriteCommand(this._MODE == MODE.POP3 ? "QUIT" : "LOGOUT"))
                     return false;
             }
             catch (Exception ex)

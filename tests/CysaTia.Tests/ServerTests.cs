@@ -87,6 +87,7 @@ namespace CysaTia.Tests
             var mail = new MailClient(MailClient.MODE.POP3, server[0], int.Parse(server[1]), Env("VELLAZA_TEST_IMAP_USER"), Env("VELLAZA_TEST_IMAP_PASSWORD"));
             Assert.True(mail.Connect(), mail.LastError);
             Assert.True(mail.OpenFolder(null), mail.LastError);
+            Assert.True(mail.Logout(), mail.LastError);
         }
 
         /// <summary>A tagged NO reply is turned into its IMAP response code (here [AUTHENTICATIONFAILED]).</summary>
