@@ -110,7 +110,7 @@ EOF
   export VELLAZA_TEST_WEBDAV="http://127.0.0.1:$dav_port/dav" VELLAZA_TEST_WEBDAV_USER=archiv VELLAZA_TEST_WEBDAV_PASSWORD=Dav-Test-1
   export VELLAZA_TEST_SSL_CERT_FILE="$SRV/ca-bundle.pem"
 
-  # wait until both accept connections
+  # wait until all three accept connections
   for _ in $(seq 50); do
     if python3 -c "import socket,sys; [socket.create_connection(('127.0.0.1', p), 1).close() for p in ($imap_port, $pop3_port, $dav_port)]" 2>/dev/null; then
       echo "servers: IMAP (TLS) $VELLAZA_TEST_IMAP, POP3 (TLS) $VELLAZA_TEST_POP3, WebDAV $VELLAZA_TEST_WEBDAV"
